@@ -1,0 +1,11 @@
+namespace BestiaryRedux.Enemies.Leviathan;
+
+/// <summary>
+/// Pace setting for the worm.
+/// </summary>
+public enum Speed
+{
+    Slow,
+    Normal,
+    Fast,
+}
