@@ -23,9 +23,9 @@ internal interface ILeviathanWorld
     bool Landed { get; }
 
     /// <summary>
-    /// Each outside door comes with a flag saying whether it kills.
+    /// Each outside door comes with a flag saying whether it is the main entrance.
     /// </summary>
-    List<(Vector3 position, bool kill)> OutsideDoors();
+    List<(Vector3 position, bool main)> OutsideDoors();
     List<Vector3> OutsideNodes();
 
     Camera ActiveCamera { get; }

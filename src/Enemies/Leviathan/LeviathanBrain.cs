@@ -603,7 +603,7 @@ namespace BestiaryRedux.Enemies.Leviathan {
             } else {
                 // With no earlier segment, the new path's own start and its point 4 m in give the
                 // direction to join itself to.
-                var first = path.At(0).Position, second = path.At(4).Position;
+                Vector3 first = path.At(0).Position, second = path.At(4).Position;
                 path.Join(first, second - first, inLimit * Headroom, inLimit * Headroom, LeviathanTuning.JoinBlend.Current);
             }
             var made = new Segment { Path = path, Offset = offset, Number = ++segmentNumber, Cause = cause, Limit = inLimit };

@@ -29,7 +29,7 @@ namespace BestiaryRedux.Enemies.Leviathan
         internal static LeviathanMouth? For(LeviathanRig rig, Matrix4x4[] binds, Transform[] bones,
             GameObject? animated, AnimationClip[]? clips)
         {
-            var riders = rig.Riders().Select(r => r.bone).ToArray();
+            var riders = rig.Riders().Select(r => r.renderer).ToArray();
             // Bones and bind matrices are matched by index, so differing lengths give no mouth at
             // all.
             if (riders.Length == 0 || bones.Length != binds.Length) return null;

@@ -108,7 +108,7 @@ namespace BestiaryRedux.Enemies.Leviathan
             {
                 if (!brain.Init(new LeviathanWorm(worm, module), out why))
                 {
-                    brain.HandBack();
+                    brain.HandBack(null);
                     StayVanilla(name, why!);
                 }
                 else
@@ -139,7 +139,7 @@ namespace BestiaryRedux.Enemies.Leviathan
             LeviathanMoons.VanillaThisLanding = null;
             if (level == null) return;
             var list = LeviathanMoons.Listed(LeviathanConfig.VanillaMoons.Value,
-                level.PlanetName, level.sceneName, level.name);
+                new[] { level.PlanetName, level.sceneName, level.name });
             if (list == null) return;
             LeviathanMoons.VanillaThisLanding = level.PlanetName;
             Log.Debug("Leviathan: " + level.PlanetName + " is on \"Vanilla worm moons\" (\"" + list
