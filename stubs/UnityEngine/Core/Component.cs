@@ -54,7 +54,7 @@ namespace UnityEngine
 
         internal virtual void DestroyComponent(bool wasActive)
         {
-            owner?.components.Remove(this);
+            if (this is not Transform) owner?.components.Remove(this);
             base.DestroyNow();
         }
     }

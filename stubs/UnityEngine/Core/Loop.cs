@@ -18,9 +18,9 @@ namespace UnityEngine
             Time.time += dt;
             Time.frameCount++;
             foreach (var b in Running()) if (!b.started && b.isActiveAndEnabled) { b.started = true; b.SendMessageIf("Start"); }
-            foreach (var b in Running()) if (b.isActiveAndEnabled) b.SendMessageIf("Update");
+            foreach (var b in Running()) if (b.isActiveAndEnabled && !b.destroyed) b.SendMessageIf("Update");
             foreach (var b in Running()) foreach (var c in b.routines.ToList()) if (!c.AtEndOfFrame) c.Resume();
-            foreach (var b in Running()) if (b.isActiveAndEnabled) b.SendMessageIf("LateUpdate");
+            foreach (var b in Running()) if (b.isActiveAndEnabled && !b.destroyed) b.SendMessageIf("LateUpdate");
             foreach (var b in Running()) foreach (var c in b.routines.ToList()) if (c.AtEndOfFrame) c.Resume();
             Object.DestroyDue();
         }

@@ -111,6 +111,17 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The rotation held in the upper 3 × 3 part, with the scale taken out.</summary>
+        public Quaternion rotation
+        {
+            get
+            {
+                Vector3 s = lossyScale;
+                if (s.x == 0f || s.y == 0f || s.z == 0f) return Quaternion.identity;
+                return Quaternion.FromBasis(new Vector3(m00, m10, m20) / s.x, new Vector3(m01, m11, m21) / s.y, new Vector3(m02, m12, m22) / s.z);
+            }
+        }
+
         /// <summary>The inverse matrix, or all zeros when it has none.</summary>
         public Matrix4x4 inverse
         {

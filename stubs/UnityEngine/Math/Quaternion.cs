@@ -91,7 +91,7 @@ namespace UnityEngine
         static float Degrees(double radians)
         {
             float d = (float)(radians * (180.0 / Math.PI)) % 360f;
-            if (d < 0f) d += 360f;
+            if (d <= 0f) d += 360f;
             return d >= 360f ? 0f : d;
         }
 
