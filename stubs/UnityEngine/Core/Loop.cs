@@ -21,6 +21,7 @@ namespace UnityEngine
             foreach (var b in Running()) if (b.isActiveAndEnabled && !b.destroyed) b.SendMessageIf("Update");
             foreach (var b in Running()) foreach (var c in b.routines.ToList()) if (!c.AtEndOfFrame) c.Resume();
             foreach (var b in Running()) if (b.isActiveAndEnabled && !b.destroyed) b.SendMessageIf("LateUpdate");
+            UnityEngine.Rendering.RenderPipelineManager.RenderFrame();
             foreach (var b in Running()) foreach (var c in b.routines.ToList()) if (c.AtEndOfFrame) c.Resume();
             Object.DestroyDue();
         }

@@ -14,16 +14,12 @@ namespace UnityEngine
             m_Keys = Sorted(keys);
         }
 
-        public AnimationCurve() : this(Array.Empty<Keyframe>()) { }
-
         /// <summary>A copy of the keys, in time order; setting them replaces all keys.</summary>
         public Keyframe[] keys
         {
             get => (Keyframe[])m_Keys.Clone();
             set => m_Keys = Sorted(value);
         }
-
-        public int length => m_Keys.Length;
 
         static Keyframe[] Sorted(Keyframe[]? keys)
         {

@@ -1,19 +1,18 @@
 // Stand-in for the Unity engine's Matrix4x4 (value math only): written from the plug-in's calls, not from Unity's source.
 #nullable enable
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
     /// <summary>A 4 × 4 matrix acting on column vectors; field mRC is row R, column C.</summary>
-    public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
+    public struct Matrix4x4
     {
         public float m00, m10, m20, m30;
         public float m01, m11, m21, m31;
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
 
-        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
+        Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
         {
             m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
             m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
@@ -21,14 +20,14 @@ namespace UnityEngine
             m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
         }
 
-        public float this[int row, int column]
+        float this[int row, int column]
         {
             get => this[row + column * 4];
             set => this[row + column * 4] = value;
         }
 
         /// <summary>Element by index in column-major order (row + column * 4).</summary>
-        public float this[int index]
+        float this[int index]
         {
             get
             {
@@ -156,37 +155,6 @@ namespace UnityEngine
                     for (int c = 0; c < 4; c++) result[r, c] = (float)a[r, 4 + c];
                 return result;
             }
-        }
-
-        public bool Equals(Matrix4x4 other)
-        {
-            for (int i = 0; i < 16; i++)
-                if (!this[i].Equals(other[i])) return false;
-            return true;
-        }
-
-        public override bool Equals(object? other) => other is Matrix4x4 m && Equals(m);
-
-        public override int GetHashCode()
-        {
-            int hash = 17;
-            for (int i = 0; i < 16; i++) hash = hash * 31 + this[i].GetHashCode();
-            return hash;
-        }
-
-        public override string ToString() => ToString(null, null);
-        public string ToString(string? format) => ToString(format, null);
-        public string ToString(string? format, IFormatProvider? formatProvider)
-        {
-            if (string.IsNullOrEmpty(format)) format = "F5";
-            formatProvider ??= CultureInfo.InvariantCulture;
-            var text = new System.Text.StringBuilder();
-            for (int r = 0; r < 4; r++)
-                text.Append(this[r, 0].ToString(format, formatProvider)).Append('\t')
-                    .Append(this[r, 1].ToString(format, formatProvider)).Append('\t')
-                    .Append(this[r, 2].ToString(format, formatProvider)).Append('\t')
-                    .Append(this[r, 3].ToString(format, formatProvider)).Append('\n');
-            return text.ToString();
         }
     }
 }

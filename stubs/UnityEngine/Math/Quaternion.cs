@@ -9,7 +9,7 @@ namespace UnityEngine
     /// A rotation as a unit quaternion. Conventions: left-handed, y up, a positive angle turns
     /// clockwise when looking along the axis, Euler angles in degrees applied z, then x, then y.
     /// </summary>
-    public struct Quaternion : IEquatable<Quaternion>, IFormattable
+    public struct Quaternion : IFormattable
     {
         public float x;
         public float y;
@@ -183,10 +183,6 @@ namespace UnityEngine
             }
             return Normalized(q);
         }
-
-        public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-        public override bool Equals(object? other) => other is Quaternion q && Equals(q);
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
 
         public override string ToString() => ToString(null, null);
         public string ToString(string? format) => ToString(format, null);

@@ -1,12 +1,9 @@
 // Stand-in for the Unity engine's Rect (value math only): written from the plug-in's calls, not from Unity's source.
-#nullable enable
-using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
     /// <summary>A 2D rectangle from its corner at (x, y) and its size.</summary>
-    public struct Rect : IFormattable
+    public struct Rect
     {
         float m_XMin;
         float m_YMin;
@@ -25,15 +22,5 @@ namespace UnityEngine
         public float y { get => m_YMin; set => m_YMin = value; }
         public float width { get => m_Width; set => m_Width = value; }
         public float height { get => m_Height; set => m_Height = value; }
-
-        public override string ToString() => ToString(null, null);
-        public string ToString(string? format) => ToString(format, null);
-        public string ToString(string? format, IFormatProvider? formatProvider)
-        {
-            if (string.IsNullOrEmpty(format)) format = "F2";
-            formatProvider ??= CultureInfo.InvariantCulture;
-            return "(x:" + x.ToString(format, formatProvider) + ", y:" + y.ToString(format, formatProvider)
-                + ", width:" + width.ToString(format, formatProvider) + ", height:" + height.ToString(format, formatProvider) + ")";
-        }
     }
 }
