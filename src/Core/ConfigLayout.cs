@@ -380,9 +380,9 @@ internal static class ConfigLayout
     }
 
     /// Declares a setting.
-    internal static Setting<T> Bind<T>(string section, string key, T defaultValue, string description, AcceptableValueBase range = null, Group group = null)
+    internal static Setting<T> Bind<T>(string section, string key, T defaultValue, string description, AcceptableValueBase range = null, Group parent = null)
     {
-        Setting<T> s = NewSetting(section, key, defaultValue, description, range, group);
+        Setting<T> s = NewSetting(section, key, defaultValue, description, range, parent);
         if (s.Binds)
         {
             s.Bind(cfg, TakeSaved(s.Definition));

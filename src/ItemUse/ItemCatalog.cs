@@ -209,7 +209,7 @@ internal static class ItemCatalog {
                 var (c, why) = vanilla[r.Base];
                 // An ItemActivate overridden below the known base is only noted in the reason; the
                 // base's class still applies.
-                var own = ItemClassRules.ChangedBelow(type, r.Base, nameof(GrabbableObject.ItemActivate));
+                var own = ItemClassRules.ChangedBelow(type, r.Base, new[] { nameof(GrabbableObject.ItemActivate) });
                 return (c, $"based on {r.Base.Name}: {why}" + (own.Length > 0 ? "; its own ItemActivate" : ""));
             }
             case ItemClassRules.Route.VanillaRule: {

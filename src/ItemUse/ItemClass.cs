@@ -13,4 +13,5 @@ public enum ItemClass
     Never,
     Risky,
     NoActivation,
+    Unknown,
 }
