@@ -10,10 +10,10 @@ namespace BestiaryRedux.Enemies;
 /// methods is skipped for a subclass (another mod's variant) that declares any of them itself, since
 /// its own code would fight the feature's.
 /// </summary>
-internal static class CreatureBrains
+public static class CreatureBrains
 {
     /// <summary>A feature and the vanilla AI methods it takes over.</summary>
-    internal readonly struct Needs
+    public readonly struct Needs
     {
         public readonly string Feature;
         public readonly string[] Methods;
