@@ -178,11 +178,11 @@ internal class HoarderItemUser : MonoBehaviour
             return;
 
         // Cleared before the use so a failed use is not retried every frame; the bug stays ready
-        // and only a new item reschedules.
+        // and tries again after the pause between steps.
         useAt = -1f;
 
         if (!module.Use(bug, carried))
-            return;
+        { Schedule(now, UnityEngine.Random.Range(MinDelay, MaxDelay), "tries again with"); return; }
 
         // Readiness and the cooldown roll only after a use that succeeded.
         SetReady(false);

@@ -88,4 +88,119 @@ public class ItemUseTests
         StandIn.Run(3.5f);
         Assert.True(grenade.pinPulled && grenade.hasExploded && egg.hasExploded);
     }
+
+    [Fact]
+    public void RulesDecideWhatIsUsedAndWhoIsHurt()
+    {
+        Bugs.Start("Weapon chance = 100\nWeapons hurt players = false\nUse Item Blacklist = Old , AIR   horn");
+        var target = Bugs.Player(1, new Vector3(0, 0, 4));
+        var enemy = Bugs.Bug(new Vector3(0, 0, 6));
+        var gun = Bugs.Item<ShotgunItem>("Shotgun");
+        Bugs.Holding(gun);
+        Bugs.Holding(Bugs.Item<NoisemakerProp>("Air horn"), new Vector3(20, 0, 0));
+        var egg = Bugs.Item<StunGrenadeItem>("Easter egg", e => e.explodeOnCollision = e.dontRequirePullingPin = true);
+        Bugs.Holding(egg, new Vector3(0, 0, 47));
+        StandIn.Run(2.6f);
+
+        // the shot goes off and hurts the enemy, not the player; the blast neither hurts nor flashes
+        Assert.Equal((1, 100, true), (gun.shellsLoaded, target.health, enemy.isEnemyDead));
+        Assert.True(egg.hasExploded);
+        Assert.Equal((100, 0f, 0f), (GameNetworkManager.Instance.localPlayerController.health, HUDManager.Instance.flashFilter,
+            SoundManager.Instance.earsRingingTimer));
+        // the blacklisted horn never sounds (the shot's noise is the only one)
+        Assert.Single(RoundManager.Instance.audibleNoises);
+    }
+
+    [Fact]
+    public void ItemWhoseUseThrowsIsAutoBlocked()
+    {
+        Bugs.Start();
+        var broken = Bugs.Item<BrokenGadget>("Broken gadget");
+        var late = Bugs.Item<LateBreaker>("Late breaker");
+        var bug = Bugs.Holding(broken);
+        Bugs.Holding(late, new Vector3(20, 0, 0));
+        StandIn.Run(2.1f);
+        Assert.Equal("Broken gadget, Late breaker", ModConfig.AutoBlockedItems);
+        Assert.True(World.Logged("\"Broken gadget\" (BrokenGadget) is now auto-blocked for enemies after an error (HoarderBug.Generic: InvalidOperationException: gadget broke)"));
+        Assert.True(World.Logged("\"Late breaker\" (LateBreaker) is now auto-blocked for enemies after an error (error shortly after use"));
+        Assert.False(HoarderBugItemUse.Usable(broken, out string why));
+        Assert.Equal("on \"Auto-blocked items\"", why);
+    }
+
+    [Fact]
+    public void CatalogClassesItemsAtLobbyStart()
+    {
+        Bugs.Start(general: "Debug Logs = true");
+        var all = ScriptableObject.CreateInstance<AllItemsList>();
+        foreach (var item in new GrabbableObject[] { Bugs.Item<ShotgunItem>("Shotgun"), Bugs.Item<ModdedShovel>("Big shovel"),
+                     Bugs.Item<PlayerGadget>("Zapper"), Bugs.Item<Clicker>("Clicker") })
+        {
+            item.itemProperties.spawnPrefab = item.gameObject;
+            all.itemsList.Add(item.itemProperties);
+        }
+        StartOfRound.Instance.allItemsList = all;
+        StartOfRound.Instance.Start();
+        Assert.True(World.Logged("Item catalog: \"Shotgun\" (ShotgunItem) - Weapon (shotgun): fired with the enemy's aim"));
+        Assert.True(World.Logged("Item catalog: \"Big shovel\" (ModdedShovel, BestiaryRedux.Tests) - Weapon (melee): based on Shovel: own hit in front of the enemy, never its own use; its own ItemActivate"));
+        Assert.True(World.Logged("Item catalog: \"Zapper\" (PlayerGadget, BestiaryRedux.Tests) - Risky: code check: uses playerHeldBy in PlayerGadget.ItemActivate"));
+        Assert.True(World.Logged("Item catalog: \"Clicker\" (Clicker, BestiaryRedux.Tests) - Safe: its own activation, code check found nothing that needs a player; generic use"));
+        Assert.True(World.Logged("Item catalog: 4 items"));
+    }
+
+    [Fact]
+    public void UseLeftRunningIsUndoneAndSpentItemsDropped()
+    {
+        Bugs.Start();
+        var taken = Bugs.Item<FlashlightItem>("Flashlight");
+        var clicker = Bugs.Item<Clicker>("Clicker");
+        var kept = Bugs.Item<FlashlightItem>("Pro-flashlight");
+        var spent = Bugs.Item<NoisemakerProp>("Spent horn", h => h.deactivated = true);
+        Bugs.Holding(taken);
+        var dying = Bugs.Holding(clicker, new Vector3(20, 0, 0));
+        Bugs.Holding(kept, new Vector3(40, 0, 0));
+        var spender = Bugs.Holding(spent, new Vector3(60, 0, 0));
+        StandIn.Run(2.1f);
+        Assert.True(taken.isBeingUsed && clicker.isBeingUsed && kept.isBeingUsed);
+        Assert.Null(spender.heldItem);
+
+        taken.isHeld = true;
+        dying.KillEnemy();
+        StandIn.Step();
+        Assert.False(taken.isBeingUsed || clicker.isBeingUsed);
+        Assert.True(kept.isBeingUsed);
+        HoarderBugConfig.ItemUse.Set(false);
+        StandIn.Step();
+        Assert.False(kept.isBeingUsed);
+    }
+
+    [Fact]
+    public void ReadyBugHoldsItsItemAtTheNestAWhile()
+    {
+        Bugs.Start();
+        var bug = Bugs.Bug();
+        var horn = Bugs.Item<NoisemakerProp>("Airhorn");
+        StandIn.Run(2.1f);
+        bug.GrabItem(horn.NetworkObject);
+        bug.DropItemAndCallDropRPC(horn.NetworkObject, true);
+        StandIn.Run(1.6f);
+        // kept, and used meanwhile
+        Assert.Equal(horn, bug.heldItem?.itemGrabbableObject);
+        Assert.Single(RoundManager.Instance.audibleNoises);
+        StandIn.Run(3.5f);
+        bug.DropItemAndCallDropRPC(horn.NetworkObject, true);
+        Assert.Null(bug.heldItem);
+    }
+
+    [Fact]
+    public void RefusedUseIsTriedAgainWhileReady()
+    {
+        Bugs.Start();
+        var clicker = Bugs.Item<Clicker>("Clicker", c => { c.useCooldown = 3f; c.currentUseCooldown = 3f; });
+        Bugs.Holding(clicker);
+        StandIn.Run(2.1f);
+        // its own use cooldown refuses the first try; the bug stays ready and tries again
+        Assert.Equal(0, clicker.clicks);
+        StandIn.Run(2.5f);
+        Assert.Equal(1, clicker.clicks);
+    }
 }
