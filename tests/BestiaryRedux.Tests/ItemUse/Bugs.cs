@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using BestiaryRedux.Core;
 using BestiaryRedux.Enemies.HoarderBug;
 using BestiaryRedux.ItemUse;
 using Unity.Netcode;
@@ -13,13 +15,14 @@ namespace BestiaryRedux.Tests.ItemUse;
 /// </summary>
 internal static class Bugs
 {
-    internal static void Start(string settings = "", string general = "")
+    internal static void Start(string settings = "", string general = "", bool weaponDamage = true)
     {
         World.Reset();
         File.WriteAllText(World.ConfigPath, "[1. General]\n" + general + "\n[3. Hoarding Bug]\nUse frequency = Custom\n"
             + "Custom min cooldown = 2\nCustom max cooldown = 2\n" + settings + "\n");
-        World.Start(HoarderBugConfig.Load, null, () => new ItemUseModule(), () => new WeaponDamage(),
-            () => new HoarderBugItemUse(), () => new HoarderBugHoldAtNest());
+        var modules = new List<Func<Module>> { () => new ItemUseModule(), () => new WeaponDamage(), () => new HoarderBugItemUse(), () => new HoarderBugHoldAtNest() };
+        if (!weaponDamage) modules.RemoveAt(1);
+        World.Start(HoarderBugConfig.Load, null, modules.ToArray());
         World.Lobby();
         new GameObject("RoundManager").AddComponent<RoundManager>();
         new GameObject("SoundManager").AddComponent<SoundManager>();
