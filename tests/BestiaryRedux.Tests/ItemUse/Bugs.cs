@@ -15,7 +15,7 @@ namespace BestiaryRedux.Tests.ItemUse;
 /// </summary>
 internal static class Bugs
 {
-    internal static void Start(string settings = "", string general = "", bool weaponDamage = true)
+    internal static void Start(string settings = "", string general = "", bool weaponDamage = true, bool host = true)
     {
         World.Reset();
         File.WriteAllText(World.ConfigPath, "[1. General]\n" + general + "\n[3. Hoarding Bug]\nUse frequency = Custom\n"
@@ -23,7 +23,7 @@ internal static class Bugs
         var modules = new List<Func<Module>> { () => new ItemUseModule(), () => new WeaponDamage(), () => new HoarderBugItemUse(), () => new HoarderBugHoldAtNest() };
         if (!weaponDamage) modules.RemoveAt(1);
         World.Start(HoarderBugConfig.Load, null, modules.ToArray());
-        World.Lobby();
+        World.Lobby(host);
         new GameObject("RoundManager").AddComponent<RoundManager>();
         new GameObject("SoundManager").AddComponent<SoundManager>();
         new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>().localPlayerController = Player(0, new Vector3(0, 0, 50));

@@ -58,8 +58,27 @@ public class ItemUseTests
         // ready at 2 s while carrying: used at once, then cooling down again
         Assert.Single(RoundManager.Instance.audibleNoises);
         Assert.False(User(bug).Ready);
-        var ready = World.Sent().Where(m => m.Name == "BestiaryRedux.HoarderBug.Ready").ToList();
-        Assert.Equal(new[] { 1UL, 1UL }, ready.Select(m => m.To));
+        var sent = World.Sent();
+        Assert.Equal(new[] { 1UL, 1UL }, sent.Where(m => m.Name == "BestiaryRedux.HoarderBug.Ready").Select(m => m.To));
+        Assert.Contains(sent, m => m.Name == "BestiaryRedux.ItemUse" && m.To == 1);
+    }
+
+    [Fact]
+    public void ClientPlaysTheHostsUsesAndReadiness()
+    {
+        Bugs.Start(host: false);
+        var bug = Bugs.Bug();
+        var horn = Bugs.Item<NoisemakerProp>("Airhorn");
+        World.Receive(0, "HoarderBug.Ready", w => { w.WriteValueSafe(bug.NetworkObjectId); w.WriteValueSafe(true); });
+        World.Receive(0, "ItemUse", w =>
+        {
+            w.WriteValueSafe(HoarderBugItemUse.NoiseAction);
+            w.WriteValueSafe(bug.NetworkObjectId);
+            w.WriteValueSafe(horn.NetworkObjectId);
+            w.WriteValueSafe(0);
+        });
+        Assert.True(User(bug).Ready);
+        Assert.Single(RoundManager.Instance.audibleNoises);
     }
 
     [Fact]
