@@ -38,6 +38,20 @@ internal static class Bugs
         return player;
     }
 
+    /// <summary>A 0.6 x 2 x 0.6 m body on the layer given, standing at the spot.</summary>
+    internal static GameObject Body(GameObject go, Vector3 at, int layer)
+    {
+        go.transform.position = at;
+        go.layer = layer;
+        var box = go.AddComponent<BoxCollider>();
+        box.center = Vector3.up;
+        box.size = new Vector3(0.6f, 2f, 0.6f);
+        return go;
+    }
+
+    internal static AudioSource Audio(Component on) => on.gameObject.AddComponent<AudioSource>();
+    internal static AudioClip Clip(string name) => AudioClip.Create(name, 10, 1, 44100, false);
+
     /// <summary>A bug at the spot, facing +z, its mouth and eye 1 m up; its Start has run.</summary>
     internal static HoarderBugAI Bug(Vector3 at = default)
     {

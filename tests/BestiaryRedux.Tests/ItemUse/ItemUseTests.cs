@@ -84,7 +84,7 @@ public class ItemUseTests
     [Fact]
     public void EachKindOfItemIsUsedItsWay()
     {
-        Bugs.Start("Weapon chance = 100");
+        Bugs.Start("Weapon chance = 100\nShotgun respects safety = true");
         var target = Bugs.Player(1, new Vector3(0, 0, 4));
         HoarderBugConfig.StunGrenadeUseSetting.Default = StunGrenadeUse.PullPin;
         var gun = Bugs.Item<ShotgunItem>("Shotgun");
@@ -92,19 +92,33 @@ public class ItemUseTests
         var clicker = Bugs.Item<Clicker>("Clicker");
         var grenade = Bugs.Item<StunGrenadeItem>("Stun grenade");
         var egg = Bugs.Item<StunGrenadeItem>("Easter egg", e => e.explodeOnCollision = e.dontRequirePullingPin = true);
+        var shovel = Bugs.Item<Shovel>("Shovel", s => { s.shovelAudio = Bugs.Audio(s); s.reelUp = Bugs.Clip("reel"); s.swing = Bugs.Clip("swing"); });
+        var victim = Bugs.Body(Bugs.Player(2, default).gameObject, new Vector3(60, 0, 1.2f), 3).GetComponent<GameNetcodeStuff.PlayerControllerB>();
+        var enemy = Bugs.Bug(new Vector3(59.4f, 0, 1.4f));
+        Bugs.Body(enemy.gameObject, enemy.transform.position, 19).AddComponent<EnemyAICollisionDetect>().mainScript = enemy;
+        ShotgunItem Gun(int shells, bool safety) => Bugs.Item<ShotgunItem>("Shotgun", g =>
+            { g.shellsLoaded = shells; g.safetyOn = safety; g.gunAudio = Bugs.Audio(g); g.noAmmoSFX = Bugs.Clip("empty"); g.gunSafetySFX = Bugs.Clip("safety"); });
+        var empty = Gun(0, false);
+        var locked = Gun(2, true);
+        Bugs.Holding(shovel, new Vector3(60, 0, 0));
+        Bugs.Holding(empty, new Vector3(80, 0, 0));
+        Bugs.Holding(locked, new Vector3(100, 0, 0));
         Bugs.Holding(gun);
         Bugs.Holding(light, new Vector3(20, 0, 0));
         Bugs.Holding(clicker, new Vector3(-20, 0, 0));
         Bugs.Holding(grenade, new Vector3(40, 0, 0));
         var eggBug = Bugs.Holding(egg, new Vector3(-40, 0, 0));
-        StandIn.Run(2.1f);
+        StandIn.Run(2.5f);
 
         Assert.Equal((1, 0), (gun.shellsLoaded, target.health));
         Assert.True(light.isBeingUsed && light.flashlightBulb.enabled);
         Assert.Equal((1, true), (clicker.clicks, clicker.isBeingUsed));
         Assert.True(grenade.inPullingPinAnimation);
         Assert.Null(eggBug.heldItem);
-        StandIn.Run(3.5f);
+        Assert.Equal(new[] { "reel", "swing" }, shovel.shovelAudio.OneShots.Select(o => o.clip.name));
+        Assert.Equal((80, 2), (victim.health, enemy.enemyHP));
+        Assert.Equal(("empty", "safety", 2), (empty.gunAudio.OneShots.Single().clip.name, locked.gunAudio.OneShots.Single().clip.name, locked.shellsLoaded));
+        StandIn.Run(3f);
         Assert.True(grenade.pinPulled && grenade.hasExploded && egg.hasExploded);
     }
 
