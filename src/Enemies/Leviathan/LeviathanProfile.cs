@@ -105,8 +105,8 @@ internal sealed class LeviathanProfile
             return;
         }
 
-        min[k] = Vector2.Min(min[k], p);
-        max[k] = Vector2.Max(max[k], p);
+        min[k] = new Vector2(Mathf.Min(min[k].x, p.x), Mathf.Min(min[k].y, p.y));
+        max[k] = new Vector2(Mathf.Max(max[k].x, p.x), Mathf.Max(max[k].y, p.y));
     }
 
     /// <summary>The cross-section's box at <paramref name="z"/> along the axis: its low corner (to the left and below)

@@ -178,7 +178,7 @@ internal sealed class LeviathanRig
             reversed = (headHint.position - bones[first].position).sqrMagnitude < (headHint.position - bones[last].position).sqrMagnitude;
         }
 
-        var ordered = reversed ? spine.Reverse().ToArray() : spine;
+        var ordered = reversed ? Enumerable.Reverse(spine).ToArray() : spine;
         // The bind pose's inverse holds the bone's position in mesh space in its last column.
         var along = ordered.Select(i => (Vector3)binds[i].inverse.GetColumn(3)).ToArray();
         var axis = along[^1] - along[0];

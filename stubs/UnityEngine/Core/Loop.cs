@@ -154,6 +154,12 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name => "SampleSceneRelay";
+        public bool isLoaded => true;
+        public bool IsValid() => true;
+        public static bool operator ==(Scene a, Scene b) => a.name == b.name;
+        public static bool operator !=(Scene a, Scene b) => !(a == b);
+        public override bool Equals(object other) => other is Scene s && s == this;
+        public override int GetHashCode() => name.GetHashCode();
     }
 
     public static class SceneManager
