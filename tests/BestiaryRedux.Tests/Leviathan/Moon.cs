@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using BestiaryRedux.Core;
 using BestiaryRedux.Enemies.Leviathan;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -18,6 +19,9 @@ internal static class Moon
     {
         World.Reset();
         World.Start(LeviathanConfig.Load, null, () => new LeviathanModule());
+        // the tuning kept in memory starts at its defaults, as in a new game
+        foreach (var value in LeviathanTuning.All.Where(v => !v.FromConfig)) value.Reset();
+        ConfigLayout.Bind(ModConfig.GeneralSection, "Debug Logs", false, "").Set(true);
         settings?.Invoke();
         var ship = World.Lobby(host);
         new GameObject("RoundManager").AddComponent<RoundManager>();
@@ -42,6 +46,15 @@ internal static class Moon
     }
 
     internal static LeviathanBrain Brain(SandWormAI worm) => worm.GetComponent<LeviathanBrain>();
+
+    /// <summary>Somewhere on its body out of the ground, <paramref name="behind"/> metres or more behind the head; null
+    /// while it is all under.</summary>
+    internal static Vector3? Out(LeviathanBrain worm, float behind)
+    {
+        for (var k = behind; k <= worm.Body.Length; k += 2f)
+            if (worm.Rise(worm.Head - k, out _) > 0f) return worm.At(worm.Head - k).Position;
+        return null;
+    }
 
     /// <summary>Steps frames of dt until the condition holds or the seconds run out; whether it held.</summary>
     internal static bool Until(Func<bool> done, float seconds, float dt = 0.05f)
