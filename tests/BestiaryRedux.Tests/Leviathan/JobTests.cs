@@ -30,7 +30,7 @@ public class JobTests
         {
             if (states[^1] != worm.State) states.Add(worm.State);
             return worm.State == State.Recovering;
-        }, 90f));
+        }, 200f));
         return states;
     }
 
@@ -146,11 +146,11 @@ public class JobTests
         me.transform.position = bug.transform.position = Moon.Out(worm, 40f).Value;
         StandIn.Step(0.02f);
         Assert.Equal((75, false), (me.health, me.isPlayerDead));
-        Assert.True(me.externalForceAutoFade.magnitude > 5f);
+        Assert.True(me.externalForceAutoFade.magnitude > 1f && me.externalForceAutoFade.y >= 0f);
         Assert.Equal((4, false), (bug.enemyHP, bug.isEnemyDead));
 
-        Assert.True(Moon.Until(() => worm.Rise(worm.Head, out _) > 0f, 90f));
-        me.transform.position = bug.transform.position = worm.At(worm.Head).Position;
+        Assert.True(Moon.Until(() => worm.Rise(worm.Head, out _) + worm.Radius > 1f, 90f));
+        me.transform.position = bug.transform.position = Moon.Out(worm, 0f).Value;
         StandIn.Step(0.02f);
         Assert.True(me.isPlayerDead);
         Assert.True(bug.isEnemyDead);

@@ -47,12 +47,12 @@ internal static class Moon
 
     internal static LeviathanBrain Brain(SandWormAI worm) => worm.GetComponent<LeviathanBrain>();
 
-    /// <summary>Somewhere on its body out of the ground, <paramref name="behind"/> metres or more behind the head; null
-    /// while it is all under.</summary>
+    /// <summary>The ground over its body where the body breaks through it, the first spot <paramref name="behind"/>
+    /// metres or more behind the head; null while it is all under.</summary>
     internal static Vector3? Out(LeviathanBrain worm, float behind)
     {
         for (var k = behind; k <= worm.Body.Length; k += 2f)
-            if (worm.Rise(worm.Head - k, out _) > 0f) return worm.At(worm.Head - k).Position;
+            if (worm.Rise(worm.Head - k, out var ground) + worm.Radius > 1f) return ground;
         return null;
     }
 
