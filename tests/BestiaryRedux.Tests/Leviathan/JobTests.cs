@@ -148,6 +148,8 @@ public class JobTests
         Assert.Equal((75, false), (me.health, me.isPlayerDead));
         Assert.True(me.externalForceAutoFade.magnitude > 1f && me.externalForceAutoFade.y >= 0f);
         Assert.Equal((4, false), (bug.enemyHP, bug.isEnemyDead));
+        // out of its way until the head comes up
+        me.transform.position = bug.transform.position = Vector3.zero;
 
         Assert.True(Moon.Until(() => worm.Rise(worm.Head, out _) + worm.Radius > 1f, 90f));
         me.transform.position = bug.transform.position = Moon.Out(worm, 0f).Value;
