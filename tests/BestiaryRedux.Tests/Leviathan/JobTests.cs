@@ -168,14 +168,16 @@ public class JobTests
         // the worm's own sounds are off by default, its shakes too
         Assert.True(sand.creatureSFX.mute && sand.creatureVoice.mute);
         LeviathanTuning.Sounds.Set(1f);
+        // standing right over its head: a growl from below
+        Moon.Me.transform.position = worm.At(worm.Head).Position + Vector3.up * (worm.Radius + 5f);
         StandIn.Step();
         Assert.False(sand.creatureSFX.mute);
+        Assert.Contains(LeviathanAudio.Heard, h => h.clip == "BurrowingGrowl1" && h.why == "the proximity growl");
 
         Hunt(worm);
 
         var heard = LeviathanAudio.Heard.Select(h => h.clip + " (" + h.why + ")").ToList();
         Assert.Contains(heard, h => h.StartsWith("SandWormRoar"));
-        Assert.Contains("BurrowingGrowl1 (the proximity growl)", heard);
         Assert.True(World.Logged("Leviathan warning: Leviathan #0: approach rumble starts"));
         Assert.NotEmpty(HUDManager.Instance.cameraShakes);
     }
