@@ -270,7 +270,7 @@ internal static class NestVisual
     }
 
     /// <summary>How high a nest of this stage stands.</summary>
-    internal static float Height(NestStage stage) => stage == NestStage.Full ? 0f : Size(stage).y - 0.15f;
+    internal static float Height(NestStage stage) => stage == NestStage.Stage0 ? 0f : Size(stage).y - 0.15f;
 
     /// <summary>Its size, from the box collider it comes with, so nothing here needs to know the dimensions.</summary>
     internal static Vector3 Size(NestStage stage)
