@@ -42,7 +42,8 @@ namespace UnityEngine
             else
             {
                 if (type == typeof(GameObject) || type.IsAbstract) return null;
-                asset = (Object)Activator.CreateInstance(type, true);
+                // A texture is made blank at the smallest size; anything else by its empty constructor.
+                asset = type == typeof(Texture2D) ? new Texture2D(1, 1) : (Object)Activator.CreateInstance(type, true);
                 asset.name = title;
             }
             return loaded[path] = asset;
