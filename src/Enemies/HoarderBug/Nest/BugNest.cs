@@ -64,7 +64,7 @@ namespace BestiaryRedux.Enemies.HoarderBug.Nest
 
         internal NestGenerator.Result Made(NestStage stage)
         {
-            if (stage == NestStage.Broken)
+            if (stage == NestStage.Stage0)
             {
                 return null;
             }
