@@ -1,0 +1,85 @@
+using System.Linq;
+using BestiaryRedux.Enemies.HoarderBug;
+using BestiaryRedux.Enemies.HoarderBug.Nest;
+using UnityEngine;
+using UnityEngine.AI;
+using Xunit;
+
+namespace BestiaryRedux.Tests.Nest;
+
+[Collection("World")]
+public class NestJobTests
+{
+    static float Flat(Vector3 v) => new Vector2(v.x, v.z).magnitude;
+
+    [Fact]
+    public void ABugChoosingItsNestGetsANestClearOfDoors()
+    {
+        Nests.Start();
+        Nests.Land();
+        var door = new GameObject("Door").AddComponent<DoorLock>().transform;
+        door.position = new Vector3(1, 0, 0);
+        var bug = Nests.Bug(Vector3.zero);
+        Assert.True(Nests.Until(() => Nests.Nest != null, 2f));
+        // clear of the door by the largest stage's reach and a metre
+        Assert.True(Flat(Nests.Nest.Pivot - door.position) >= NestVisual.Reach(NestStage.Stage5) + 1f);
+        Assert.Equal(Nests.Nest.BugSpot, bug.nestPosition);
+        Assert.Null(Nests.Nest.Model);
+    }
+
+    [Fact]
+    public void ItsModelIsGeneratedFromItsSeed()
+    {
+        Nests.Grown(1);
+        var nest = Nests.Nest;
+        var model = nest.Model;
+        Assert.Equal("BestiaryRedux Nest_Stage1", model.name);
+        Assert.True(model.GetComponentsInChildren<MeshFilter>().Length > 1);
+        Assert.NotNull(model.transform.Find("LOD1"));
+        Assert.NotEmpty(model.transform.Find("Solid").GetComponents<MeshCollider>());
+        Assert.Equal("Hoarding Bug Nest", model.GetComponentInChildren<ScanNodeProperties>().headerText);
+        Assert.True(model.GetComponent<NavMeshObstacle>().carving);
+        // the same seed gives the same shape; another seed another one
+        NestGenerator.Result Shape(int seed) => NestGenerator.Generate(NestGenerator.Vary(NestVisual.Settings(), nest.Variation, seed), 0, nest.Surroundings);
+        Assert.Equal(nest.ShownResult.Hash, Shape(nest.Seed).Hash);
+        Assert.NotEqual(nest.ShownResult.Hash, Shape(nest.Seed + 1).Hash);
+    }
+
+    [Fact]
+    public void ItGrowsFromBugsNearItAndItemsBroughtHome()
+    {
+        Nests.Start("Nest growth speed = 1000");
+        Nests.Land();
+        var bug = Nests.Bug(Vector3.zero);
+        Nests.Until(() => Nests.Nest != null, 2f);
+        // an item is 20 points at 1000 %: stage 1 at 8
+        Nests.BringHome(bug, Nests.Item<PhysicsProp>("Bolt", bug.nestPosition));
+        Assert.True(Nests.Until(() => Nests.Nest.Growth.Stage == 1, 10f));
+        // stage 2 at 25: the bug's time at the nest makes up the rest, 30 s after the first step at the soonest
+        var grewAt = Time.time;
+        Assert.True(Nests.Until(() => Nests.Nest.Growth.Stage == 2, 60f));
+        Assert.True(Time.time - grewAt >= 30f);
+        Assert.True(Nests.Until(() => Nests.Nest.Drawn == NestStage.Stage2, 5f));
+        Assert.Equal("BestiaryRedux Nest_Stage2", Nests.Nest.Model.name);
+    }
+
+    [Fact]
+    public void ItemsBroughtHomeAreStoredUpToItsCapacityAndShownWhenTaken()
+    {
+        var bug = Nests.Grown(1);
+        var nest = Nests.Nest;
+        var bolt = nest.StoredItems.Single();
+        var cup = Nests.BringHome(bug, Nests.Item<PhysicsProp>("Cup", bug.nestPosition));
+        var mug = Nests.BringHome(bug, Nests.Item<PhysicsProp>("Mug", bug.nestPosition));
+        // stage 1 holds three: the fourth stays in the pile
+        var vase = Nests.BringHome(bug, Nests.Item<PhysicsProp>("Vase", bug.nestPosition));
+        Assert.Equal(new[] { bolt, cup, mug }, nest.StoredItems);
+        Assert.Equal((false, true), (cup.grabbable, vase.grabbable));
+        Assert.False(cup.GetComponent<BoxCollider>().enabled);
+        // a player takes the cup out of the nest
+        cup.isHeld = true;
+        Assert.True(Nests.Until(() => !nest.IsStored(cup), 2f));
+        Assert.True(cup.grabbable);
+        Assert.True(cup.GetComponent<BoxCollider>().enabled);
+    }
+}

@@ -1,0 +1,124 @@
+using System;
+using System.IO;
+using BestiaryRedux.Enemies.HoarderBug;
+using BestiaryRedux.Enemies.HoarderBug.Nest;
+using BestiaryRedux.ItemUse;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace BestiaryRedux.Tests.Nest;
+
+/// <summary>
+/// The game with the Hoarding Bug modules started as Plugin.Awake does (a config file with the given
+/// lines in "4. Hoarding Bug Nest"), a lobby, and a room of the level to land in: a floor of 30 × 30 m
+/// at y 0 with walls round it.
+/// </summary>
+internal static class Nests
+{
+    internal static void Start(string settings = "", bool host = true)
+    {
+        World.Reset();
+        File.WriteAllText(World.ConfigPath, "[1. General]\nDebug Logs = true\n[4. Hoarding Bug Nest]\nPre-formed nest chance = 0\n" + settings + "\n");
+        World.Start(HoarderBugConfig.Load, NestChunks.Register, () => new ItemUseModule(), () => new WeaponDamage(),
+            () => new HoarderBugItemUse(), () => new HoarderBugHoldAtNest(), () => new NestModule());
+        World.Lobby(host);
+        new GameObject("RoundManager").AddComponent<RoundManager>();
+        new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>().localPlayerController = StartOfRound.Instance.allPlayerScripts[host ? 0 : 1];
+        StartOfRound.Instance.propsContainer = new GameObject("Props").transform;
+        Solid("Floor", new Vector3(0, -0.5f, 0), new Vector3(30, 1, 30));
+        foreach (var side in new[] { Vector3.right, Vector3.left, Vector3.forward, Vector3.back })
+            Solid("Wall", side * 15.5f + Vector3.up * 3, new Vector3(side.x != 0 ? 1 : 32, 6, side.z != 0 ? 1 : 32));
+    }
+
+    /// <summary>A fixed box of the level (the Room layer).</summary>
+    internal static BoxCollider Solid(string name, Vector3 center, Vector3 size)
+    {
+        var box = new GameObject(name) { layer = 8 }.AddComponent<BoxCollider>();
+        box.transform.position = center;
+        box.size = size;
+        return box;
+    }
+
+    /// <summary>The round under way: the ship landed.</summary>
+    internal static void Land()
+    {
+        StartOfRound.Instance.StartGame();
+        StandIn.Step();
+    }
+
+    /// <summary>A Hoarding Bug inside the building, standing at the spot with its nest there.</summary>
+    internal static HoarderBugAI Bug(Vector3 at)
+    {
+        var go = new GameObject("HoarderBug");
+        go.transform.position = at;
+        go.AddComponent<NetworkObject>().Spawn();
+        go.AddComponent<UnityEngine.AI.NavMeshAgent>();
+        var bug = go.AddComponent<HoarderBugAI>();
+        bug.agent = go.GetComponent<UnityEngine.AI.NavMeshAgent>();
+        bug.enemyType = ScriptableObject.CreateInstance<EnemyType>();
+        bug.enemyType.enemyName = "Hoarding bug";
+        bug.grabTarget = bug.eye = new GameObject("Mouth").transform;
+        bug.grabTarget.SetParent(go.transform, false);
+        bug.grabTarget.localPosition = new Vector3(0, 1, 0.3f);
+        RoundManager.Instance.SpawnedEnemies.Add(bug);
+        bug.ChooseNestPosition();
+        StandIn.Step();
+        return bug;
+    }
+
+    internal static T Item<T>(string name, Vector3 at) where T : GrabbableObject
+    {
+        var go = new GameObject(name);
+        go.transform.position = at;
+        go.AddComponent<NetworkObject>().Spawn();
+        go.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
+        var item = go.AddComponent<T>();
+        item.itemProperties = ScriptableObject.CreateInstance<Item>();
+        item.itemProperties.itemName = name;
+        return item;
+    }
+
+    /// <summary>
+    /// Frames until the condition holds (at most the given seconds of the game); whether it did.
+    /// While a nest model is being made on a worker thread, each frame waits a little for it.
+    /// </summary>
+    internal static bool Until(Func<bool> done, float seconds)
+    {
+        for (var t = 0f; t < seconds; t += 0.02f)
+        {
+            if (done()) return true;
+            if (BugNest.Current is { Making: true }) System.Threading.Thread.Sleep(5);
+            StandIn.Step();
+        }
+        return done();
+    }
+
+    internal static BugNest Nest => BugNest.Current;
+
+    /// <summary>The bug brings the item home: takes it, then drops it in its nest.</summary>
+    internal static T BringHome<T>(HoarderBugAI bug, T item) where T : GrabbableObject
+    {
+        bug.GrabItem(item.NetworkObject);
+        bug.DropItem(item.NetworkObject, bug.nestPosition, true);
+        return item;
+    }
+
+    /// <summary>
+    /// A landed round whose one bug (returned) chose its nest at the origin and brought items home
+    /// ("Nest growth speed" 1000 %) until the nest reached the stage.
+    /// </summary>
+    internal static HoarderBugAI Grown(int stage, string settings = "")
+    {
+        Start("Nest growth speed = 1000\n" + settings);
+        Land();
+        var bug = Bug(Vector3.zero);
+        Until(() => Nest != null, 2f);
+        Until(() =>
+        {
+            if (Nest.Growth.Stage >= stage) return Nest.Model != null;
+            if (!Nest.Growth.ReadyToGrow) BringHome(bug, Item<PhysicsProp>("Bolt", bug.nestPosition));
+            return false;
+        }, 45f * stage);
+        return bug;
+    }
+}
