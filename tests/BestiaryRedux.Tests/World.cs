@@ -32,7 +32,7 @@ internal static class World
     {
         typeof(Module).Assembly, typeof(StartOfRound).Assembly, typeof(UnityEngine.Object).Assembly,
         typeof(ConfigFile).Assembly, typeof(LethalConfig.LethalConfigManager).Assembly,
-        typeof(LobbyCompatibility.Features.PluginHelper).Assembly,
+        typeof(LobbyCompatibility.Features.PluginHelper).Assembly, typeof(Dawn.DawnLib).Assembly,
     };
 
     static readonly List<(FieldInfo field, object value, object[] items)> firstValues = Snapshot();

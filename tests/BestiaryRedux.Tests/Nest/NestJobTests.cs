@@ -82,4 +82,54 @@ public class NestJobTests
         Assert.True(cup.grabbable);
         Assert.True(cup.GetComponent<BoxCollider>().enabled);
     }
+
+    [Fact]
+    public void HitsAngerItsBugsAndAtItsHealthItBreaksTossingOutWhatItHeld()
+    {
+        var bug = Nests.Grown(1);
+        var nest = Nests.Nest;
+        Nests.GameAssets();
+        var player = Nests.Player(0, nest.Pivot + Vector3.right * 2f);
+        var bolt = nest.StoredItems.Single();
+        var hitbox = nest.Model.GetComponent<NestHitbox>();
+        Assert.True(hitbox.Hit(1, Vector3.forward, player));
+        Assert.Equal((3, player, 2), (nest.Growth.Health, bug.angryAtPlayer, bug.currentBehaviourStateIndex));
+        StandIn.Run(0.3f);
+        // "Nest health" 4: the fourth hit breaks it
+        Assert.Equal(4, Nests.Break(player) + 1);
+        Assert.True(bolt.grabbable && !nest.IsStored(bolt));
+        Assert.Contains(Object.FindObjectsOfType<AudioSource>(), s => s.name == "BestiaryRedux_NestBreak" && s.isPlaying);
+        Assert.NotEmpty(Object.FindObjectOfType<NestBreakFx>().GetComponentsInChildren<ParticleSystem>());
+        // tossed out onto the floor
+        StandIn.Run(1.5f);
+        Assert.Equal(0f, bolt.transform.position.y, 2);
+    }
+
+    [Fact]
+    public void ABrokenStage3NestDropsAChunkKeptInTheDawnSaveUntilSold()
+    {
+        Nests.Grown(3);
+        World.Join(1);
+        World.Receive(1, "Hello", w => w.WriteValueSafe("1.0.0"));
+        World.Sent();
+        Nests.Break(Nests.Player(0, Nests.Nest.Pivot + Vector3.right * 3f));
+        Assert.True(Nests.Until(() => Object.FindObjectOfType<NestChunkTag>() != null, 10f));
+        var tag = Object.FindObjectOfType<NestChunkTag>();
+        var chunk = tag.GetComponent<GrabbableObject>();
+        var save = Dawn.DawnLib.GetCurrentSave();
+        Assert.True(tag.Id > 0);
+        Assert.Contains(save.Keys, k => k.Key == "nest_chunk_" + tag.Id);
+        Assert.InRange(chunk.scrapValue, 70, 110);
+        // its shape goes to the other players
+        StandIn.Step();
+        Assert.Contains(World.Sent(), m => m.Name.EndsWith(NestChunks.ChunkMessage) && m.To == 1);
+        // saved with the ship, then sold
+        chunk.isInShipRoom = true;
+        GameNetworkManager.Instance.SaveItemsInShip();
+        Assert.Equal(tag.Id, GameNetworkManager.Instance.savedShipItems.Single().data);
+        var desk = new GameObject("Desk").AddComponent<DepositItemsDesk>();
+        desk.itemsOnCounter.Add(chunk);
+        desk.SellItemsOnServer();
+        Assert.DoesNotContain(save.Keys, k => k.Key == "nest_chunk_" + tag.Id);
+    }
 }

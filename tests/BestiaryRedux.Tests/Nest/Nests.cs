@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BestiaryRedux.Enemies.HoarderBug;
 using BestiaryRedux.Enemies.HoarderBug.Nest;
 using BestiaryRedux.ItemUse;
@@ -79,21 +80,60 @@ internal static class Nests
     }
 
     /// <summary>
-    /// Frames until the condition holds (at most the given seconds of the game); whether it did.
-    /// While a nest model is being made on a worker thread, each frame waits a little for it.
+    /// Frames until the condition holds (at most the given seconds of the game, not counting frames
+    /// played while a nest model is being made on a worker thread); whether it did.
     /// </summary>
     internal static bool Until(Func<bool> done, float seconds)
     {
-        for (var t = 0f; t < seconds; t += 0.02f)
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        for (var t = 0f; t < seconds && clock.Elapsed.TotalSeconds < 60; StandIn.Step())
         {
             if (done()) return true;
-            if (BugNest.Current is { Making: true }) System.Threading.Thread.Sleep(5);
-            StandIn.Step();
+            if (BugNest.Current is { Making: true }) System.Threading.Thread.Sleep(2);
+            else t += 0.02f;
         }
         return done();
     }
 
     internal static BugNest Nest => BugNest.Current;
+
+    /// <summary>A player of the lobby, in the game and standing at the spot.</summary>
+    internal static GameNetcodeStuff.PlayerControllerB Player(int slot, Vector3 at)
+    {
+        var player = StartOfRound.Instance.allPlayerScripts[slot];
+        player.isPlayerControlled = true;
+        player.transform.position = at;
+        return player;
+    }
+
+    /// <summary>What the game has loaded that the nest's break draws on: an opaque lit material and its sounds.</summary>
+    internal static void GameAssets()
+    {
+        new Material(Shader.Find("HDRP/Lit")) { name = "Concrete" };
+        foreach (var name in new[] { "HitDirt", "RockCrumble1", "BeeHiveDrop" })
+            Clip(name, 0.5f);
+    }
+
+    /// <summary>A sound of the game: a tone of that length.</summary>
+    internal static AudioClip Clip(string name, float seconds)
+    {
+        var clip = AudioClip.Create(name, (int)(44100 * seconds), 1, 44100, false);
+        clip.SetData(Enumerable.Range(0, clip.samples).Select(i => Mathf.Sin(i * 0.05f) * 0.5f).ToArray(), 0);
+        return clip;
+    }
+
+    /// <summary>The player swings at the nest until it breaks, a hit every 0.3 s; how many hits it took.</summary>
+    internal static int Break(GameNetcodeStuff.PlayerControllerB player)
+    {
+        var hits = 0;
+        while (!Nest.Growth.Broken && hits < 20)
+        {
+            Nest.Model.GetComponent<NestHitbox>().Hit(1, Vector3.forward, player);
+            hits++;
+            StandIn.Run(0.3f);
+        }
+        return hits;
+    }
 
     /// <summary>The bug brings the item home: takes it, then drops it in its nest.</summary>
     internal static T BringHome<T>(HoarderBugAI bug, T item) where T : GrabbableObject
