@@ -132,4 +132,71 @@ public class NestJobTests
         desk.SellItemsOnServer();
         Assert.DoesNotContain(save.Keys, k => k.Key == "nest_chunk_" + tag.Id);
     }
+
+    [Fact]
+    public void APreformedNestOnLandingHasItsBugsAndScrap()
+    {
+        Nests.Start("Pre-formed nest chance = 100\nPre-formed nest min stage = 2\nPre-formed nest max stage = 2");
+        var round = RoundManager.Instance;
+        var bugPrefab = Nests.Prefab("HoarderBug", typeof(Unity.Netcode.NetworkObject), typeof(NavMeshAgent), typeof(HoarderBugAI));
+        var type = ScriptableObject.CreateInstance<EnemyType>();
+        (type.enemyName, type.enemyPrefab, type.MaxCount) = ("Hoarding bug", bugPrefab, 5);
+        var bug = bugPrefab.GetComponent<HoarderBugAI>();
+        (bug.enemyType, bug.agent) = (type, bugPrefab.GetComponent<NavMeshAgent>());
+        var scrap = ScriptableObject.CreateInstance<Item>();
+        (scrap.itemName, scrap.isScrap, scrap.minValue, scrap.maxValue) = ("Bottles", true, 40, 60);
+        scrap.spawnPrefab = Nests.Prefab("Bottles", typeof(Unity.Netcode.NetworkObject), typeof(BoxCollider), typeof(PhysicsProp));
+        scrap.spawnPrefab.GetComponent<PhysicsProp>().itemProperties = scrap;
+        round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
+        round.currentLevel.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = type, rarity = 50 });
+        round.currentLevel.spawnableScrap.Add(new SpawnableItemWithRarity { spawnableItem = scrap, rarity = 10 });
+        round.currentMaxInsidePower = 10;
+        var vent = new GameObject("Vent").AddComponent<EnemyVent>();
+        vent.floorNode = vent.transform;
+        vent.transform.position = new Vector3(4, 0, 4);
+        round.allEnemyVents = new[] { vent };
+        round.insideAINodes = new[] { new GameObject("AINode") };
+        round.insideAINodes[0].transform.position = new Vector3(4, 0, 3);
+
+        Nests.Land();
+        round.SyncScrapValuesClientRpc(new Unity.Netcode.NetworkObjectReference[0], new int[0]);
+        Assert.True(Nests.Until(() => Nests.Nest is { StoredCount: > 0 }, 15f));
+        var nest = Nests.Nest;
+        Assert.True(nest.Preformed);
+        Assert.Equal((2, "BestiaryRedux Nest_Stage2"), (nest.Growth.Stage, nest.Model.name));
+        // two bugs inside (one per stage) and one on guard, all of this nest
+        var bugs = Object.FindObjectsOfType<HoarderBugAI>(true).Where(b => b.gameObject.activeInHierarchy).ToList();
+        Assert.Equal((3, 2), (bugs.Count, bugs.Count(NestHiddenBug.IsHidden)));
+        Assert.All(bugs, b => Assert.Equal(nest.BugSpot, b.nestPosition));
+        Assert.Equal(nest.PreformScrap.Count, nest.StoredCount);
+        Assert.Equal(nest.PreformTotal, round.totalScrapValueInLevel);
+    }
+
+    [Fact]
+    public void BugsHideInsideAndComeOutAndItsSoundsAreMadeFromTheirClips()
+    {
+        var guard = Nests.Grown(1);
+        var nest = Nests.Nest;
+        var resting = Nests.Bug(nest.BugSpot);
+        foreach (var bug in new[] { guard, resting })
+        {
+            bug.transform.position = nest.BugSpot;
+            bug.bugFlySFX = Nests.Clip("Fly", 1f);
+            bug.chitterSFX = new[] { Nests.Clip("Chitter1", 0.3f) };
+        }
+        // one per stage goes in; the first at the nest stays out on guard
+        Assert.True(Nests.Until(() => NestHiddenBug.IsHidden(resting), 5f));
+        Assert.False(NestHiddenBug.IsHidden(guard));
+        Assert.False(resting.GetComponentInChildren<MeshRenderer>(true).enabled);
+        StandIn.Run(1.5f);
+        var loop = Object.FindObjectsOfType<AudioSource>().Single(s => s.name == "BestiaryRedux_NestInsideOne");
+        Assert.True(loop.isPlaying);
+        Assert.Equal(("BestiaryRedux_NestInsideOne", 1f), (loop.clip.name, loop.volume));
+        // a hit: it comes out after the warning, angry
+        Nests.Player(0, nest.Pivot + Vector3.right * 2f);
+        nest.Model.GetComponent<NestHitbox>().Hit(1, Vector3.forward, StartOfRound.Instance.allPlayerScripts[0]);
+        Assert.True(Nests.Until(() => !NestHiddenBug.IsHidden(resting), 3f));
+        Assert.NotNull(resting.angryAtPlayer);
+        Assert.True(resting.GetComponentInChildren<MeshRenderer>().enabled);
+    }
 }

@@ -19,7 +19,8 @@ internal static class Nests
     internal static void Start(string settings = "", bool host = true)
     {
         World.Reset();
-        File.WriteAllText(World.ConfigPath, "[1. General]\nDebug Logs = true\n[4. Hoarding Bug Nest]\nPre-formed nest chance = 0\n" + settings + "\n");
+        File.WriteAllText(World.ConfigPath, "[1. General]\nDebug Logs = true\n[4. Hoarding Bug Nest]\n"
+            + (settings.Contains("Pre-formed nest chance") ? "" : "Pre-formed nest chance = 0\n") + settings + "\n");
         World.Start(HoarderBugConfig.Load, NestChunks.Register, () => new ItemUseModule(), () => new WeaponDamage(),
             () => new HoarderBugItemUse(), () => new HoarderBugHoldAtNest(), () => new NestModule());
         World.Lobby(host);
@@ -29,6 +30,16 @@ internal static class Nests
         Solid("Floor", new Vector3(0, -0.5f, 0), new Vector3(30, 1, 30));
         foreach (var side in new[] { Vector3.right, Vector3.left, Vector3.forward, Vector3.back })
             Solid("Wall", side * 15.5f + Vector3.up * 3, new Vector3(side.x != 0 ? 1 : 32, 6, side.z != 0 ? 1 : 32));
+    }
+
+    /// <summary>A prefab of the game: kept apart, under an object that is switched off.</summary>
+    internal static GameObject Prefab(string name, params Type[] components)
+    {
+        var holder = new GameObject("Prefabs");
+        holder.SetActive(false);
+        var prefab = new GameObject(name, components);
+        prefab.transform.SetParent(holder.transform, false);
+        return prefab;
     }
 
     /// <summary>A fixed box of the level (the Room layer).</summary>
@@ -47,13 +58,14 @@ internal static class Nests
         StandIn.Step();
     }
 
-    /// <summary>A Hoarding Bug inside the building, standing at the spot with its nest there.</summary>
+    /// <summary>A Hoarding Bug (a body drawn, a mouth) inside the building, standing at the spot; it has chosen its nest.</summary>
     internal static HoarderBugAI Bug(Vector3 at)
     {
         var go = new GameObject("HoarderBug");
         go.transform.position = at;
         go.AddComponent<NetworkObject>().Spawn();
         go.AddComponent<UnityEngine.AI.NavMeshAgent>();
+        new GameObject("Body", typeof(MeshRenderer)).transform.SetParent(go.transform, false);
         var bug = go.AddComponent<HoarderBugAI>();
         bug.agent = go.GetComponent<UnityEngine.AI.NavMeshAgent>();
         bug.enemyType = ScriptableObject.CreateInstance<EnemyType>();
