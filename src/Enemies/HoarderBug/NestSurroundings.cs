@@ -228,23 +228,26 @@ public sealed class NestSurroundings
     }
 
     /// <summary>
-    /// The signed distance to the level: positive in open space, negative inside solids. Outside
-    /// the grid (below the floor, beyond its sides) it reads the nearest cells.
+    /// The signed distance to the level: positive in open space, negative inside solids. Beyond the
+    /// grid's sides it reads the nearest cells; below its lowest cells (down by the floor and under
+    /// it) it carries on as it changes between the two lowest rows.
     /// </summary>
     public float Distance(Vector3 local)
     {
-        float Axis(float at, int n, out int i)
+        float Axis(float at, int n, bool below, out int i)
         {
-            var f = Mathf.Clamp(at / Cell - 0.5f, 0f, n - 1);
-            i = Mathf.Min((int)f, n - 2);
+            var f = Mathf.Min(at / Cell - 0.5f, n - 1);
+            if (!below) f = Mathf.Max(f, 0f);
+            i = Mathf.Clamp((int)f, 0, n - 2);
             return f - i;
         }
-        var tx = Axis(local.x + HalfWidth, NX, out var x);
-        var ty = Axis(local.y - Bottom, NY, out var y);
-        var tz = Axis(local.z + HalfWidth, NZ, out var z);
+        var tx = Axis(local.x + HalfWidth, NX, false, out var x);
+        var ty = Axis(local.y - Bottom, NY, true, out var y);
+        var tz = Axis(local.z + HalfWidth, NZ, false, out var z);
         float At(int dx, int dy, int dz) => distance[Index(x + dx, y + dy, z + dz)];
         float Row(int dy, int dz) => Mathf.Lerp(At(0, dy, dz), At(1, dy, dz), tx);
-        return Mathf.Lerp(Mathf.Lerp(Row(0, 0), Row(1, 0), ty), Mathf.Lerp(Row(0, 1), Row(1, 1), ty), tz);
+        float Up(int dz) => Row(0, dz) + (Row(1, dz) - Row(0, dz)) * ty;
+        return Mathf.Lerp(Up(0), Up(1), tz);
     }
 
     /// <summary>Whether the point is inside the level's solids.</summary>

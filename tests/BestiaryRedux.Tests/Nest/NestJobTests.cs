@@ -199,4 +199,43 @@ public class NestJobTests
         Assert.NotNull(resting.angryAtPlayer);
         Assert.True(resting.GetComponentInChildren<MeshRenderer>().enabled);
     }
+
+    [Fact]
+    public void AClientMirrorsTheHostsNestUntilTheShipLeaves()
+    {
+        Nests.Start(host: false);
+        Nests.Land();
+        var bug = Nests.Bug(new Vector3(3, 0, 0));
+        var stored = Nests.Item<PhysicsProp>("Bolt", Vector3.zero);
+        var body = Nests.Item<RagdollGrabbableObject>("Body", Vector3.zero);
+        body.ragdoll = new GameObject("Ragdoll").AddComponent<DeadBodyInfo>();
+        (body.heldByEnemy, body.parentObject, body.ragdoll.attachedTo) = (true, bug.grabTarget, bug.grabTarget);
+        // the host's nest: stage 1 at the origin, the bolt in it, the bug inside; its shape's hash as this game makes it too
+        var (pivot, turn, seed, variation) = (new Vector3(0, -0.04f, 0), 30f, 4242, 0.6f);
+        var around = NestSurroundings.Gather(pivot, Quaternion.Euler(0, turn, 0), StartOfRound.Instance.collidersAndRoomMaskAndDefault, BugNest.StaticMap);
+        var hash = NestGenerator.Generate(NestGenerator.Vary(NestVisual.Settings(), variation, seed), 0, around).Hash;
+        World.Receive(0, "Nest.State", w =>
+        {
+            w.WriteValueSafe(true); w.WriteValueSafe(pivot); w.WriteValueSafe(turn); w.WriteValueSafe(new Vector3(2, 0, 0));
+            w.WriteValueSafe(1); w.WriteValueSafe(false); w.WriteValueSafe(false); w.WriteValueSafe(4); w.WriteValueSafe(10f);
+            w.WriteValueSafe(seed); w.WriteValueSafe(variation); w.WriteValueSafe(hash); w.WriteValueSafe("");
+            w.WriteValueSafe(1); w.WriteValueSafe(stored.NetworkObjectId); w.WriteValueSafe(3);
+            w.WriteValueSafe(1); w.WriteValueSafe(bug.NetworkObjectId);
+            w.WriteValueSafe(false); w.WriteValueSafe(""); w.WriteValueSafe(0);
+        });
+        Assert.True(Nests.Until(() => Nests.Nest?.Model != null, 5f));
+        Assert.Equal((1, seed, "BestiaryRedux Nest_Stage1"), (Nests.Nest.Growth.Stage, Nests.Nest.Seed, Nests.Nest.Model.name));
+        Assert.True(World.Logged("is the same as the host's"));
+        Assert.True(Nests.Nest.IsStored(stored) && !stored.grabbable);
+        Assert.True(NestHiddenBug.IsHidden(bug));
+        // the carried body is held at the bug's mouth
+        Assert.Equal("BestiaryRedux_BodyHold", body.ragdoll.attachedTo.name);
+        Assert.Equal(bug.grabTarget, body.ragdoll.attachedTo.parent);
+        var model = Nests.Nest.Model;
+        StartOfRound.Instance.ShipHasLeft();
+        StandIn.Step();
+        Assert.Null(Nests.Nest);
+        Assert.True(model == null);
+        Assert.False(NestHiddenBug.IsHidden(bug));
+    }
 }
