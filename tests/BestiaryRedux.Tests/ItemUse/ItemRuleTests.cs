@@ -34,6 +34,17 @@ public class ItemRuleTests
         Assert.False(ItemNameList.Contains(" , ", " "));
     }
 
+    [Fact]
+    public void NothingIsUsedInTheNestAndTheBlacklistComesFirst()
+    {
+        var settings = new HoarderBugItemActions.Settings { ModdedItems = true };
+        Assert.Equal(UseAction.None, HoarderBugItemActions.Decide(UseItemKind.Noisemaker,
+            new HoarderBugItemActions.State { InNest = true }, settings, null, out string why));
+        Assert.Equal("in the nest", why);
+        HoarderBugItemActions.Decide(UseItemKind.Noisemaker, new HoarderBugItemActions.State { InNest = true, NeverUse = true }, settings, null, out why);
+        Assert.Equal("on \"Use Item Blacklist\"", why);
+    }
+
     static ItemCatalog.Entry Entry<T>(System.Action<T> set = null) where T : GrabbableObject
         => ItemCatalog.Get(Bugs.Item(typeof(T).Name, set));
 
