@@ -84,25 +84,32 @@ public class NestJobTests
     }
 
     [Fact]
-    public void HitsAngerItsBugsAndAtItsHealthItBreaksTossingOutWhatItHeld()
+    public void AShotAndASwingBreakItAngeringItsBugsAndItTossesOutWhatItHeld()
     {
         var bug = Nests.Grown(1);
         var nest = Nests.Nest;
         Nests.GameAssets();
-        var player = Nests.Player(0, nest.Pivot + Vector3.right * 2f);
+        bug.transform.position = nest.Pivot + new Vector3(0, 0, 6);
+        var player = Nests.Player(0, nest.Pivot + new Vector3(-5, 0, 0));
         var bolt = nest.StoredItems.Single();
-        var hitbox = nest.Model.GetComponent<NestHitbox>();
-        Assert.True(hitbox.Hit(1, Vector3.forward, player));
-        Assert.Equal((3, player, 2), (nest.Growth.Health, bug.angryAtPlayer, bug.currentBehaviourStateIndex));
+        // a shotgun shot from 5 m does "Nest shotgun damage" (3) of its "Nest health" (4)
+        var shotgun = Nests.Item<ShotgunItem>("Shotgun", player.transform.position);
+        (shotgun.isHeld, shotgun.playerHeldBy, player.currentlyHeldObjectServer) = (true, player, shotgun);
+        shotgun.ShootGun(player.transform.position + Vector3.up, Vector3.right);
+        Assert.Equal((1, player, 2), (nest.Growth.Health, bug.angryAtPlayer, bug.currentBehaviourStateIndex));
+        // a swing breaks it
         StandIn.Run(0.3f);
-        // "Nest health" 4: the fourth hit breaks it
-        Assert.Equal(4, Nests.Break(player) + 1);
+        player.transform.position = nest.Pivot + Vector3.left * 2f;
+        Assert.True(nest.Model.GetComponent<NestHitbox>().Hit(1, Vector3.right, player));
+        Assert.True(nest.Growth.Broken);
         Assert.True(bolt.grabbable && !nest.IsStored(bolt));
         Assert.Contains(Object.FindObjectsOfType<AudioSource>(), s => s.name == "BestiaryRedux_NestBreak" && s.isPlaying);
         Assert.NotEmpty(Object.FindObjectOfType<NestBreakFx>().GetComponentsInChildren<ParticleSystem>());
-        // tossed out onto the floor
+        // tossed out, landing where it was thrown
         StandIn.Run(1.5f);
-        Assert.Equal(0f, bolt.transform.position.y, 2);
+        Assert.False(bolt.GetComponent<NestToss>().enabled);
+        Assert.Equal(bolt.targetFloorPosition, bolt.transform.position);
+        Assert.NotEqual(nest.Pivot + Vector3.up * 0.3f, bolt.transform.position);
     }
 
     [Fact]
