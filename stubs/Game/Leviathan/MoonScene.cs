@@ -45,7 +45,6 @@ public static class MoonScene
         var type = ScriptableObject.CreateInstance<EnemyType>();
         type.name = "SandWorm";
         type.enemyName = "Earth Leviathan";
-        type.isOutsideEnemy = true;
         type.enemyPrefab = WormPrefab(type);
         type.enemyPrefab.transform.SetParent(Prefabs().transform, false);
         return type;
@@ -55,6 +54,7 @@ public static class MoonScene
     public static void Load(RoundManager round, SelectableLevel level, int seed)
     {
         var ship = StartOfRound.Instance;
+        round.currentLevel = level;
         var root = new GameObject(level.sceneName);
         Box(root, "Ground", new Vector3(0f, -10f, 0f), new Vector3(2f * Size, 20f, 2f * Size), "Grass", "Default");
         Box(root, "ShipPad", new Vector3(0f, -0.45f, 0f), new Vector3(40f, 1f, 60f), "Concrete", "Room");

@@ -1,5 +1,5 @@
 // Stand-in for the game's player controller, what the Earth Leviathan's code uses of it: where the
-// player is, the input and menu flags, the camera and visor, and the outside force that pushes them.
+// player is, the input and menu flags, the visor, and the outside force that pushes them.
 using UnityEngine;
 
 namespace GameNetcodeStuff
@@ -10,7 +10,6 @@ namespace GameNetcodeStuff
         public bool isInHangarShipRoom;
         public bool isInElevator;
         public CharacterController thisController;
-        public Camera gameplayCamera;
         public Transform localVisor;
         public bool disableLookInput;
         public bool disableMoveInput;

@@ -1,13 +1,11 @@
-// Stand-in for the game's SelectableLevel asset: a moon's names, id and enemy spawn lists.
+// Stand-in for the game's SelectableLevel, what the Earth Leviathan's code uses of it: the moon's
+// scene name and id, and its outside and daytime enemies.
 using System.Collections.Generic;
-using UnityEngine;
 
-public partial class SelectableLevel : ScriptableObject
+public partial class SelectableLevel
 {
-    public string PlanetName = "";
     public string sceneName = "";
     public int levelID;
-    public List<SpawnableEnemyWithRarity> Enemies = new();
     public List<SpawnableEnemyWithRarity> OutsideEnemies = new();
     public List<SpawnableEnemyWithRarity> DaytimeEnemies = new();
 }
