@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using BestiaryRedux.Enemies.Leviathan;
-using GameNetcodeStuff;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
@@ -176,8 +174,7 @@ public class JobTests
 
         Hunt(worm);
 
-        var heard = LeviathanAudio.Heard.Select(h => h.clip + " (" + h.why + ")").ToList();
-        Assert.Contains(heard, h => h.StartsWith("SandWormRoar"));
+        Assert.Contains(LeviathanAudio.Heard, h => h.clip.StartsWith("SandWormRoar"));
         Assert.True(World.Logged("Leviathan warning: Leviathan #0: approach rumble starts"));
         Assert.NotEmpty(HUDManager.Instance.cameraShakes);
     }
