@@ -1,8 +1,10 @@
 using System;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BestiaryRedux.Compat;
 using BestiaryRedux.Core;
+using BestiaryRedux.Enemies.HoarderBug;
 using BestiaryRedux.Net;
 using Unity.Netcode;
 using UnityEngine;
@@ -35,8 +37,22 @@ public class CoreTests
     {
         var probe = new Probe();
         set?.Invoke(probe);
-        World.Start(null, null, () => probe);
+        World.Start();
+        ModuleRegistry.Add(() => probe);
+        ModuleRegistry.Refresh();
         return probe;
+    }
+
+    [Fact]
+    public void PluginStartsWithItsSevenModulesSwitchedByTheSettings()
+    {
+        System.IO.File.WriteAllText(World.ConfigPath, "[3. Hoarding Bug]\nItem use = false\n");
+        World.Start();
+        var modules = new Module[] { World.Module<NetworkModule>(), World.Module<BestiaryRedux.ItemUse.ItemUseModule>(), World.Module<BestiaryRedux.ItemUse.WeaponDamage>(),
+            World.Module<HoarderBugItemUse>(), World.Module<HoarderBugHoldAtNest>(), World.Module<Enemies.HoarderBug.Nest.NestModule>(), World.Module<Enemies.Leviathan.LeviathanModule>() };
+        Assert.Equal("Network=On; Item use=On; Weapon damage=On; Hoarding Bug item use=Off; Hoarding Bug hold at nest=Off; Hoarding Bug nest=On; Earth Leviathan=On",
+            string.Join("; ", modules.Select(m => m.Name + "=" + m.State)));
+        Assert.True(World.Logged("com.github.dordavex.bestiaryredux [1.0.0] loaded"));
     }
 
     [Fact]
@@ -96,10 +112,9 @@ public class CoreTests
     [Fact]
     public void DebugLinesFollowTheSetting()
     {
-        World.Start(null, null);
+        World.Start();
         BestiaryRedux.Core.Log.Debug("first");
-        ModConfig.Load();
-        ConfigLayout.Bind(ModConfig.GeneralSection, "Debug Logs", false, "").Set(true);
+        World.Set(ModConfig.GeneralSection, "Debug Logs", true);
         BestiaryRedux.Core.Log.Debug("second");
         Assert.False(World.Logged("[Debug] first"));
         Assert.True(World.Logged("[Debug] second"));
@@ -108,7 +123,7 @@ public class CoreTests
     [Fact]
     public void RunnerRunsTheLastActionOfAKeyAtTheEndOfTheFrameAndDelayedOnes()
     {
-        World.Start(null, null);
+        World.Start();
         string ran = "";
         Runner.EndOfFrame("k", () => ran += "a");
         Runner.EndOfFrame("k", () => ran += "b");
@@ -129,18 +144,18 @@ public class CoreTests
     public void SymbiosisIsDetectedAFrameAfterStart()
     {
         Chainloader.Load(new[] { typeof(SymbiosisCopy) });
-        World.Start(null, null);
+        World.Start();
         Assert.False(Symbiosis.Loaded);
         StandIn.Step();
         Assert.True(Symbiosis.Loaded);
         Assert.True(World.Logged("Symbiosis detected (Symbiosis v2.0.0, someone.symbiosis.fork)"));
+        Assert.Equal(ModuleState.Off, World.Module<HoarderBugItemUse>().State);
     }
 
     [Fact]
     public void LobbyCompatibilityRegistersTheModForEveryone()
     {
-        World.LoadOtherPlugins();
-        World.Start(null, null);
+        World.Start();
         var r = Assert.Single(LobbyCompatibility.Features.PluginHelper.RegisteredPlugins);
         Assert.Equal(("com.github.dordavex.bestiaryredux", "1.0.0", "Everyone", "Patch"),
             (r.GUID, r.Version.ToString(), r.CompatibilityLevel.ToString(), r.VersionStrictness.ToString()));

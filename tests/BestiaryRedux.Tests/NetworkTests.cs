@@ -1,5 +1,6 @@
 using System.Linq;
 using BestiaryRedux.Core;
+using BestiaryRedux.Enemies.Leviathan;
 using BestiaryRedux.Net;
 using Unity.Collections;
 using Unity.Netcode;
@@ -11,13 +12,12 @@ namespace BestiaryRedux.Tests;
 public class NetworkTests
 {
     const string Section = ModConfig.EarthLeviathanSection;
-    ConfigLayout.Setting<int> damage;
+    static ConfigLayout.Setting<int> Damage => LeviathanConfig.BodyHitDamage;
 
     public NetworkTests()
     {
         World.Reset();
-        // a shared setting, as the enemy sections add theirs
-        World.Start(() => SharedSettings.Add(damage = ConfigLayout.Bind(Section, "Body hit damage", 30, "")), null);
+        World.Start();
     }
 
     static void Hello(ulong from, string version) => World.Receive(from, "Hello", w => w.WriteValueSafe(version));
@@ -54,15 +54,15 @@ public class NetworkTests
         var r = Read(sent);
         r.ReadValueSafe(out string version);
         r.ReadValueSafe(out int count);
-        r.ReadValueSafe(out string id);
-        r.ReadValueSafe(out string value);
-        Assert.Equal(("1.0.0", 1, "2. Earth Leviathan/Body hit damage", "30"), (version, count, id, value));
+        var values = Enumerable.Range(0, count).Select(_ => { r.ReadValueSafe(out string id); r.ReadValueSafe(out string value); return (id, value); }).ToList();
+        Assert.Equal("1.0.0", version);
+        Assert.Contains(("2. Earth Leviathan/Body hit damage", "10"), values);
 
-        damage.Set(12);
+        World.Set(Section, "Body hit damage", 12);
         StandIn.Step();
         Assert.Equal(1UL, World.Sent().Single().To);
         // a setting that isn't shared sends nothing
-        ConfigLayout.Bind(ModConfig.GeneralSection, "Debug Logs", false, "").Set(true);
+        World.Set(ModConfig.GeneralSection, "Debug Logs", true);
         StandIn.Step();
         Assert.Empty(World.Sent());
     }
@@ -83,9 +83,9 @@ public class NetworkTests
         Assert.Equal(("BestiaryRedux.Hello", 0UL), (hello.Name, hello.To));
 
         HostConfig("1.0.0", "7");
-        Assert.Equal(7, SharedSettings.Get(damage));
+        Assert.Equal(7, SharedSettings.Get(Damage));
         HostConfig("1.0.0", "lots");
-        Assert.Equal(30, SharedSettings.Get(damage));            // a bad value keeps its own
+        Assert.Equal(10, SharedSettings.Get(Damage));            // a bad value keeps its own
         StandIn.Run(16f);
         Assert.False(World.Logged("no reply"));
     }

@@ -84,48 +84,23 @@ internal static class World
         return new[] { t.GetProperty("Key").GetValue(item), t.GetProperty("Value").GetValue(item) };
     }
 
-    /// <summary>Loads the loader's other plug-ins present in the game: LethalConfig and LobbyCompatibility.</summary>
-    internal static void LoadOtherPlugins() =>
-        Chainloader.Load(new[] { typeof(LethalConfig.LethalConfigPlugin), typeof(LobbyCompatibility.LobbyCompatibilityPlugin) });
-
     /// <summary>
-    /// Does what Plugin.Awake does, in its order: the config sections given load between ModConfig
-    /// and Finish, then the bundle, then the modules given (NetworkModule first), then Refresh.
+    /// Starts the plug-ins of the game through the loader stand-in, as the loader does: DawnLib,
+    /// LethalConfig, LobbyCompatibility and this one, whose Awake then runs.
     /// </summary>
-    internal static ConfigFile Start(Action sections, Action beforeModules, params Func<Module>[] modules)
+    internal static Plugin Start()
     {
-        var config = new ConfigFile(ConfigPath, false);
-        BestiaryRedux.Core.Log.Init(new ManualLogSource(MyPluginInfo.PLUGIN_NAME));
-        OldNames.CopyOldFiles(config);
-        Runner.Create();
-        ConfigLayout.Begin(config);
-        ConfigLayout.MoveSection("2. Hoarding Bug", "3. Hoarding Bug");
-        ConfigLayout.MoveSection("2.1 Hoarding Bug Items", "3.1 Hoarding Bug Items");
-        ConfigLayout.MoveSection("3. Hoarding Bug Nest", "4. Hoarding Bug Nest");
-        ConfigLayout.MoveSection("4. Earth Leviathan", "2. Earth Leviathan");
-        ModConfig.Load();
-        sections?.Invoke();
-        ConfigLayout.Finish();
-        Compat.LobbyCompatibility.Register();
-        Bundle.Load();
-        beforeModules?.Invoke();
-        ModuleRegistry.Add(() => new Net.NetworkModule());
-        foreach (var m in modules) ModuleRegistry.Add(m);
-        ModuleRegistry.Refresh();
-        config.SettingChanged += (_, _) =>
-        {
-            if (ConfigLayout.Busy) return;
-            Runner.EndOfFrame("Config refresh", () =>
-            {
-                bool selfChanged = ConfigLayout.Refresh();
-                ModuleRegistry.Refresh();
-                Net.NetworkModule.OnConfigChanged();
-                if (selfChanged) BestiaryRedux.Core.LethalConfig.ReloadOpenPage();
-            });
-        };
-        Runner.EndOfFrame("Symbiosis check", () => { Compat.Symbiosis.Check(); ModuleRegistry.Refresh(); });
-        return config;
+        Chainloader.Load(new[] { typeof(Dawn.DawnPlugin), typeof(LethalConfig.LethalConfigPlugin), typeof(LobbyCompatibility.LobbyCompatibilityPlugin), typeof(Plugin) });
+        return Plugin.Instance;
     }
+
+    /// <summary>A player changes a setting in the file's entry, as the config menu does.</summary>
+    internal static void Set(string section, string key, object value) =>
+        Plugin.Instance.Config[new ConfigDefinition(section, key)].BoxedValue = value;
+
+    /// <summary>The module of that kind the plug-in added.</summary>
+    internal static T Module<T>() where T : Module =>
+        ((List<Module>)typeof(ModuleRegistry).GetField("modules", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).OfType<T>().Single();
 
     /// <summary>
     /// A lobby on this game: the network started (as host, or as client 1), the ship with its

@@ -20,9 +20,9 @@ internal static class Bugs
         World.Reset();
         File.WriteAllText(World.ConfigPath, "[1. General]\n" + general + "\n[3. Hoarding Bug]\nUse frequency = Custom\n"
             + "Custom min cooldown = 2\nCustom max cooldown = 2\n" + settings + "\n");
-        var modules = new List<Func<Module>> { () => new ItemUseModule(), () => new WeaponDamage(), () => new HoarderBugItemUse(), () => new HoarderBugHoldAtNest() };
-        if (!weaponDamage) modules.RemoveAt(1);
-        World.Start(HoarderBugConfig.Load, null, modules.ToArray());
+        World.Start();
+        // the damage hooks failed to install
+        if (!weaponDamage) World.Module<WeaponDamage>().Disable(ModuleState.Broken);
         World.Lobby(host);
         new GameObject("RoundManager").AddComponent<RoundManager>();
         new GameObject("SoundManager").AddComponent<SoundManager>();

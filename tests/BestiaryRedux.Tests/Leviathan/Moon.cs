@@ -18,7 +18,7 @@ internal static class Moon
     internal static StartOfRound Land(bool host = true, Action settings = null)
     {
         World.Reset();
-        World.Start(LeviathanConfig.Load, null, () => new LeviathanModule());
+        World.Start();
         // the tuning kept in memory starts at its defaults, as in a new game
         foreach (var value in LeviathanTuning.All.Where(v => !v.FromConfig)) value.Reset();
         ConfigLayout.Bind(ModConfig.GeneralSection, "Debug Logs", false, "").Set(true);

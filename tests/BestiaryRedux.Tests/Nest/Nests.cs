@@ -21,8 +21,7 @@ internal static class Nests
         World.Reset();
         File.WriteAllText(World.ConfigPath, "[1. General]\nDebug Logs = true\n[4. Hoarding Bug Nest]\n"
             + (settings.Contains("Pre-formed nest chance") ? "" : "Pre-formed nest chance = 0\n") + settings + "\n");
-        World.Start(HoarderBugConfig.Load, NestChunks.Register, () => new ItemUseModule(), () => new WeaponDamage(),
-            () => new HoarderBugItemUse(), () => new HoarderBugHoldAtNest(), () => new NestModule());
+        World.Start();
         World.Lobby(host);
         new GameObject("RoundManager").AddComponent<RoundManager>();
         new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>().localPlayerController = StartOfRound.Instance.allPlayerScripts[host ? 0 : 1];
