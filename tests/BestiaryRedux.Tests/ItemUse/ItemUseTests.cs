@@ -2,7 +2,9 @@ using System;
 using System.Linq;
 using BestiaryRedux.Core;
 using BestiaryRedux.Enemies.HoarderBug;
+using BestiaryRedux.Enemies.HoarderBug.Nest;
 using BestiaryRedux.ItemUse;
+using BestiaryRedux.Tests.Nest;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -204,6 +206,27 @@ public class ItemUseTests
         HoarderBugConfig.ItemUse.Set(false);
         StandIn.Step();
         Assert.False(kept.isBeingUsed);
+    }
+
+    [Fact]
+    public void UseIsUndoneWhenStoredInTheNestAndNothingIsUsedInside()
+    {
+        Nests.Grown(1, "[3. Hoarding Bug]\nUse frequency = Custom\nCustom min cooldown = 2\nCustom max cooldown = 2");
+        var light = Nests.Item<FlashlightItem>("Flashlight", default);
+        var bug = Nests.Bug(Nests.Nest.BugSpot);
+        bug.GrabItem(light.NetworkObject);
+        StandIn.Run(2.1f);
+        Assert.True(light.isBeingUsed);
+        // brought home: stored, and switched off
+        bug.DropItem(light.NetworkObject, bug.nestPosition, true);
+        Assert.True(Nests.Nest.IsStored(light));
+        Assert.False(light.isBeingUsed);
+        // empty-handed it goes in; holding a horn inside, it stays ready and never sounds it
+        Assert.True(Nests.Until(() => NestHiddenBug.IsHidden(bug), 5f));
+        bug.GrabItem(Nests.Item<NoisemakerProp>("Airhorn", default).NetworkObject);
+        StandIn.Run(2.5f);
+        Assert.Empty(RoundManager.Instance.audibleNoises);
+        Assert.True(World.Logged("\"Airhorn\" (Safe) - not used: in the nest, stays ready"));
     }
 
     [Fact]
