@@ -70,6 +70,8 @@ internal static class World
             foreach (var item in items)
                 add?.Invoke(v, item is DictionaryEntry d ? new[] { d.Key, d.Value } : KeyValue(item) ?? new[] { item });
         }
+        // the engine's random numbers start from one seed, so each test plays the same way every run
+        UnityEngine.Random.InitState(1);
         ConfigDir = Path.Combine(Path.GetTempPath(), "bestiaryredux-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(ConfigDir);
         Paths.ConfigPath = ConfigDir;

@@ -6,8 +6,14 @@ namespace UnityEngine
     /// <summary>The engine's shared random numbers (UnityEngine.Random, not System.Random).</summary>
     public static class Random
     {
-        static readonly System.Random rng = new System.Random();
+        static System.Random rng = new System.Random();
         static readonly object gate = new object();
+
+        /// <summary>Starts the sequence again from a seed, so a run can be played again the same way.</summary>
+        public static void InitState(int seed)
+        {
+            lock (gate) rng = new System.Random(seed);
+        }
 
         static double Next()
         {
