@@ -21,7 +21,7 @@ namespace UnityEngine
         internal static readonly Dictionary<int, Object> Live = new();
         static readonly List<(Object obj, float at)> pendingDestroy = new();
 
-        readonly int id;
+        int id;
         internal bool destroyed;
         /// <summary>An asset loaded from a bundle: outside the scene, so not found and not updated.</summary>
         internal bool asset;
@@ -29,11 +29,7 @@ namespace UnityEngine
 
         public HideFlags hideFlags;
 
-        public Object()
-        {
-            id = ++nextId;
-            Live[id] = this;
-        }
+        public Object() => Register();
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
 
@@ -146,7 +142,7 @@ namespace UnityEngine
 
         internal void Register()
         {
-            Unsafe.SetId(this, ++nextId);
+            id = ++nextId;
             destroyed = false;
             Live[id] = this;
         }
@@ -165,12 +161,6 @@ namespace UnityEngine
                         f.SetValue(copy, l);
                     }
                 }
-        }
-
-        static class Unsafe
-        {
-            static readonly FieldInfo idField = typeof(Object).GetField(nameof(id), BindingFlags.Instance | BindingFlags.NonPublic);
-            internal static void SetId(Object o, int value) => idField.SetValue(o, value);
         }
     }
 }
