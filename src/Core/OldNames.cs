@@ -7,8 +7,9 @@ namespace BestiaryRedux.Core;
 
 internal static class OldNames
 {
-    // Files under their old names in the config directory, copied to the new names where the new
-    // name does not exist yet; the old files are left where they are.
+    // Files under their old names in the config directory, copied to the new names on a start where
+    // the plugin's own file is not written yet, and only where the new name does not exist yet; the
+    // old files are left where they are.
     private const string OldConfig = "quaviren.bestiaryaddendum.cfg";
 
     /// <summary>
@@ -22,6 +23,9 @@ internal static class OldNames
 
     internal static void CopyOldFiles(ConfigFile config)
     {
+        // only where nothing of this plugin is there yet: its own file is written from the first
+        // start on, while its side files may go away by design
+        if (File.Exists(config.ConfigFilePath)) return;
         // the plugin's own file is seeded from its old one first and then reloaded, so the
         // settings read the copied values rather than defaults
         if (CopyOnce(OldConfig, Path.GetFileName(config.ConfigFilePath))) config.Reload();
@@ -32,7 +36,7 @@ internal static class OldNames
     {
         string oldPath = Path.Combine(Paths.ConfigPath, from);
         string newPath = Path.Combine(Paths.ConfigPath, to);
-        // only where nothing of this plugin is there yet
+        // a file already under the new name is not overwritten
         if (!File.Exists(oldPath) || File.Exists(newPath)) return false;
         try
         {

@@ -51,6 +51,15 @@ public class ConfigTests
         var migrations = File.ReadAllText(Path.Combine(World.ConfigDir, "BestiaryRedux.migrations.txt"));
         Assert.Contains("new-id", migrations);
         Assert.DoesNotContain("old-id", migrations);
+
+        // a later start, the saved file gone as nothing is remembered: no old file comes back
+        var dir = World.ConfigDir;
+        File.Delete(Saved);
+        World.Reset();
+        foreach (var file in Directory.GetFiles(dir)) File.Copy(file, Path.Combine(World.ConfigDir, Path.GetFileName(file)));
+        World.Start();
+        Assert.False(World.Logged("copied to"));
+        Assert.False(File.Exists(Saved));
     }
 
     [Fact]

@@ -235,7 +235,8 @@ public class NestJobTests
         Assert.True(World.Logged("is the same as the host's"));
         Assert.True(Nests.Nest.IsStored(stored) && !stored.grabbable);
         Assert.True(NestHiddenBug.IsHidden(bug));
-        // the carried body is held at the bug's mouth
+        // the carried body is held at the bug's mouth, once the scene's bodies are searched again (each half second)
+        StandIn.Run(0.5f);
         Assert.Equal("BestiaryRedux_BodyHold", body.ragdoll.attachedTo.name);
         Assert.Equal(bug.grabTarget, body.ragdoll.attachedTo.parent);
         var model = Nests.Nest.Model;

@@ -91,17 +91,20 @@ internal static class Nests
     }
 
     /// <summary>
-    /// Frames until the condition holds (at most the given seconds of the game, not counting frames
-    /// played while a nest model is being made on a worker thread); whether it did.
+    /// Frames until the condition holds (at most the given seconds of the game); whether it did. While
+    /// a nest model is being made on a worker thread the frames take no game time, so the game's own
+    /// waits for it hold on a slower machine too.
     /// </summary>
     internal static bool Until(Func<bool> done, float seconds)
     {
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        for (var t = 0f; t < seconds && clock.Elapsed.TotalSeconds < 60; StandIn.Step())
+        for (var t = 0f; t < seconds && clock.Elapsed.TotalSeconds < 60;)
         {
             if (done()) return true;
-            if (BugNest.Current is { Making: true }) System.Threading.Thread.Sleep(2);
+            var making = BugNest.Current is { Making: true };
+            if (making) System.Threading.Thread.Sleep(2);
             else t += 0.02f;
+            StandIn.Step(making ? 0f : 0.02f);
         }
         return done();
     }
