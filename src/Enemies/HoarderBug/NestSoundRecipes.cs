@@ -105,6 +105,7 @@ public static class NestSoundRecipes
         var frames = Mathf.RoundToInt(LoopSeconds * rate);
         var overlap = rate / 2;
         var mix = new float[frames + overlap];
+        var events = new float[frames];
 
         // The wingbeat under everything: one voice for a nest on its own, three
         // a little apart in pitch and place for many, each swelling slowly.
@@ -138,7 +139,7 @@ public static class NestSoundRecipes
             while (t < LoopSeconds)
             {
                 var s = c.Chitters[rng.Next(c.Chitters.Count)];
-                Add(mix, frames, s, rate, t, pitch: 0.92f + 0.16f * (float)rng.NextDouble(), gain: many ? 0.5f : CrumbleGain);
+                Add(events, frames, s, rate, t, pitch: 0.92f + 0.16f * (float)rng.NextDouble(), gain: many ? 0.5f : CrumbleGain);
                 t += many ? 1f + 3f * (float)rng.NextDouble() : 3f + 5f * (float)rng.NextDouble();
             }
         }
@@ -152,7 +153,7 @@ public static class NestSoundRecipes
                 var steps = 2 + rng.Next(3);
                 // Steps of one shuffle fall 0.32 s apart, two to four of them.
                 for (var s = 0; s < steps; s++)
-                    Add(mix, frames, c.Walks[rng.Next(c.Walks.Count)], rate, t + s * 0.32f,
+                    Add(events, frames, c.Walks[rng.Next(c.Walks.Count)], rate, t + s * 0.32f,
                         pitch: 0.9f + 0.2f * (float)rng.NextDouble(), gain: 0.22f);
                 t += many ? 4f + 6f * (float)rng.NextDouble() : 7f + 9f * (float)rng.NextDouble();
             }
@@ -168,6 +169,8 @@ public static class NestSoundRecipes
             var w = i / (float)overlap;
             loop[i] = loop[i] * w + mix[frames + i] * (1 - w);
         }
+        // Chitters and steps already wrap round on their own, so they go in after the fade at full level.
+        for (var i = 0; i < frames; i++) loop[i] += events[i];
         // The filter and echo are the looping kinds, so they keep the join made above.
         loop = LowPassLoop(LowPassLoop(loop, rate, Muffle), rate, Muffle);
         loop = Echo(loop, rate);

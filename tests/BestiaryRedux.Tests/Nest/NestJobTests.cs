@@ -205,6 +205,10 @@ public class NestJobTests
         Assert.True(Nests.Until(() => !NestHiddenBug.IsHidden(resting), 3f));
         Assert.NotNull(resting.angryAtPlayer);
         Assert.True(resting.GetComponentInChildren<MeshRenderer>().enabled);
+        // a chitter still sounding at the loop's end goes on at its start at the same level, not faded in
+        var chitter = new NestSoundRecipes.Source { Data = Enumerable.Repeat(0.5f, 8 * 8000).ToArray(), Rate = 8000 };
+        var made = NestSoundRecipes.One(new NestSoundRecipes.Clips { Chitters = { chitter } }, 8000, 1);
+        Assert.Equal(made[^1], made[800], 3);
     }
 
     [Fact]
