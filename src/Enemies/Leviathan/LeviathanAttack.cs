@@ -1130,8 +1130,8 @@ internal static class LeviathanAttack
             while (breakOut < rise && ChargeRise(breakOut, up, out _) < up - ride) breakOut++;
         }
 
-        var exit = new Vector3(start.x, 0f, start.z) + dir * breakOut;
-        LeviathanPath.GroundAt(exit, out var exitG);
+        var exit = start + dir * breakOut;
+        if (!LeviathanPath.GroundAt(exit, out var exitG)) exitG = floor;
         exit.y = wall ? level : exitG;
         if (!wall && (why = LeviathanSurfaces.AttackOut(exit, "its break-out", 300f)) != null) { job.Why = why; yield break; }
 
