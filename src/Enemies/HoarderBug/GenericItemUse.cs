@@ -189,7 +189,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
 
         // Drawn 2-5 m, capped short of the wall behind the mouth, and never below 0.3 m.
         public static float ThrowDistance(System.Random rng, float wallAt)
-            => System.Math.Max(0.3f, System.Math.Min(2f + (float)rng.NextDouble() * 3f, wallAt - 0.3f));
+            => System.Math.Max(0.3f, System.Math.Min(ThrowMin + (float)rng.NextDouble() * (ThrowMax - ThrowMin), wallAt - 0.3f));
 
         public struct Settings
         {

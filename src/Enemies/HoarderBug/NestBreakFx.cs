@@ -74,7 +74,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
             dustColour = NestLook.Dust;
             SetDustAlpha(0f);
 
-            var stream = System("Dust", dust, ParticleSystemRenderMode.Billboard);
+            var stream = MakeSystem("Dust", dust, ParticleSystemRenderMode.Billboard);
             var grow = stream.sizeOverLifetime;
             grow.enabled = true;
             // Starts at 1 unit (3.9 × 0.2564) and grows to 3.9 by the end of the particle's life.
@@ -130,7 +130,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
         private void Clods(Material material, Mesh[] meshes, Bounds volume, int count,
             System.Random rng, int collideWith)
         {
-            var stream = System("Clods", material, ParticleSystemRenderMode.Mesh);
+            var stream = MakeSystem("Clods", material, ParticleSystemRenderMode.Mesh);
             var render = stream.GetComponent<ParticleSystemRenderer>();
             render.SetMeshes(meshes);
             render.alignment = ParticleSystemRenderSpace.World;
@@ -144,7 +144,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
             shrink.enabled = true;
             // Keeps each clod at full size until ClodsStay seconds (key at 4 / 5.5 ≈ 0.73), then
             // shrinks it to nothing by 5.5 s.
-            const float lifetime = 5.5f;
+            const float lifetime = ClodsStay + ClodsFade;
             shrink.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(
                 new Keyframe(0f, 1f),
                 new Keyframe(ClodsStay / lifetime, 1f),
@@ -230,7 +230,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
             return mesh;
         }
 
-        private ParticleSystem System(string name, Material material, ParticleSystemRenderMode mode)
+        private ParticleSystem MakeSystem(string name, Material material, ParticleSystemRenderMode mode)
         {
             var child = new GameObject(name);
             child.transform.SetParent(transform, false);

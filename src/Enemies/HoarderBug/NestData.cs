@@ -224,30 +224,30 @@ namespace BestiaryRedux.Enemies.HoarderBug
             var rng = new System.Random(812026);
             var lump = new[] { 0f, 1f, 2f, 3f, 4f, 5f }.Select(_ => (float)rng.NextDouble() * 6.28f).ToArray();
             const int n = 12, rings = 6;
-            Vector3 v(float i, float th, float s)
+            Vector3 Point(float polar, float th, float s)
             {
-                var r = 0.24f * s * Mathf.Sin(i);
+                var r = 0.24f * s * Mathf.Sin(polar);
                 return new Vector3(
                     Mathf.Cos(th) * r,
-                    0.168f * (1 - Mathf.Cos(i)) * s,
+                    0.168f * (1 - Mathf.Cos(polar)) * s,
                     Mathf.Sin(th) * r);
             }
             // Ring 1..rings, seg wraps modulo n; index 0 is the bottom pole.
-            int V(int ring, int seg) => 1 + (ring - 1) * n + seg % n;
+            int VertexIndex(int ring, int seg) => 1 + (ring - 1) * n + seg % n;
 
-            var positions = new System.Collections.Generic.List<Vector3> { v(0, 0, 0) };
+            var positions = new System.Collections.Generic.List<Vector3> { Point(0, 0, 0) };
             var uvs = new System.Collections.Generic.List<Vector2> { new Vector2(0.5f, 0f) };
             for (var ring = 1; ring <= rings; ring++)
             {
                 // Rings sit between the poles at π·ring/7, so none lands on a pole.
-                var i = Mathf.PI * ring / (rings + 1);
+                var polar = Mathf.PI * ring / (rings + 1);
                 for (var seg = 0; seg < n; seg++)
                 {
                     var th = 2f * Mathf.PI * seg / n;
-                    var s = 1 + 0.12f * Mathf.Sin(th * 2 + lump[0]) * Mathf.Sin(i * 3 + lump[1])
+                    var s = 1 + 0.12f * Mathf.Sin(th * 2 + lump[0]) * Mathf.Sin(polar * 3 + lump[1])
                               + 0.08f * Mathf.Sin(th * 3 + lump[2]);
-                    positions.Add(v(i, th, s));
-                    uvs.Add(new Vector2(th * 0.24f, i * 0.24f));
+                    positions.Add(Point(polar, th, s));
+                    uvs.Add(new Vector2(th * 0.24f, polar * 0.24f));
                 }
             }
 
@@ -258,21 +258,21 @@ namespace BestiaryRedux.Enemies.HoarderBug
             var triangles = new System.Collections.Generic.List<int>();
             for (var seg = 0; seg < n; seg++)
             {
-                triangles.AddRange(new[] { 0, V(1, seg), V(1, seg + 1) });
+                triangles.AddRange(new[] { 0, VertexIndex(1, seg), VertexIndex(1, seg + 1) });
             }
 
             for (var ring = 1; ring < rings; ring++)
             {
                 for (var seg = 0; seg < n; seg++)
                 {
-                    triangles.AddRange(new[] { V(ring, seg), V(ring + 1, seg), V(ring + 1, seg + 1),
-                                                 V(ring, seg), V(ring + 1, seg + 1), V(ring, seg + 1) });
+                    triangles.AddRange(new[] { VertexIndex(ring, seg), VertexIndex(ring + 1, seg), VertexIndex(ring + 1, seg + 1),
+                                                 VertexIndex(ring, seg), VertexIndex(ring + 1, seg + 1), VertexIndex(ring, seg + 1) });
                 }
             }
 
             for (var seg = 0; seg < n; seg++)
             {
-                triangles.AddRange(new[] { V(rings, seg), apex, V(rings, seg + 1) });
+                triangles.AddRange(new[] { VertexIndex(rings, seg), apex, VertexIndex(rings, seg + 1) });
             }
 
             var part = new NestGenerator.PartData

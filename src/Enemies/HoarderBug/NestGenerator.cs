@@ -71,11 +71,11 @@ public static class NestGenerator
     /// </summary>
     static Stage BrokenOf(Stage from)
     {
-        var specific = from;
-        specific.Name = "Nest_Broken";
-        specific.Broken = true;
-        specific.From = from.Number;
-        return specific;
+        var broken = from;
+        broken.Name = "Nest_Broken";
+        broken.Broken = true;
+        broken.From = from.Number;
+        return broken;
     }
 
     static void Use(NestSettings settings)
@@ -119,9 +119,9 @@ public static class NestGenerator
         s.bulgeWave1 *= J(0.3f);
         s.lumps *= J(0.3f);
         // One factor scales every stage's height, which keeps their order.
-        var heights = J(0.08f);
+        var heightFactor = J(0.08f);
         foreach (var stage in s.stages)
-            stage.height *= heights;
+            stage.height *= heightFactor;
         return s;
     }
 
@@ -219,31 +219,31 @@ public static class NestGenerator
         var target = Mathf.Max(1, Mathf.RoundToInt(surface.Triangles * Settings.lodShare));
         // A share s of the triangles needs about step/√s. For example, share 0.25 doubles the
         // step. The clamp keeps the share between 0.05 and 1.
-        var lodFixed = step / Mathf.Sqrt(Mathf.Clamp(Settings.lodShare, ChunkStep, 1f));
-        var lod = Mesh(shape, lodFixed);
+        var lodStep = step / Mathf.Sqrt(Mathf.Clamp(Settings.lodShare, ChunkStep, 1f));
+        var lod = Mesh(shape, lodStep);
         // The count falls as the grid coarsens, but not smoothly, so the step is bisected to a band.
         var a = step; var b = step * 6f;
         for (var tries = 0; tries < 8 && (lod.Triangles > target * 1.05f || lod.Triangles < target * 0.85f); tries++)
         {
-            if (lod.Triangles > target * 1.05f) a = lodFixed; else b = lodFixed;
+            if (lod.Triangles > target * 1.05f) a = lodStep; else b = lodStep;
             // The geometric mean is used because the count scales with a power of the step.
-            lodFixed = Mathf.Sqrt(a * b);
-            lod = Mesh(shape, lodFixed);
+            lodStep = Mathf.Sqrt(a * b);
+            lod = Mesh(shape, lodStep);
         }
         // Still too many: fall back to the coarse end, then refine until the sheet is closed.
         if (lod.Triangles > target * 1.05f)
         {
             // If the band was never reached, the coarsest bracket end is used. It can still be
             // above the target.
-            lodFixed = b;
-            lod = Mesh(shape, lodFixed);
+            lodStep = b;
+            lod = Mesh(shape, lodStep);
         }
         // Coarse grids can leave open edges, so the step is shrunk 5% at a time, up to twelve
         // times, until the sheet closes. This can push the count back over the target.
         for (var tries = 0; lod.OpenEdges() > 0 && tries < 12; tries++)
         {
-            lodFixed *= 0.95f;
-            lod = Mesh(shape, lodFixed);
+            lodStep *= 0.95f;
+            lod = Mesh(shape, lodStep);
         }
         // Without recording, the LOD only draws rims that fitted the full mesh, so both meshes
         // agree with the Accent grouping.
@@ -251,7 +251,7 @@ public static class NestGenerator
         result.LodTriangles = AddParts(result.Lod, lod.Split(shape), lodRimData);
         result.LodOpenEdges = lod.OpenEdges();
         if (result.LodOpenEdges > 0) Debug.LogWarning($"[BestiaryRedux] {stage.Name} LOD1: {result.LodOpenEdges} open edges");
-        result.LodStep = lodFixed;
+        result.LodStep = lodStep;
         // The LOD meshes moved GridStep, so it is set back to the chosen step for anything that
         // reads it later.
         shape.GridStep = step;
@@ -289,7 +289,7 @@ public static class NestGenerator
 
     // The loose piece or clod meshed on its own within its budget, moved so its origin sits at the
     // middle of its base.
-    static void MeshChunk(Shape shape, Result g)
+    static void MeshChunk(Shape shape, Result result)
     {
         shape.OnlyChunk = true;
         // OnlyChunk switches Field to the chunk alone. The finally block restores it even if
@@ -322,9 +322,9 @@ public static class NestGenerator
             // chunk rests on y = 0.
             var origin = new Vector3((min.x + max.x) * 0.5f, min.y, (min.z + max.z) * 0.5f);
             for (var i = 0; i < data.Vertices.Length; i++) data.Vertices[i] -= origin;
-            g.Chunk = data;
-            g.ChunkAt = origin;
-            g.ChunkSize = max - min;
+            result.Chunk = data;
+            result.ChunkAt = origin;
+            result.ChunkSize = max - min;
         }
         finally
         {
@@ -561,13 +561,13 @@ public static class NestGenerator
                 var dir = (B - A);
                 // When the sleeve is nearly vertical, the cross with up would vanish, so world
                 // right is used instead.
-                var up = Mathf.Abs(Vector3.Dot(dir.normalized, Vector3.up)) > 0.9f
+                var side = Mathf.Abs(Vector3.Dot(dir.normalized, Vector3.up)) > 0.9f
                     ? Vector3.right : Vector3.Cross(Vector3.up, dir).normalized;
-                var third = Vector3.Cross(dir, up).normalized;
+                var third = Vector3.Cross(dir, side).normalized;
                 c = (A + B) * 0.5f;
                 x = dir * 0.5f + dir.normalized * Radius * 0.6f;
                 y = third * Radius * 0.8f;
-                z = up * Radius * 0.8f;
+                z = side * Radius * 0.8f;
             }
             else
             {

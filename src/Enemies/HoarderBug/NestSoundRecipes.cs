@@ -213,10 +213,9 @@ public static class NestSoundRecipes
         if (c.Screeches.Count > 0)
         {
             var screech = c.Screeches[0];
-            var glare = screech;
             // A wrap of -1 means no wrapping: anything past the end of the buffer is dropped.
             Add(voice, -1, screech, rate, WarningRise, 1f, 1f);
-            Add(voice, -1, glare, rate, WarningRise + 0.3f, 0.9f, 0.8f);
+            Add(voice, -1, screech, rate, WarningRise + 0.3f, 0.9f, 0.8f);
         }
         if (c.Cry != null) Add(voice, -1, c.Cry, rate, WarningRise + 0.15f, 1f, 0.75f);
 

@@ -74,11 +74,11 @@ public sealed class NestStorage<TItem, TBug> where TItem : class where TBug : cl
     {
         // Taken from Items, so destroyed ones are not returned; the clears below drop those as
         // well.
-        var out_ = Items.ToList();
-        foreach (var item in out_) Take(item);
+        var taken = Items.ToList();
+        foreach (var item in taken) Take(item);
         stored.Clear();
         flagged.Clear();
-        return out_;
+        return taken;
     }
 
     public void Refuse(TItem item) => world.Refuse(item);

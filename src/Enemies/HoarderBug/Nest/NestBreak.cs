@@ -24,7 +24,7 @@ internal static class NestBreak
 
         // The stage is clamped to 1..5 so a stage of 0 or past the last one still finds a shape;
         // with no shape made, a 1.2 m box whose centre sits 0.6 m up is used.
-        Bounds bounds = nest.Made((NestStage)Mathf.Clamp(nest.Growth.Stage, 1, 5)) is { } decay ? decay.Above : new Bounds(Vector3.up * .6f, Vector3.one * 1.2f);
+        Bounds bounds = nest.Made((NestStage)Mathf.Clamp(nest.Growth.Stage, 1, 5)) is { } shape ? shape.Above : new Bounds(Vector3.up * .6f, Vector3.one * 1.2f);
         NestBreakFx.Play(nest.Pivot, nest.Rotation, bounds, used, nest.Seed, StartOfRound.Instance.collidersAndRoomMaskAndDefault);
         Log.Debug($"Nest: break burst ({(used.Dust != null ? "dust and " : "")}clods) over {bounds.size.x:0.0} × {bounds.size.y:0.0} × {bounds.size.z:0.0} m");
     }

@@ -99,8 +99,8 @@ internal static class NestChunks
         // Netcode matches spawned objects across peers by this hash, and a prefab made at runtime
         // has none; hashing the key gives the same value on every player with the mod, and a field
         // that can't be found leaves the hash as it is.
-        var hash = net.GetType().GetField("GlobalObjectIdHash", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        hash?.SetValue(net, StableHash($"{key}"));
+        var hashField = net.GetType().GetField("GlobalObjectIdHash", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        hashField?.SetValue(net, StableHash($"{key}"));
 
         var grab = prefab.AddComponent<PhysicsProp>();
         grab.itemProperties = item;
@@ -111,7 +111,7 @@ internal static class NestChunks
         prefab.AddComponent<NestChunkTag>();
 
         // A scan node on a child with a trigger collider, like every other scrap's.
-        var scan = new GameObject("ScanNode") { layer = 22 };
+        var scan = new GameObject("ScanNode") { layer = NestModel.ScanLayer };
         scan.transform.SetParent(prefab.transform, false);
         scan.transform.localPosition = Vector3.up * 0.2f;
         var node = scan.AddComponent<BoxCollider>();
@@ -292,8 +292,8 @@ internal static class NestChunks
         var hi = SharedSettings.Get(HoarderBugConfig.NestChunkValueMax[stage - 1]);
         // The seed mixes the nest's seed with the time in milliseconds, so two chunks from the
         // same nest roll different values.
-        var logValue = NestChunkValue.Roll(lo, hi, new(nest.Seed ^ (int)(Time.realtimeSinceStartup * 1000)));
-        var data = NestChunkData.From(broken.Chunk, stage, logValue);
+        var value = NestChunkValue.Roll(lo, hi, new(nest.Seed ^ (int)(Time.realtimeSinceStartup * 1000)));
+        var data = NestChunkData.From(broken.Chunk, stage, value);
         var count = data.Triangles.Length / 3;
         var hash = data.Hash;
         var prefabItem = data.TwoHanded ? large : small;
@@ -316,8 +316,8 @@ internal static class NestChunks
         if (store == null) Log.Warning("Nest chunk: no save container (DawnLib); this chunk's shape won't be saved");
         obj.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
         // SetScrapValue runs after Spawn, once the network object exists.
-        obj.GetComponent<GrabbableObject>().SetScrapValue(logValue);
-        Log.Debug($"Nest: a nest chunk #{tag.Id} fell off ({(data.TwoHanded ? "large, two-handed" : "one-handed")}, worth {logValue}, {count} triangles, hash {hash:x8})");
+        obj.GetComponent<GrabbableObject>().SetScrapValue(value);
+        Log.Debug($"Nest: a nest chunk #{tag.Id} fell off ({(data.TwoHanded ? "large, two-handed" : "one-handed")}, worth {value}, {count} triangles, hash {hash:x8})");
         return true;
     }
 

@@ -269,33 +269,33 @@ internal class NestModule : Module
             Clear("in orbit");
             return;
         }
-        var taken = BugNest.Current;
-        taken?.Tick();
+        var nest = BugNest.Current;
+        nest?.Tick();
         if (NetChannel.IsHost)
             TickPreform();
         // Every peer empties Ejected each tick, but only the host releases those items to
         // everyone. Null entries are skipped.
-        if (taken is not null && taken.Ejected.Count > 0)
+        if (nest is not null && nest.Ejected.Count > 0)
         {
             if (NetChannel.IsHost)
-                NestBodies.ReleaseEverywhere(taken,
-                    taken.Ejected.Where(i => i != null).ToList());
-            taken.Ejected.Clear();
+                NestBodies.ReleaseEverywhere(nest,
+                    nest.Ejected.Where(i => i != null).ToList());
+            nest.Ejected.Clear();
         }
 
         // Any damage starts the broken model early, so it is ready when the nest breaks.
-        if (taken is not null && !taken.Growth.Broken && taken.Growth.Stage > 0 &&
-            taken.Growth.Health < taken.Growth.MaxHealth)
+        if (nest is not null && !nest.Growth.Broken && nest.Growth.Stage > 0 &&
+            nest.Growth.Health < nest.Growth.MaxHealth)
             // a damaged nest gets its broken model made ahead of the break
-            taken.Made(NestStage.Broken);
+            nest.Made(NestStage.Broken);
 
         if (!NetChannel.IsHost)
             return;
         // the next stage's model is made ahead of the grow
-        if (taken is not null && taken.Growth.ReadyToGrow)
-            taken.Made((NestStage)(taken.Growth.Stage + 1));
+        if (nest is not null && nest.Growth.ReadyToGrow)
+            nest.Made((NestStage)(nest.Growth.Stage + 1));
         var now = Time.time;
-        if (taken is null)
+        if (nest is null)
         {
             // With no nest, placement is tried once a second. TryPlace may push the next try 20 s
             // out.
@@ -308,17 +308,17 @@ internal class NestModule : Module
         }
 
         // the settings are the host's; clients get them with the state
-        taken.Growth.SpeedPercent = HoarderBugConfig.NestGrowthSpeed.Value;
+        nest.Growth.SpeedPercent = HoarderBugConfig.NestGrowthSpeed.Value;
         var storePerStage = HoarderBugConfig.NestStorePerStage.Value;
-        if (taken.Growth.StorePerStage != storePerStage)
+        if (nest.Growth.StorePerStage != storePerStage)
         {
-            taken.Growth.StorePerStage = storePerStage;
+            nest.Growth.StorePerStage = storePerStage;
             SendState();
         }
         var setHealth = HoarderBugConfig.NestHealth.Value;
-        if (taken.Growth.BaseHealth != setHealth)
+        if (nest.Growth.BaseHealth != setHealth)
         {
-            taken.Growth.SetBaseHealth(setHealth);
+            nest.Growth.SetBaseHealth(setHealth);
             SendState();
         }
 
@@ -329,20 +329,20 @@ internal class NestModule : Module
             // the hit that didn't break it, now that the warning's been played
             outAt = -1f;
             var id = outFor;
-            AllOut(taken, "hit");
+            AllOut(nest, "hit");
             SendState();
-            Defend(taken, id, true);
+            Defend(nest, id, true);
             SendAll(DefendMessage, (ref FastBufferWriter w) => { w.WriteValueSafe(id); w.WriteValueSafe(true); });
         }
-        if (taken.Growth.Broken)
+        if (nest.Growth.Broken)
         {
             // a broken nest from a high enough stage drops its chunk once
-            if (!taken.ChunkDropped && taken.Growth.Stage >= SharedSettings.Get<int>(
+            if (!nest.ChunkDropped && nest.Growth.Stage >= SharedSettings.Get<int>(
                     HoarderBugConfig.NestChunkMinStage))
             {
-                var broken = taken.Made(NestStage.Broken);
+                var broken = nest.Made(NestStage.Broken);
                 if (broken is not null)
-                    taken.ChunkDropped = NestChunks.Drop(taken, broken, taken.Growth.Stage) ||
+                    nest.ChunkDropped = NestChunks.Drop(nest, broken, nest.Growth.Stage) ||
                         broken.Chunk is null;
             }
             // A broken nest does no inside, assign, count or grow work.
@@ -354,24 +354,24 @@ internal class NestModule : Module
         if (now >= nextInside)
         {
             nextInside = now + 1f;
-            TickInside(taken, now);
+            TickInside(nest, now);
         }
         if (now >= nextLook)
         {
             nextLook = now + 1f;
-            AssignBugs(taken);
+            AssignBugs(nest);
         }
         if (!ClientsReady())
             return;
         if (now >= nextBugs)
         {
             nextBugs = now + 5f;
-            CountBugs(taken);
+            CountBugs(nest);
         }
         if (now >= nextGrow)
         {
             nextGrow = now + 3f;
-            TryGrow(taken, now, false);
+            TryGrow(nest, now, false);
         }
     }
 
@@ -395,8 +395,8 @@ internal class NestModule : Module
         var pivot = NestPlacement.Anchor(spot.Value);
         // Random.Range with ints excludes the maximum, so the seed lies from 1 to int.MaxValue -
         // 1.
-        var shape = Random.Range(1, int.MaxValue);
-        var nest = new BugNest(pivot, Random.Range(0f, 360f), Vector3.zero, shape,
+        var seed = Random.Range(1, int.MaxValue);
+        var nest = new BugNest(pivot, Random.Range(0f, 360f), Vector3.zero, seed,
             HoarderBugConfig.NestShapeVariation.Value / 100f);
         // The constructor gets a zero bug spot, and the real one is set here.
         nest.BugSpot = NestSite.Foot(pivot); // the door spot, before the first model
@@ -405,7 +405,7 @@ internal class NestModule : Module
         nest.Growth.StorePerStage = HoarderBugConfig.NestStorePerStage.Value;
         BugNest.Current = nest;
         Log.Debug($"Nest: placed at {pivot} ({note}, from {HoarderBugItemUse.BugName(bug)}), " +
-            $"turned {nest.Turn:0}°, seed {shape}, shape variation {nest.Variation * 100:0} %; " +
+            $"turned {nest.Turn:0}°, seed {seed}, shape variation {nest.Variation * 100:0} %; " +
             "stage 0 (no model yet)");
         // The state goes out before bugs are assigned, so clients know the nest before any bug's
         // nest position points at it.
@@ -578,17 +578,17 @@ internal class NestModule : Module
         // taken in oldest first, up to the free room. The rest go to the pile.
         var (inNest, atDoor) = Lying(nest, oldSpot, next);
         // what can't be stored is always carried out into the pile after a grow
-        var bodies = inNest.Concat(atDoor).Where(item => !nest.Storable(item)).ToList();
+        var unstorable = inNest.Concat(atDoor).Where(item => !nest.Storable(item)).ToList();
         var swallowed = new List<GrabbableObject>();
         var pile = new List<GrabbableObject>();
         NestGrowth.Swallow(NestGrowth.Room(nest.Growth.Capacity, nest.Filling),
-            Oldest(nest, inNest.Except(bodies)), Oldest(nest, atDoor.Except(bodies)),
+            Oldest(nest, inNest.Except(unstorable)), Oldest(nest, atDoor.Except(unstorable)),
             swallowed, pile);
         foreach (var item in swallowed)
             StoreEverywhere(nest, item, "it grew over it");
         // what the new stage can't hold goes out onto the pile
-        if (bodies.Count > 0)
-            NestBodies.ReleaseEverywhere(nest, bodies);
+        if (unstorable.Count > 0)
+            NestBodies.ReleaseEverywhere(nest, unstorable);
         if (pile.Count > 0)
         {
             NestBodies.ReleaseEverywhere(nest, pile, nest.PileSpots(pile.Count));
@@ -847,7 +847,7 @@ internal class NestModule : Module
         return (inNest, atDoor);
     }
 
-    internal static bool LocalHit(PlayerControllerB player) => SendHit(player, 0, 0f);
+    internal static bool LocalHit(PlayerControllerB player) => SendHit(player, Melee, 0f);
 
     private static bool SendHit(PlayerControllerB player, byte weapon, float distance)
     {
@@ -915,7 +915,7 @@ internal class NestModule : Module
                     QueryTriggerInteraction.Ignore) &&
                 hit.collider.transform.root.name.StartsWith("BestiaryRedux Nest_") == false)
                 return;
-            SendHit(holder, 1, distance);
+            SendHit(holder, Shotgun, distance);
         });
     }
 
@@ -930,13 +930,13 @@ internal class NestModule : Module
         var range = (player.transform.position - nest.Pivot).magnitude;
         // The host checks range itself: the nest's reach plus 30 m for a shot or 3 m for a melee
         // hit.
-        if (range > NestVisual.Reach(nest.Shown) + (weapon == 1 ? ShotRange : HitReach))
+        if (range > NestVisual.Reach(nest.Shown) + (weapon == Shotgun ? ShotRange : HitReach))
         {
             Log.Debug($"Nest: hit from {player.playerUsername} ignored (too far: {range:0.0} m)");
             return;
         }
         // A reported shot counts only if the host sees a shotgun in that player's hand.
-        if (weapon == 1 && player.currentlyHeldObjectServer is not ShotgunItem)
+        if (weapon == Shotgun && player.currentlyHeldObjectServer is not ShotgunItem)
         {
             Log.Debug($"Nest: shot from {player.playerUsername} ignored (no shotgun in hand)");
             return;
@@ -950,12 +950,12 @@ internal class NestModule : Module
 
         // A shot within 15 m does the configured damage. A farther shot, or any melee hit, does 1.
         // A configured damage of 0 or less makes close shots do nothing.
-        var damage = weapon == 1
+        var damage = weapon == Shotgun
             ? (distance <= ShotFullRange ? HoarderBugConfig.NestShotgunDamage.Value : 1)
             : 1;
         if (damage <= 0)
             return;
-        var what = weapon == 1
+        var what = weapon == Shotgun
             ? $"shot by {player.playerUsername} from {distance:0.0} m"
             : $"hit by {player.playerUsername}";
         // False here means the nest held. Every such hit makes its bugs angry and come out to
@@ -1378,8 +1378,8 @@ internal class NestModule : Module
         }
 
         var pivot = NestPlacement.Anchor(spot.Value);
-        var shape = Random.Range(1, int.MaxValue);
-        var nest = new BugNest(pivot, Random.Range(0f, 360f), Vector3.zero, shape,
+        var seed = Random.Range(1, int.MaxValue);
+        var nest = new BugNest(pivot, Random.Range(0f, 360f), Vector3.zero, seed,
             HoarderBugConfig.NestShapeVariation.Value / 100f);
         nest.BugSpot = NestSite.Foot(pivot);
         nest.Growth.SpeedPercent = HoarderBugConfig.NestGrowthSpeed.Value;
@@ -1394,7 +1394,7 @@ internal class NestModule : Module
         preformSince = Time.time;
         Log.Debug($"Nest: a pre-formed nest{""}: stage {preformWanted} rolled " +
             $"({HoarderBugConfig.PreformedMinStage.Value}-{HoarderBugConfig.PreformedMaxStage.Value}), " +
-            $"at {pivot} ({note}), seed {shape}; its models are being made");
+            $"at {pivot} ({note}), seed {seed}; its models are being made");
     }
 
     /// <summary>
@@ -1408,7 +1408,7 @@ internal class NestModule : Module
         var entrance = Object.FindObjectsOfType<EntranceTeleport>()
             .FirstOrDefault(e => e.entranceId == 0 && !e.isEntranceToBuilding);
         Vector3? door = entrance != null ? entrance.transform.position : null;
-        var level = round.insideAINodes ?? new GameObject[0];
+        var insideNodes = round.insideAINodes ?? new GameObject[0];
         // in random order, the vents within 40 m of the main entrance last
         foreach (var vent in (round.allEnemyVents ?? new EnemyVent[0])
             .Where(v => v != null && v.floorNode != null)
@@ -1418,7 +1418,7 @@ internal class NestModule : Module
             .ToList())
         {
             // The nest spot is searched from the inside AI node nearest the vent's floor node.
-            var node = level.Where(n => n != null)
+            var node = insideNodes.Where(n => n != null)
                 .OrderBy(n => (n.transform.position - vent.floorNode.position).sqrMagnitude)
                 .FirstOrDefault();
             if (node == null)

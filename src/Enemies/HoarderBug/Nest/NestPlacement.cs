@@ -111,14 +111,14 @@ namespace BestiaryRedux.Enemies.HoarderBug.Nest
             // The floor is the middle of the reads near that level; reads more than GapDepth below it are gaps.
             var levels = rayLevels.Where(h => h >= level - GapDepth && h <= level + 0.3f).OrderBy(h => h).ToList();
             // Index Count / 2 is the upper median; with 4 reads it is the third lowest.
-            float lowest = levels.Count > 0 ? levels[levels.Count / 2] : level;
+            float floor = levels.Count > 0 ? levels[levels.Count / 2] : level;
             // Counted for the diagnostic only.
             int through = rayLevels.Count(h => h < level - GapDepth);
             // probeHit.hit matches hasNavmesh, so the label names the source that set the level.
-            Log.Debug($"Nest: floor at y {lowest:0.00} (level {level:0.00} from the {(probeHit.hit ? "navmesh" : "rays")}; {levels.Count} of 9 rays on it, {through} through gaps ignored)");
+            Log.Debug($"Nest: floor at y {floor:0.00} (level {level:0.00} from the {(probeHit.hit ? "navmesh" : "rays")}; {levels.Count} of 9 rays on it, {through} through gaps ignored)");
             // Only y changes; x and z stay at the recorded spot, sunk by Sink so the base sits
             // into the floor.
-            return new Vector3(near.x, lowest - Sink, near.z);
+            return new Vector3(near.x, floor - Sink, near.z);
         }
 
         /// <summary>

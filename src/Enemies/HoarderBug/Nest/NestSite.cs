@@ -91,11 +91,11 @@ namespace BestiaryRedux.Enemies.HoarderBug.Nest
             for (int i = 0; i < 16; i++)
             {
                 float angle = i * Mathf.PI * 2f / 16f;
-                Vector3 inside = new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle));
+                Vector3 outward = new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle));
 
                 // Samples 0.6 m past the reach plus slack, then rejects any snap that fell back
                 // inside reach + 0.2.
-                if (!NavMesh.SamplePosition(pivot + inside * (reach + FootGap), out NavMeshHit spot, 0.8f, NavMesh.AllAreas)) continue;
+                if (!NavMesh.SamplePosition(pivot + outward * (reach + FootGap), out NavMeshHit spot, 0.8f, NavMesh.AllAreas)) continue;
                 Vector3 off = spot.position - pivot;
                 // A larger height limit here than in Find, 1.2 m from the pivot rather than from
                 // the old spot.

@@ -171,7 +171,7 @@ internal static class NestSounds
         foreach (var clip in Resources.FindObjectsOfTypeAll<AudioClip>())
             if (clip != null && !loaded.ContainsKey(clip.name)) loaded[clip.name] = clip;
         NestSoundRecipes.Source Of(string name) => loaded.TryGetValue(name, out var c) ? Read(c) : null;
-        var c0 = new NestSoundRecipes.BreakClips
+        var parts = new NestSoundRecipes.BreakClips
         {
             HitDirt = Of("HitDirt"), HiveDrop = Of("BeeHiveDrop"),
             CrackEgg = Of("CrackEgg"), BreakWeb = Of("BreakWeb"),
@@ -181,11 +181,11 @@ internal static class NestSounds
         for (int i = 1; i <= 5; i++)
         {
             var s = Of("RockCrumble" + i);
-            if (s != null) c0.Crumbles.Add(s);
+            if (s != null) parts.Crumbles.Add(s);
         }
         var screech = Of("AngryScreech");
-        if (screech != null) c0.Screeches.Add(screech);
-        return c0;
+        if (screech != null) parts.Screeches.Add(screech);
+        return parts;
     }
 
     private static void Loop(AudioSource s, AudioClip clip, float volume)
@@ -320,19 +320,19 @@ internal static class NestSounds
         // when none of those could be read.
         foreach (var c in bug.chitterSFX ?? new AudioClip[0])
         {
-            var c1 = Read(c);
-            if (c1 != null) clips.Chitters.Add(c1);
+            var chitter = Read(c);
+            if (chitter != null) clips.Chitters.Add(chitter);
         }
         if (clips.Chitters.Count == 0)
             foreach (var name in new[] { "Chitter1", "Chitter2", "Chitter3" })
             {
-                var c2 = Read(Search(name));
-                if (c2 != null) clips.Chitters.Add(c2);
+                var chitter = Read(Search(name));
+                if (chitter != null) clips.Chitters.Add(chitter);
             }
         foreach (var name in new[] { "BugWalk1", "BugWalk2" })
         {
-            var c3 = Read(Search(name));
-            if (c3 != null) clips.Walks.Add(c3);
+            var walk = Read(Search(name));
+            if (walk != null) clips.Walks.Add(walk);
         }
         var screech = bug.angryScreechSFX?.FirstOrDefault(x => x != null);
         var s = Read(screech) ?? Read(Search("AngryScreech"));

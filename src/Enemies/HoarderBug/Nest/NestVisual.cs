@@ -39,7 +39,7 @@ internal static class NestVisual
         ["Inside"] = (ClayAlbedo, 1f),
     };
 
-    #region The story's own material
+    #region Clay material
 
     /// <summary>
     /// A copy of a vanilla HDRP/Lit material that has a colour map, a normal map and a mask map, with the
@@ -134,8 +134,8 @@ internal static class NestVisual
         if (claySearched) return clayTemplate;
         claySearched = true;
 
-        var any = new[] { "_NORMALMAP", "_NORMALMAP_TANGENT_SPACE", "_MASKMAP" };
-        var not = new[] { "_DETAIL_MAP", "_HEIGHTMAP", "_EMISSIVE_COLOR_MAP", "_BENTNORMALMAP", "_MAPPING_PLANAR", "_MAPPING_TRIPLANAR", "_PIXEL_DISPLACEMENT", "_VERTEX_DISPLACEMENT", "_TANGENTMAP", "_ANISOTROPYMAP", "_SUBSURFACE_MASK_MAP", "_THICKNESSMAP", "_IRIDESCENCE_THICKNESSMAP", "_SPECULARCOLORMAP" };
+        var required = new[] { "_NORMALMAP", "_NORMALMAP_TANGENT_SPACE", "_MASKMAP" };
+        var excluded = new[] { "_DETAIL_MAP", "_HEIGHTMAP", "_EMISSIVE_COLOR_MAP", "_BENTNORMALMAP", "_MAPPING_PLANAR", "_MAPPING_TRIPLANAR", "_PIXEL_DISPLACEMENT", "_VERTEX_DISPLACEMENT", "_TANGENTMAP", "_ANISOTROPYMAP", "_SUBSURFACE_MASK_MAP", "_THICKNESSMAP", "_IRIDESCENCE_THICKNESSMAP", "_SPECULARCOLORMAP" };
 
         // Ordinal by name, so the pick is the same every time.
         var materials = Resources.FindObjectsOfTypeAll<Material>().OrderBy(c => c != null ? c.name : "", System.StringComparer.Ordinal);
@@ -152,10 +152,10 @@ internal static class NestVisual
             if (m.HasProperty("_MaterialID") && m.GetFloat("_MaterialID") != 1f) continue;   // Standard.
             if (m.HasProperty("_UVBase") && m.GetFloat("_UVBase") != 0f) continue;           // Maps on UV0.
             // All three keywords must be on; one normal-map keyword alone isn't enough.
-            if (!any.All(m.IsKeywordEnabled)) continue;                                      // Normal and mask map.
+            if (!required.All(m.IsKeywordEnabled)) continue;                                      // Normal and mask map.
             // Any extra map would still apply to the copy, since only the colour, normal and mask
             // maps are replaced.
-            if (not.Any(m.IsKeywordEnabled)) continue;                                       // None of the maps the nest doesn't get.
+            if (excluded.Any(m.IsKeywordEnabled)) continue;                                       // None of the maps the nest doesn't get.
 
             clayTemplate = m;
             Core.Log.Debug("Nest: the clay surface goes on a copy of \"" + m.name + "\"");
@@ -182,13 +182,13 @@ internal static class NestVisual
         return materials[part] = made;
     }
 
-#region The story's material
+#region Plain material
 
     private static Material? PlainMaterial(string part)
     {
-        var shader = Enemies.Leviathan.LeviathanDirt.LitTemplate();
-        if (shader == null) { Core.Log.Warning("Nest: no opaque vanilla HDRP Lit material is loaded; the nest is drawn without its colours"); return null; }
-        var m = Enemies.Leviathan.LeviathanDirt.Clod(shader, "nest " + part);
+        var template = Enemies.Leviathan.LeviathanDirt.LitTemplate();
+        if (template == null) { Core.Log.Warning("Nest: no opaque vanilla HDRP Lit material is loaded; the nest is drawn without its colours"); return null; }
+        var m = Enemies.Leviathan.LeviathanDirt.Clod(template, "nest " + part);
         m.name = "BestiaryRedux Nest " + part;
         m.SetColor("_BaseColor", NestLook.Plain(part));
         return m;
@@ -241,8 +241,7 @@ internal static class NestVisual
         if (col == null) return 1f;
         // Centre offset plus half the longer side: a centre at (3, 4) and size 2 by 6 give 5 + 3 =
         // 8. This reaches farther than the farthest corner when the box is longer than it is wide.
-        var extent = new Vector2(col.center.x, col.center.z).magnitude + Mathf.Max(col.size.x, col.size.z) * 0.5f;
-        return extent;
+        return new Vector2(col.center.x, col.center.z).magnitude + Mathf.Max(col.size.x, col.size.z) * 0.5f;
     }
 
     /// <summary>
