@@ -267,7 +267,7 @@ internal static class LeviathanAdapters
         /// Throws if called before the round exists. Callers should check Ready first.
         /// </summary>
         public System.Collections.Generic.IEnumerable<ILeviathanPlayer> Players =>
-            StartOfRound.Instance.allPlayerScripts.Where(p => p != null).Select(p => (ILeviathanPlayer)ModPlayer.Of(p));
+            StartOfRound.Instance.allPlayerScripts.Where(p => p != null).Select(p => ModPlayer.Of(p));
         public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
 
         public void Tip(string header, string text) => HUDManager.Instance?.DisplayTip(header, text, false, false, "LC_Tip1");
@@ -380,9 +380,7 @@ internal static class LeviathanAdapters
                 LeviathanConfig.QuicksandLifeMax,
             })
             {
-                // Copied into a loop-local variable so each lambda captures its own setting.
-                BestiaryRedux.Core.ConfigLayout.Setting<float> x = s;
-                table[x.Definition.Key] = (() => SharedSettings.Get(x), v => x.Set(v));
+                table[s.Definition.Key] = (() => SharedSettings.Get(s), v => s.Set(v));
             }
             {
                 BestiaryRedux.Core.ConfigLayout.Setting<int> chance = LeviathanConfig.RandomTargetChance;

@@ -12,7 +12,7 @@ internal static class LeviathanAttack
     private const float HoldOff = 10f;
     private const float LaunchStep = 15f;
     private const float HighAbove = 8f;
-    private const float CatchAbove = 0.5f;
+    private const float CrestTolerance = 0.5f;
     internal const string Dips = "joined to its heading, the head would go back under the ground before the crest";
     internal const string TargetOn = "the target stands on";
     private const float ChargeReach = 0.6f;
@@ -72,9 +72,9 @@ internal static class LeviathanAttack
     /// more the deeper it starts and the flatter its exit angle.</summary>
     internal static float LeapAhead(float depth)
     {
-        var speed = LeviathanTuning.LeapExit.Current;
+        var exitAhead = LeviathanTuning.LeapExit.Current;
         // Starting at most 1 m deep needs no extra ground beyond the exit setting.
-        if (depth <= 1f) return speed;
+        if (depth <= 1f) return exitAhead;
         var angle = Mathf.Clamp(LeviathanTuning.LeapExitAngle.Current, 30f, 90f) * Mathf.Deg2Rad;
         // The climb turns on a circle of this size, at least 25 m across and at least 1.25 times
         // the minimum attack turn.
@@ -83,7 +83,7 @@ internal static class LeviathanAttack
         // turn's own rise (crest·(1 − cos)), climbed at the exit angle. At 30° with crest 25 and
         // depth 10: 12.5 + 6.65 / 0.577 ≈ 24 m. The tan floor keeps the division finite.
         var toReach = crest * Mathf.Sin(angle) + Mathf.Max(0f, depth - crest * (1f - Mathf.Cos(angle))) / Mathf.Max(0.05f, Mathf.Tan(angle));
-        return Mathf.Max(speed, toReach);
+        return Mathf.Max(exitAhead, toReach);
     }
 
     /// <summary>Whether the head is at the ground (less than a quarter radius under it), with the ground height.</summary>
@@ -158,18 +158,18 @@ internal static class LeviathanAttack
     {
         var crest = pts.Last;
         // Entry steepness, floored at 0.26 so the arm lengths below stay bounded for flat entries.
-        var speed = Mathf.Max(0.26f, Mathf.Sin(a2));
+        var steepness = Mathf.Max(0.26f, Mathf.Sin(a2));
         var cap = crest + dir * 40f;
         // How far the crest sits above the recovery depth 40 m ahead, at least 10 m. If that point
         // is off the map, the crest's own height stands in for the ground.
         var upArm = Mathf.Max(HoldOff, crest.y - ((LeviathanPath.GroundAt(cap, out var capG) ? capG : crest.y) - after));
         // Horizontal reach of the dive, at least 40 m, longer for a high crest or a flat entry.
-        var land = Mathf.Max(40f, 1.3f * upArm * Mathf.Cos(a2) / speed + 25f);
+        var land = Mathf.Max(40f, 1.3f * upArm * Mathf.Cos(a2) / steepness + 25f);
 
         var depthCap = crest + dir * land;
         depthCap.y = (LeviathanPath.GroundAt(depthCap, out var depthCapG) ? depthCapG : crest.y - upArm) - after;
 
-        var b = crest + tangent * (0.55f * (crest.y - depthCap.y) / speed);
+        var b = crest + tangent * (0.55f * (crest.y - depthCap.y) / steepness);
         var f = depthCap - dir * (0.4f * land);
         // Stays -1 until a dive point is more than `under` below the ground. If that never
         // happens, the whole path length is returned instead.
@@ -239,14 +239,14 @@ internal static class LeviathanAttack
         var (minD, maxD) = Range(AttackKind.Leap);
         var slack = LeviathanTuning.LeapSlack.Current;
         var dir = FlatDir(start, target);
-        var head = AtSurface(start, r, out var groundH);
+        var fromHead = AtSurface(start, r, out var groundH);
         var exitAt = start + dir * LeviathanTuning.LeapExit.Current;
         // How far the start lies above the point half a radius under the exit ground, as a signed
         // offset. A start below that point gives a negative value, which LeapAhead treats as
         // shallow.
         var depthExit = (LeviathanPath.GroundAt(exitAt, out var exitG) ? exitG : start.y) - 0.5f * r - start.y;
         // A worm already at the surface throws from its head and needs no run-up.
-        var ahead = head ? 0f : LeapAhead(depthExit);
+        var ahead = fromHead ? 0f : LeapAhead(depthExit);
         var d0 = Flat(start, target);
         var d1 = d0 - ahead;
         // The slack widens the Leap range on both sides for this test only.
@@ -262,7 +262,7 @@ internal static class LeviathanAttack
         var lengths = new List<float> { d1 };
         // Shorter break-outs, every 15 m down to the widened minimum, are tried only when not
         // throwing from the head. With d1 = 70, min 40 and slack 5, the lengths are 70, 55 and 40.
-        if (!head)
+        if (!fromHead)
             for (var ln = d1 - LaunchStep; ln >= minD - slack; ln -= LaunchStep)
                 lengths.Add(ln);
         foreach (var d in lengths)
@@ -274,17 +274,17 @@ internal static class LeviathanAttack
             if (!LeviathanPath.GroundAt(exit, out var g)) { misses.Add("its exit is off the map"); continue; }
 
             exit.y = g;
-            var miss = Spot(exit, worm, "the exit point") ?? LeviathanSurfaces.AttackOut(head ? start : exit, "its break-out", 300f);
+            var miss = Spot(exit, worm, "the exit point") ?? LeviathanSurfaces.AttackOut(fromHead ? start : exit, "its break-out", 300f);
             if (miss != null) { misses.Add($"{d:0} m: {miss}"); continue; }
 
             // Under the ground the arc starts half a radius below the exit; from the head it
             // starts at the head itself.
-            var p0 = head ? start : new Vector3(exit.x, g - 0.5f * r, exit.z);
+            var p0 = fromHead ? start : new Vector3(exit.x, g - 0.5f * r, exit.z);
             Found<LeapArc> found = new();
             foreach (var step in LeapArcs(p0, exit, dir, d, target, worm, misses, found)) yield return step;
             if (found.Value is { } arc)
             {
-                foreach (var step in LeapPlan(job, exit, p0, dir, runUp, d, depthExit, head, groundH, arc)) yield return step;
+                foreach (var step in LeapPlan(job, exit, p0, dir, runUp, d, depthExit, fromHead, groundH, arc)) yield return step;
                 // LeapPlan can still refuse, for example when the path dips before the crest. Its
                 // reason is then recorded and the next, shorter length is tried.
                 if (job.Result != null) yield break;
@@ -364,8 +364,8 @@ internal static class LeviathanAttack
             // weight 1.5, the landing is 90 m past the target.
             for (var i = 0; i < 4; i++)
             {
-                var centre = d1 * Mathf.Max(HoldOff, feet - landG) * weight / crest;
-                land = target + dir * centre;
+                var beyond = d1 * Mathf.Max(HoldOff, feet - landG) * weight / crest;
+                land = target + dir * beyond;
                 if (!LeviathanPath.GroundAt(land, out landG)) break;
             }
 
@@ -402,7 +402,7 @@ internal static class LeviathanAttack
             // Halving toward the lowest crest whose arc is still at feet height over the target,
             // at most 14 halvings or until within 0.5 m. An arc that cannot be built raises the
             // floor. The high end is kept, so the result errs toward clearing the target.
-            for (var n = 0; n < 14 && hi - lo > CatchAbove; n++)
+            for (var n = 0; n < 14 && hi - lo > CrestTolerance; n++)
             {
                 var mid = (lo + hi) / 2f;
                 var arc = EruptionArc(p0, dir, mid - p0.y, mid - landG, Flat(p0, land), 120, AttackKind.Leap,
@@ -518,7 +518,7 @@ internal static class LeviathanAttack
         var mask = LeviathanBrain.StructureMask;
         // With no structure layers set, there is nothing to check.
         if (mask == 0) return null;
-        var growth = 0.4f * r;
+        var probeRadius = 0.4f * r;
         for (var i = 0; i < arc.Count; i += 2)
         {
             var p = arc[i];
@@ -531,7 +531,7 @@ internal static class LeviathanAttack
             LeviathanCost.Rays++;
             // The buffer is shared by every call and holds 16 colliders; any further overlaps are
             // not seen.
-            var n = Physics.OverlapSphereNonAlloc(p, growth, overlap, mask, QueryTriggerInteraction.Ignore);
+            var n = Physics.OverlapSphereNonAlloc(p, probeRadius, overlap, mask, QueryTriggerInteraction.Ignore);
             for (var j = 0; j < n; j++)
             {
                 var c = overlap[j];
@@ -831,12 +831,12 @@ internal static class LeviathanAttack
 
             void Miss(string why) => misses[why] = misses.TryGetValue(why, out var count) ? count + 1 : 1;
 
-            for (var throwN = 0; throwN < 12; throwN++)
+            for (var dirIndex = 0; dirIndex < 12; dirIndex++)
             {
                 yield return false;
-                var angle = (azimuth + throwN) * 2f * Mathf.PI / 12f;
-                var ahead = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-                var landing = target + ahead * span;
+                var angle = (azimuth + dirIndex) * 2f * Mathf.PI / 12f;
+                var outDir = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
+                var landing = target + outDir * span;
                 var miss = Spot(landing, worm, "its landing") ?? LeviathanSurfaces.AttackOut(landing, "its landing", 300f);
                 if (miss != null || !LeviathanPath.GroundAt(landing, out var lGround))
                 {
@@ -846,7 +846,7 @@ internal static class LeviathanAttack
 
                 // The rise is measured from the eruption point, so it includes the 0.3 radius
                 // under the surface.
-                var arc = EruptionArc(top, ahead, fbTop + rise - top.y, fbTop + rise - lGround, span, 120, AttackKind.FromBelow,
+                var arc = EruptionArc(top, outDir, fbTop + rise - top.y, fbTop + rise - lGround, span, 120, AttackKind.FromBelow,
                     out var sTangent, out var sA1, out var sA2);
                 if (arc == null)
                 {
@@ -856,7 +856,7 @@ internal static class LeviathanAttack
 
                 yield return false;
                 var pts = approach.Copy();
-                var launch = ahead * Mathf.Cos(sA1) + Vector3.up * Mathf.Sin(sA1);
+                var launch = outDir * Mathf.Cos(sA1) + Vector3.up * Mathf.Sin(sA1);
                 // The control point 20 m back along the launch direction makes the path erupt at
                 // the exit angle.
                 pts.Curve(pts.Last + dir * LaunchStep, top - launch * BelowRise, top, 30);
@@ -865,14 +865,14 @@ internal static class LeviathanAttack
                 {
                     // The wait distance is cached per direction index and reused at the smaller
                     // sizes.
-                    if (!waits.TryGetValue(throwN, out var waitAt))
+                    if (!waits.TryGetValue(dirIndex, out var waitAt))
                     {
                         var toExit = new Found<LeviathanPath>();
                         foreach (var step in LeviathanPath.FromPointsSteps(pts.List, r, sE, toExit)) yield return step;
                         var joined = worm.Joined(toExit.Value, job.JoinAt.Value, true);
                         // The joined path 12 m before the eruption must come within 10 m of the
                         // target, or the worm could not be under the spot in time.
-                        waits[throwN] = waitAt = Flat(joined.At(joined.Map(sE - HoldBack)).Position, target);
+                        waits[dirIndex] = waitAt = Flat(joined.At(joined.Map(sE - HoldBack)).Position, target);
                     }
 
                     if (waitAt > HoldOff)
@@ -893,9 +893,9 @@ internal static class LeviathanAttack
                 if (fitOnly) { job.Succeed(Fits); yield break; }
 
                 foreach (var seg in arc) pts.Add(seg);
-                var sD = DiveIn(pts, ahead, sTangent, sA2, after, under, out var end);
+                var sD = DiveIn(pts, outDir, sTangent, sA2, after, under, out var end);
                 var recovery = new List<Vector3>();
-                Recovery(recovery, end, ahead, worm);
+                Recovery(recovery, end, outDir, worm);
                 foreach (var cp in recovery)
                     foreach (var step in pts.DeepSteps(cp, after, 0f)) yield return step;
 
@@ -987,7 +987,7 @@ internal static class LeviathanAttack
     {
         var start = job.Start; var target = job.Target; var worm = job.Worm; var fitOnly = job.FitOnly;
         var r = worm.Radius;
-        var past = LeviathanTuning.ChargeOn.Current;
+        var past = LeviathanTuning.ChargeRunPast.Current;
         var dir = FlatDir(start, target);
         var d = Flat(start, target);
         var spot = target + dir * past;

@@ -222,7 +222,7 @@ namespace BestiaryRedux.Enemies.Leviathan {
                     float spine = copy.Shown[i] ? height : height < copy.Back ? copy.Back : copy.Front;
                     PathPose pose = pathBehindHead(Behind(copy, spine));
                     Transform frame = copy.Frames[i];
-                    frame.SetPositionAndRotation(pose.Position + pose.Rotation * (Vector3)(copy.Shift[i] * thickness), pose.Rotation);
+                    frame.SetPositionAndRotation(pose.Position + pose.Rotation * (copy.Shift[i] * thickness), pose.Rotation);
                     // Hidden joints are scaled down to Collapsed rather than zero, which would
                     // give a degenerate matrix. Their vertices shrink into the frame and drop out
                     // of view.
@@ -261,11 +261,11 @@ namespace BestiaryRedux.Enemies.Leviathan {
         internal List<float> JoinsBehind() {
             List<float> behind = new List<float>();
             for (int join = 0; join + 1 < copies.Count; join++) {
-                float o = copies[join].Back * copies[join].Squash + copies[join].Offset;
+                float frontEnd = copies[join].Back * copies[join].Squash + copies[join].Offset;
                 float next = copies[join + 1].Front * copies[join + 1].Squash + copies[join + 1].Offset;
                 // Each join is reported at the midpoint between the two pieces' overlapping ends,
                 // measured behind the head.
-                behind.Add((rig.HeadFront - (o + next) * 0.5f) * rig.Scale);
+                behind.Add((rig.HeadFront - (frontEnd + next) * 0.5f) * rig.Scale);
             }
             return behind;
         }
@@ -280,22 +280,22 @@ namespace BestiaryRedux.Enemies.Leviathan {
                 (Vector2 fl, Vector2 fr) = profile.At((at - front.Offset) / front.Squash);
                 (Vector2 bl, Vector2 br) = profile.At((at - back.Offset) / back.Squash);
                 float blend = Mathf.SmoothStep(0f, 1f, alongTheChord);
-                Vector2 meshLeft = Vector2.Lerp(fl, bl, blend), meshRight = Vector2.Lerp(fr, br, blend);
+                Vector2 blendLeft = Vector2.Lerp(fl, bl, blend), blendRight = Vector2.Lerp(fr, br, blend);
                 // A small cubic bulge that is zero at both ends and at the middle of the overlap.
                 // It has opposite signs on the two pieces, so one is slightly wider than the other
                 // on each half and the seams do not fight for the same surface.
                 float crossing = Crossing * (1f - 2f * alongTheChord) * 4f * alongTheChord * (1f - alongTheChord) * (first ? 1f : -1f);
-                Vector2 meshCentre = (meshLeft + meshRight) * 0.5f, meshHalf = (meshRight - meshLeft) * (0.5f * (1f + crossing));
-                Vector2 whose = first ? fl : bl;
-                Vector2 wholeRight = first ? fr : br;
-                Vector2 centre = (whose + wholeRight) * 0.5f, wholeHalf = (wholeRight - whose) * 0.5f;
+                Vector2 blendCentre = (blendLeft + blendRight) * 0.5f, blendHalf = (blendRight - blendLeft) * (0.5f * (1f + crossing));
+                Vector2 ownLeft = first ? fl : bl;
+                Vector2 ownRight = first ? fr : br;
+                Vector2 ownCentre = (ownLeft + ownRight) * 0.5f, ownHalf = (ownRight - ownLeft) * 0.5f;
                 // The ratios are clamped to 0.5..2, and a piece that is near zero thickness keeps
                 // a ratio of 1, so a degenerate profile cannot blow up or flatten a frame.
-                Vector2 ratio = new Vector2(Ratio(meshHalf.x, wholeHalf.x), Ratio(meshHalf.y, wholeHalf.y));
+                Vector2 ratio = new Vector2(Ratio(blendHalf.x, ownHalf.x), Ratio(blendHalf.y, ownHalf.y));
                 copy.Fit[i] = ratio;
                 // Offset that moves this piece's own centre, once scaled, onto the blended centre.
                 // It is applied in Place as a shift in thickness units.
-                copy.Shift[i] = meshCentre - Vector2.Scale(centre, ratio);
+                copy.Shift[i] = blendCentre - Vector2.Scale(ownCentre, ratio);
             }
         }
         /// <summary>
@@ -409,7 +409,7 @@ namespace BestiaryRedux.Enemies.Leviathan {
             }
             // Without a smoothed mesh, middle pieces are shortened so that bending at the model's
             // few bones looks less angular.
-            LeviathanBody body = BuildVariant(rig.WithShortPieces(0.5f), source, host.PrefabRenderer, factor, vanillaScale);
+            LeviathanBody body = BuildVariant(rig.WithShortPieces(ShortPieces), source, host.PrefabRenderer, factor, vanillaScale);
             body.mouth = mouth;
             if (!mesh.isReadable) {
                 LeviathanMeshReadback readback = LeviathanMeshReadback.Start(mesh, out string reason);

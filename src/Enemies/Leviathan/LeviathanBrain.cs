@@ -367,40 +367,40 @@ namespace BestiaryRedux.Enemies.Leviathan {
             if (pool != null && ReferenceEquals(pool.Zones, zones)) return pool;
             var timing = LeviathanCost.Start();
             var spots = zones.GroundSpots(MaxCandidates);
-            var inside = LeviathanRuntime.World.OutsideNodes();
+            var outsideNodes = LeviathanRuntime.World.OutsideNodes();
             // The outside nodes are added after the ground spots, so MaxCandidates caps only the
             // ground spots.
-            if (inside != null) spots.AddRange(inside);
-            var onGround = new Pool { Zones = zones, Spots = spots.Count };
+            if (outsideNodes != null) spots.AddRange(outsideNodes);
+            var built = new Pool { Zones = zones, Spots = spots.Count };
             // each spot moved onto the navigation mesh close to it
             foreach (var p in spots) {
                 LeviathanCost.NavChecks++;
                 // Within 6 m on the mesh and within 6 m in height; a point that snaps far up or
                 // down has landed on another level.
                 if (NavMesh.SamplePosition(p, out var hit, 6f, NavMesh.AllAreas) && Mathf.Abs(hit.position.y - p.y) < 6f)
-                    onGround.OnGround.Add(hit.position);
+                    built.OnGround.Add(hit.position);
             }
             // With no navigation mesh at all, the unsnapped spots are used as they are.
-            if (onGround.OnGround.Count == 0) onGround.OnGround = spots;
+            if (built.OnGround.Count == 0) built.OnGround = spots;
             var rejected = new Dictionary<string, int>();
             int inSafeZone = 0;
-            foreach (var p in onGround.OnGround) {
+            foreach (var p in built.OnGround) {
                 if (zones.Inside(p, 0f, out _)) {
                     inSafeZone++;
                     continue;
                 }
                 // natural ground only
-                if (LeviathanPath.NaturalGroundAt(p, out string not)) onGround.Valid.Add(p);
+                if (LeviathanPath.NaturalGroundAt(p, out string not)) built.Valid.Add(p);
                 else rejected[not] = rejected.TryGetValue(not, out int r) ? r + 1 : 1;
             }
 
             string why = string.Join(", ", rejected.OrderByDescending(x => x.Value).Take(5)
                 .Select(x => $"{x.Key}: {x.Value}"));
             LeviathanRuntime.Debug(
-                $"Leviathan: territory centres: {onGround.Spots} spots, {onGround.OnGround.Count} on the outside ground, {inSafeZone} in safe zones, " +
-                $"{onGround.Valid.Count} on natural ground{(rejected.Count > 0 ? "; not natural ground: " + why : "")} ({timing})");
-            pool = onGround;
-            return onGround;
+                $"Leviathan: territory centres: {built.Spots} spots, {built.OnGround.Count} on the outside ground, {inSafeZone} in safe zones, " +
+                $"{built.Valid.Count} on natural ground{(rejected.Count > 0 ? "; not natural ground: " + why : "")} ({timing})");
+            pool = built;
+            return built;
         }
 
         // --- relocation ---
@@ -457,14 +457,14 @@ namespace BestiaryRedux.Enemies.Leviathan {
             float distance = LeviathanRuntime.Settings.RelocationDistanceMin, maximum = Mathf.Max(distance, LeviathanRuntime.Settings.RelocationDistanceMax);
             float open = LeviathanRuntime.Settings.TerritoryOpenPart;
             float bias = LeviathanRuntime.Settings.RelocationBias;
-            var bias0 = new List<Vector3>();
+            var blurredPlayers = new List<Vector3>();
             foreach (var p in LeviathanRuntime.World.Players)
                 if (p.Controlled && !p.Dead && !p.InsideFactory && !p.InShipRoom) {
                     double angle = rng.NextDouble() * Math.PI * 2;
                     // The square root keeps the blur uniform over a disc of PlayerBlur (60 m)
                     // radius instead of bunching it at the centre.
                     float off = PlayerBlur * Mathf.Sqrt((float)rng.NextDouble());
-                    bias0.Add(p.Position + new Vector3(Mathf.Cos((float)angle) * off, 0, Mathf.Sin((float)angle) * off));
+                    blurredPlayers.Add(p.Position + new Vector3(Mathf.Cos((float)angle) * off, 0, Mathf.Sin((float)angle) * off));
                 }
 
             var invalid = new Dictionary<string, int>();
@@ -484,7 +484,7 @@ namespace BestiaryRedux.Enemies.Leviathan {
                          o.NextTerritory is {} n && FlatDistance(at, n) < TerritoryRadius + o.TerritoryRadius))) { Invalid("overlaps another worm's territory"); continue; }
                 // closeness to a blurred player position, clamped at BiasReach; with no players
                 // (or the bias at 0) plain weighted-random
-                float nearest = bias0.Count > 0 ? bias0.Min(q => FlatDistance(q, at)) : float.MaxValue;
+                float nearest = blurredPlayers.Count > 0 ? blurredPlayers.Min(q => FlatDistance(q, at)) : float.MaxValue;
                 // Weight 1 with no nearby player, up to 1 + bias for a player right on the spot,
                 // falling to 1 at BiasReach (500 m); for example bias 3 and nearest 250 m gives
                 // 2.5.
@@ -505,7 +505,7 @@ namespace BestiaryRedux.Enemies.Leviathan {
                 r -= v.weight;
                 if (r <= 0) { chosen = v; break; }
             }
-            string detail = bias0.Count == 0 ? "player bias not used (nobody outside)"
+            string detail = blurredPlayers.Count == 0 ? "player bias not used (nobody outside)"
                 : bias <= 0 ? "player bias off"
                 : chosen.weight > 1.001f ? $"player bias used: weight {chosen.weight:0.00}, the nearest player (blurred) {chosen.nearest:0} m from it"
                 : $"player bias had no effect (the nearest player, blurred, {chosen.nearest:0} m from it)";
@@ -578,10 +578,10 @@ namespace BestiaryRedux.Enemies.Leviathan {
             // points, measured from the body's surface.
             var path = LeviathanPath.Build(Territory, TerritoryRadius, start, heading, Body.Length, Radius, route,
                 height, rng.Next(), notes, Zones, lead, avoid, Radius + LeviathanTuning.RoamClearance.Current + 10f);
-            var done = Place(path, offset, cause, false);
-            LeviathanRuntime.Debug($"{Label}: path segment {done.Number}, {path.Length:0} m ({route.Count} legs, {arcs} arcs planned{note})" +
+            var placed = Place(path, offset, cause, false);
+            LeviathanRuntime.Debug($"{Label}: path segment {placed.Number}, {path.Length:0} m ({route.Count} legs, {arcs} arcs planned{note})" +
                 (notes.Count > 0 ? $"; {string.Join("; ", notes)}" : ""));
-            return done;
+            return placed;
         }
 
         private Segment Place(LeviathanPath path, float offset, string cause, bool attacking) {
@@ -612,12 +612,11 @@ namespace BestiaryRedux.Enemies.Leviathan {
             if (taken) LeviathanSync.Segment(this, made.Number, offset, cause, path, null);
 
             var (sway, swayS, climb, climbS) = Turns(offset, offset + path.End);
-            string ok = $"{Label}: turn check, segment {made.Number} ({cause}): tightest {Num(sway)} sideways {Where(swayS)}, {Num(climb)} up/down {Where(climbS)} (limit {inLimit:0} m)";
-            LeviathanRuntime.Debug(ok);
+            LeviathanRuntime.Debug($"{Label}: turn check, segment {made.Number} ({cause}): tightest {Num(sway)} sideways {Where(swayS)}, {Num(climb)} up/down {Where(climbS)} (limit {inLimit:0} m)");
             // The 0.5 m slack keeps rounding in the radius sampling from being logged as a sharp
             // turn.
-            if (sway < inLimit - .5f || climb < inLimit - .5f)
-                LeviathanRuntime.Debug($"{Label}: sharp turn in segment {made.Number} ({cause}): {(sway < inLimit - .5f ? $"{Num(sway)} sideways {Where(swayS)}" : "")}{(sway < inLimit - .5f && climb < inLimit - .5f ? ", " : "")}{(climb < inLimit - .5f ? $"{Num(climb)} up/down {Where(climbS)}" : "")}, under the {inLimit:0} m limit");
+            if (sway < inLimit - WatchSlack || climb < inLimit - WatchSlack)
+                LeviathanRuntime.Debug($"{Label}: sharp turn in segment {made.Number} ({cause}): {(sway < inLimit - WatchSlack ? $"{Num(sway)} sideways {Where(swayS)}" : "")}{(sway < inLimit - WatchSlack && climb < inLimit - WatchSlack ? ", " : "")}{(climb < inLimit - WatchSlack ? $"{Num(climb)} up/down {Where(climbS)}" : "")}, under the {inLimit:0} m limit");
             return made;
         }
 
@@ -640,11 +639,11 @@ namespace BestiaryRedux.Enemies.Leviathan {
             float swayS = from, climbS = from;
             // Seeds the three-point window 2 m behind the start, so the first radius is measured
             // at from itself.
-            var prev = At(from - 2f).Position;
+            var prev = At(from - WatchStep).Position;
             var cur = At(from).Position;
             for (float s = from; s <= to; s += WatchStep) {
                 // Points 2 m apart with WatchStep 2 m: each step shifts the window by one point.
-                var far = At(s + 2f).Position;
+                var far = At(s + WatchStep).Position;
                 var (sway, climb) = LeviathanPath.TurnRadii(prev, cur, far);
                 if (sway < minSway) { minSway = sway; swayS = s; }
                 if (climb < minClimb) { minClimb = climb; climbS = s; }
@@ -821,10 +820,10 @@ namespace BestiaryRedux.Enemies.Leviathan {
             var pose = At(Head);
             var dir = -(pose.Rotation * Vector3.forward);
             LeviathanCost.Rays++;
-            bool full = Physics.Raycast(pose.Position, dir, out hit, Radius * 2, StructureMask | LeviathanRuntime.World.GroundMask,
+            bool hitSomething = Physics.Raycast(pose.Position, dir, out hit, Radius * 2, StructureMask | LeviathanRuntime.World.GroundMask,
                 QueryTriggerInteraction.Ignore);
             // A normal with |y| under 0.7 (steeper than about 45°) counts as a wall, not ground.
-            return full && Mathf.Abs(hit.normal.y) < .7f;       // a wall, a face: not the ground
+            return hitSomething && Mathf.Abs(hit.normal.y) < .7f;       // a wall, a face: not the ground
         }
 
         /// <summary>The head passing out of or into the ground, with a small band against flicker:
@@ -1463,12 +1462,12 @@ namespace BestiaryRedux.Enemies.Leviathan {
         /// <summary>Lays the open run's strips, each at least QuicksandPiece metres long; the run's
         /// last, shorter one only once the run is over.</summary>
         private void StripPieces(bool last) {
-            float lead = LeviathanTuning.QuicksandPiece.Current;
+            float pieceLength = LeviathanTuning.QuicksandPiece.Current;
             while (quickNext < quickRun.Count - 1) {
                 int to = quickNext + 1;
-                while (to < quickRun.Count - 1 && quickRun[to].S - quickRun[quickNext].S < lead) to++;
+                while (to < quickRun.Count - 1 && quickRun[to].S - quickRun[quickNext].S < pieceLength) to++;
                 // Waits for a full QuicksandPiece, except for the final piece when the run ends.
-                if (quickRun[to].S - quickRun[quickNext].S < lead && !last) break;
+                if (quickRun[to].S - quickRun[quickNext].S < pieceLength && !last) break;
                 var a = quickRun[quickNext];
                 var b = quickRun[to];
                 Piece(new() {
@@ -1746,7 +1745,7 @@ namespace BestiaryRedux.Enemies.Leviathan {
                 var (near, dist, part) = Nearest(local.Position, LeviathanTuning.StandingHeight.Current);
                 if (near < reach) {
                     // A player is reported or killed at most once per second.
-                    if (Again(local)) {
+                    if (KillReady(local)) {
                         // A follower only asks; the host decides with ConfirmKill.
                         if (Follower) {
                             Say($"{local.Name} touched its head here ({phase}); asking the host");
@@ -1769,7 +1768,7 @@ namespace BestiaryRedux.Enemies.Leviathan {
                 var (near, dist, part) = Nearest(other.Position, 2f);
                 // Enemies get 0.5 m more reach than players.
                 if (near < reach + .5f) {
-                    if (Again(other.Key)) {
+                    if (KillReady(other.Key)) {
                         Say($"{other.Name} touched its head, killing it ({phase})");
                         other.Kill();
                     }
@@ -1827,7 +1826,7 @@ namespace BestiaryRedux.Enemies.Leviathan {
 
         private readonly Dictionary<object, float> lastKill = new();
 
-        private bool Again(object who) {
+        private bool KillReady(object who) {
             if (lastKill.TryGetValue(who, out float at) && Now - at < 1f) return false;
             lastKill[who] = Now;
             return true;
@@ -2242,8 +2241,7 @@ namespace BestiaryRedux.Enemies.Leviathan {
                     return Plan?.WarnSpeed > 0f ? Plan.WarnSpeed : LeviathanTuning.LeapWarnSpeed.Current;
                 }
                 case WormState.Attacking: {
-                    float s = pace * (Chosen == AttackKind.Charge ? LeviathanRuntime.Settings.ChargeSpeed : LeviathanRuntime.Settings.AttackSpeed);
-                    return s;
+                    return pace * (Chosen == AttackKind.Charge ? LeviathanRuntime.Settings.ChargeSpeed : LeviathanRuntime.Settings.AttackSpeed);
                 }
                 case WormState.Recovering: {
                     // eased from the speed it went under at to the recovery speed
@@ -2416,14 +2414,14 @@ namespace BestiaryRedux.Enemies.Leviathan {
             if (cut < 0) return;
             approachAim = aim;
             approachPlannedAt = Now;
-            var done = LeviathanCost.Start();
+            var timing = LeviathanCost.Start();
             ReplaceFrom(cut, "an approach re-plan", true, (start, heading) => LeviathanPath.Build(aim, 20f, start, heading,
                 Body.Length, Radius, new List<LeviathanPath.Leg> { new(LeviathanPath.Mode.Deep, 900f) },
                 0f, rng.Next(), new List<string>(), Zones, ContinuationLead, null, 0f));
-            double ms = done.Ms;
+            double ms = timing.Ms;
             replans++;
             replanMs += ms;
-            replanRays += done.RaysSince;
+            replanRays += timing.RaysSince;
             if (ms > replanWorstMs) replanWorstMs = ms;
         }
 
@@ -2499,14 +2497,14 @@ namespace BestiaryRedux.Enemies.Leviathan {
         /// <summary>One attack's plan from just ahead of the head, in one go.</summary>
         private AttackPlan TryPlan(AttackKind kind, out string why, out float at, bool fitOnly = false) {
             at = Head + 1;
-            var done = LeviathanCost.Start();
+            var timing = LeviathanCost.Start();
             var plan = LeviathanAttack.Plan(kind, At(at).Position, Target.Position, this, rng, out why,
                 fitOnly, at);
             if (plan != null) plan.Offset = at;
-            double ms = done.Ms;
+            double ms = timing.Ms;
             fitChecks++;
             fitMs += ms;
-            fitRays += done.RaysSince;
+            fitRays += timing.RaysSince;
             if (ms > fitWorstMs) fitWorstMs = ms;
             return plan;
         }

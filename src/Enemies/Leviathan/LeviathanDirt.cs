@@ -157,8 +157,8 @@ internal static class LeviathanDirt
         // keeps Ready false for the rest of the session.
         tried = true;
         prefab = LeviathanRuntime.Assets.BundlePrefab(PrefabName);
-        var smoke = prefab != null ? prefab.GetComponent<ParticleSystemRenderer>() : null;
-        if (prefab == null || smoke == null)
+        var rootRenderer = prefab != null ? prefab.GetComponent<ParticleSystemRenderer>() : null;
+        if (prefab == null || rootRenderer == null)
         {
             Problem = prefab == null ? PrefabName + " isn't in the bundle" : "its prefab has no particle renderer";
             LeviathanRuntime.Warning("Leviathan dirt: " + Problem + "; no dirt bursts");
@@ -172,8 +172,8 @@ internal static class LeviathanDirt
             prefab = null;
             return;
         }
-        var clipped = LitTemplate();
-        if (clipped == null)
+        var template = LitTemplate();
+        if (template == null)
         {
             Problem = "no opaque vanilla HDRP/Lit material is loaded for the clods";
             LeviathanRuntime.Warning("Leviathan dirt: " + Problem + "; no dirt bursts");
@@ -181,16 +181,16 @@ internal static class LeviathanDirt
             return;
         }
         // each clod copy falls back to the template itself when the copy can't draw.
-        sand = Usable(Clod(clipped, "sand"), clipped, "the sand clods'");
-        dark = Usable(Clod(clipped, "dark earth"), clipped, "the dark earth clods'");
+        sand = Usable(Clod(template, "sand"), template, "the sand clods'");
+        dark = Usable(Clod(template, "dark earth"), template, "the dark earth clods'");
         if (sand == null || dark == null)
         {
-            Problem = "the clods' material \"" + clipped.name + "\" can't draw in this game";
+            Problem = "the clods' material \"" + template.name + "\" can't draw in this game";
             LeviathanRuntime.Warning("Leviathan dirt: " + Problem + "; no dirt bursts");
             prefab = null;
             return;
         }
-        LeviathanRuntime.Debug("Leviathan dirt: " + PrefabName + " ready; the clods (opaque, Mesh mode) on copies of the vanilla HDRP/Lit material \"" + clipped.name + "\" (keywords " + string.Join(" ", clipped.shaderKeywords) + ")");
+        LeviathanRuntime.Debug("Leviathan dirt: " + PrefabName + " ready; the clods (opaque, Mesh mode) on copies of the vanilla HDRP/Lit material \"" + template.name + "\" (keywords " + string.Join(" ", template.shaderKeywords) + ")");
 
         // the optional materials: the lit dust when the game has a transparent HDRP/Lit material, the clouds on the vanilla worm's
         // alpha-clipped dust, the ring and the dust layer on the lit dust or the vanilla worm's transparent smoke
@@ -488,7 +488,7 @@ internal static class LeviathanDirt
         var prepared = LeviathanRuntime.Assets.BundleAsset<Texture2D>(DustTextureName);
         if (ours == null || prepared == null)
             return "off: " + (ours == null ? "the prefab has no Dust layer" : DustTextureName + " isn't in the bundle");
-        var tried = new List<string>();
+        var failures = new List<string>();
         // a loaded shader with the same name that isn't the bundle's own object is the game's
         // compiled one.
         var shader = Resources.FindObjectsOfTypeAll<Shader>().FirstOrDefault(s => s != null && s.name == ours.shader.name && s != ours.shader);
@@ -497,9 +497,9 @@ internal static class LeviathanDirt
         var wouldWork = Resources.FindObjectsOfTypeAll<Material>().FirstOrDefault(m =>
             m != null && m != ours && m.shader != null && m.shader.name == ours.shader.name && !m.name.StartsWith("BestiaryRedux") && m.renderQueue >= 2501 && m.IsKeywordEnabled(Transparent));
         if (shader == null)
-            tried.Add("the game's " + ours.shader.name + " shader isn't loaded");
+            failures.Add("the game's " + ours.shader.name + " shader isn't loaded");
         else if (wouldWork == null)
-            tried.Add("no game material uses " + ours.shader.name + " with transparency (that shader variant may not be in the game)");
+            failures.Add("no game material uses " + ours.shader.name + " with transparency (that shader variant may not be in the game)");
         else
         {
             var tinted = new Material(ours) { name = "BestiaryRedux Leviathan dust" };
@@ -508,11 +508,11 @@ internal static class LeviathanDirt
             Swap(tinted, shader);
             var texture = SetTexture(tinted, prepared);
             if (texture == null)
-                tried.Add("no colour-texture property on " + shader.name);
+                failures.Add("no colour-texture property on " + shader.name);
             else if (tinted.renderQueue < 2501 || !tinted.IsKeywordEnabled(Transparent))
-                tried.Add("our material isn't transparent after the swap (queue " + tinted.renderQueue + ")");
+                failures.Add("our material isn't transparent after the swap (queue " + tinted.renderQueue + ")");
             else if (Usable(tinted, null, "the dust layer's") == null)
-                tried.Add("our material on the game's " + shader.name + " can't draw");
+                failures.Add("our material on the game's " + shader.name + " can't draw");
             else
             {
                 found = tinted;
@@ -521,15 +521,15 @@ internal static class LeviathanDirt
             }
         }
         if (smoke == null)
-            tried.Add("the vanilla worm's transparent smoke material wasn't found");
+            failures.Add("the vanilla worm's transparent smoke material wasn't found");
         else
         {
             var copy = new Material(smoke) { name = "BestiaryRedux Leviathan dust (vanilla)" };
             var texture = SetTexture(copy, prepared);
             if (texture == null)
-                tried.Add("the vanilla smoke material's shader " + smoke.shader.name + " has no colour-texture property we know");
+                failures.Add("the vanilla smoke material's shader " + smoke.shader.name + " has no colour-texture property we know");
             else if (Usable(copy, null, "the dust layer's") == null)
-                tried.Add("the copy of the vanilla smoke can't draw");
+                failures.Add("the copy of the vanilla smoke can't draw");
             else
             {
                 found = copy;
@@ -540,7 +540,7 @@ internal static class LeviathanDirt
                 return $"on: a copy of the vanilla worm's smoke material \"{smoke.name}\" ({smoke.shader.name}, queue {copy.renderQueue}), the soft round texture on {texture}{(dustColour != null ? ", tinted by " + dustColour : ", its own colour")}";
             }
         }
-        return "off for this session (" + string.Join("; ", tried) + "): only the clods are drawn";
+        return "off for this session (" + string.Join("; ", failures) + "): only the clods are drawn";
     }
 
     // a material moved to another shader, keeping its queue, its keywords and the listed passes' switches
@@ -767,13 +767,13 @@ internal static class LeviathanDirt
         // e.g. a scale of 4 gives speeds, sizes and radii × 2 and counts × 4.
         var len = Mathf.Sqrt(scale) * Lengths;
         Use(clods, surface);
-        var child = Dark(clods);
+        var darkChild = Dark(clods);
 
         // with a dark child each half of the clods
-        var clodScale = scale * (child != null ? 0.5f : 1f);
+        var clodScale = scale * (darkChild != null ? 0.5f : 1f);
         // with a dark child each system gets half the count, so the total still follows the scale.
         Clods(clods, clodScale, len);
-        if (child != null) Clods(child, clodScale, len);
+        if (darkChild != null) Clods(darkChild, clodScale, len);
 
         // sand and dark are shared by every copy without a surface material, so the panel's dirt
         // colours reach all of them at once.
@@ -821,7 +821,7 @@ internal static class LeviathanDirt
         // the rate curve runs over the system's duration as 0 to 1. CloudTime / 3 is the share
         // spent emitting: e.g. 1.5 gives the first half, after which the rate drops to 0 within
         // 0.005. The clamp keeps the keys in order within 0 to 1.
-        var fade = Mathf.Clamp(LeviathanTuning.CloudTime.Current / 3f, 0.01f, 0.99f);
+        var fade = Mathf.Clamp(LeviathanTuning.CloudTime.Current / CloudSpan, 0.01f, 0.99f);
         var emission = ps.emission;
         emission.rateOverTime = new ParticleSystem.MinMaxCurve(LeviathanTuning.CloudRate.Current * scale * Amount,
             new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(fade, 1f), new Keyframe(fade + 0.005f, 0f)));
@@ -866,14 +866,14 @@ internal static class LeviathanDirt
     }
 
     // the clods' own settings
-    private static void Clods(ParticleSystem ps, float count, float len)
+    private static void Clods(ParticleSystem ps, float countScale, float len)
     {
-        count *= Amount;
+        countScale *= Amount;
         var main = ps.main;
         main.startSpeed = Between(LeviathanTuning.DirtSpeedMin.Current * len, LeviathanTuning.DirtSpeedMax.Current * len);
         main.startSize = Between(LeviathanTuning.DirtSizeMin.Current * len * Size, LeviathanTuning.DirtSizeMax.Current * len * Size);
         main.startLifetime = Between(LeviathanTuning.DirtLifeMin.Current * Life, LeviathanTuning.DirtLifeMax.Current * Life);
-        Common(ps, LeviathanTuning.DirtRadius.Current * len, LeviathanTuning.DirtGravity.Current * Lengths, LeviathanTuning.DirtFirst.Current * count, LeviathanTuning.DirtLaterMin.Current * count, Mathf.Max(LeviathanTuning.DirtLaterMin.Current, LeviathanTuning.DirtLaterMax.Current) * count);
+        Common(ps, LeviathanTuning.DirtRadius.Current * len, LeviathanTuning.DirtGravity.Current * Lengths, LeviathanTuning.DirtFirst.Current * countScale, LeviathanTuning.DirtLaterMin.Current * countScale, Mathf.Max(LeviathanTuning.DirtLaterMin.Current, LeviathanTuning.DirtLaterMax.Current) * countScale);
 
         // the clods bounce off the world; the mask is the level's ground, re-set while the world is ready
         var collision = ps.collision;
@@ -938,23 +938,23 @@ internal static class LeviathanDirt
         skim.transform.SetPositionAndRotation(at, Quaternion.identity);
 
         // the clods, half of them dark when there is a dark child
-        var c = Mathf.RoundToInt(LeviathanTuning.DirtFirst.Current * size * Amount);
-        var clod = Dark(skim);
-        // e.g. c = 7 with a dark child gives 3 dark clods and 4 sand ones.
-        var casts = clod != null ? c / 2 : 0;
-        if (c - casts > 0) skim.Emit(c - casts);
-        if (casts > 0) clod.Emit(casts);
+        var clodCount = Mathf.RoundToInt(LeviathanTuning.DirtFirst.Current * size * Amount);
+        var darkChild = Dark(skim);
+        // e.g. clodCount = 7 with a dark child gives 3 dark clods and 4 sand ones.
+        var darkCount = darkChild != null ? clodCount / 2 : 0;
+        if (clodCount - darkCount > 0) skim.Emit(clodCount - darkCount);
+        if (darkCount > 0) darkChild.Emit(darkCount);
 
         // the clouds
-        var c2 = Child(skim, CloudsName);
-        var b = Mathf.RoundToInt(LeviathanTuning.CloudFirst.Current * size * Amount);
-        if (c2 != null && CloudsOn && b > 0) c2.Emit(b);
+        var cloudsChild = Child(skim, CloudsName);
+        var cloudCount = Mathf.RoundToInt(LeviathanTuning.CloudFirst.Current * size * Amount);
+        if (cloudsChild != null && CloudsOn && cloudCount > 0) cloudsChild.Emit(cloudCount);
 
         // and the dust
-        var c4 = Dust(skim);
+        var dustChild = Dust(skim);
         // the dust count is the clods' first count × the dust amount.
-        var d = Mathf.RoundToInt(LeviathanTuning.DirtFirst.Current * size * LeviathanTuning.DirtDustAmount.Current * Amount);
-        if (c4 != null && DustOn && d > 0) c4.Emit(d);
+        var dustCount = Mathf.RoundToInt(LeviathanTuning.DirtFirst.Current * size * LeviathanTuning.DirtDustAmount.Current * Amount);
+        if (dustChild != null && DustOn && dustCount > 0) dustChild.Emit(dustCount);
     }
 
     // the in-game test of the dirt: a burst 20 m in front of the local player, on the ground when there is ground, with the state of each layer;
@@ -973,8 +973,8 @@ internal static class LeviathanDirt
         var dir = view.sqrMagnitude > 0.0001f ? view.normalized : local.Forward;
         var at = local.Position + dir * 20f;
         // the ray starts 30 m above and runs 80 m down, finding ground up to 50 m below the point.
-        if (Physics.Raycast(at + Vector3.up * 30f, Vector3.down, out var hit2, 80f, LeviathanRuntime.World.GroundMask, QueryTriggerInteraction.Ignore))
-            at = hit2.point;
+        if (Physics.Raycast(at + Vector3.up * 30f, Vector3.down, out var hit, 80f, LeviathanRuntime.World.GroundMask, QueryTriggerInteraction.Ignore))
+            at = hit.point;
 
         Burst(at);
         return "Test burst 20 m in front of you, on " + SurfaceUnder(at).Name + ". Clods: on. "

@@ -63,8 +63,8 @@ namespace BestiaryRedux.Enemies.Leviathan
             float full = Mathf.Min(LeviathanTuning.EarthFull.Current, within - 0.5f);
 
             float target = 0f;
-            float depth = 0f;
-            float bury = 0f;
+            float surfaceTarget = 0f;
+            float busy = 0f;
             bool found = false;
             Vector3 at = Vector3.zero;
 
@@ -76,7 +76,7 @@ namespace BestiaryRedux.Enemies.Leviathan
                 && !local.Dead
                 && !local.InsideFactory)
             {
-                float nearest = Nearest(local.Position + Vector3.up * 0.9f, within, out at, out depth, out bury);
+                float nearest = Nearest(local.Position + Vector3.up * 0.9f, within, out at, out surfaceTarget, out busy);
                 // Nearest returns float.MaxValue when no buried part lies within range, and then
                 // surface keeps its last value rather than sliding towards zero.
                 found = nearest < float.MaxValue;
@@ -94,10 +94,10 @@ namespace BestiaryRedux.Enemies.Leviathan
             {
                 surface = Mathf.MoveTowards(
                     surface,
-                    depth,
+                    surfaceTarget,
                     LeviathanTuning.EarthOpenSpeed.Current * Time.deltaTime);
             }
-            activity = Mathf.MoveTowards(activity, bury, ActivityEase * Time.deltaTime);
+            activity = Mathf.MoveTowards(activity, busy, ActivityEase * Time.deltaTime);
 
             // The bundle is searched only once, the first time there is something to hear. If the
             // loop is missing, the sound stays off for the life of this component.
@@ -171,15 +171,15 @@ namespace BestiaryRedux.Enemies.Leviathan
             surface = 0f;
             busy = 0f;
 
-            foreach (LeviathanBrain witness in LeviathanBrain.All)
+            foreach (LeviathanBrain worm in LeviathanBrain.All)
             {
                 // Skips a worm only when its head is farther away than its whole body could reach,
                 // plus the larger of the two ranges, so no part that could count is missed.
-                float reach = witness.Body.Length + witness.Radius
+                float reach = worm.Body.Length + worm.Radius
                     + Mathf.Max(within, BusyWithin);
                 if (Vector3.Distance(
                         from,
-                        witness.At(witness.Head).Position) > reach)
+                        worm.At(worm.Head).Position) > reach)
                 {
                     continue;
                 }
@@ -189,24 +189,24 @@ namespace BestiaryRedux.Enemies.Leviathan
                 // Samples are 4 m apart and busy metres grow in the same steps, so a body shorter
                 // than one step still yields one sample at the head.
                 for (float along = 0f;
-                    along <= witness.Body.Length;
+                    along <= worm.Body.Length;
                     along += SampleStep)
                 {
-                    float point = witness.Head - along;
+                    float point = worm.Head - along;
                     Vector3 body;
-                    float rise = witness.Rise(point, out body);
-                    if (rise > witness.Radius)
+                    float rise = worm.Rise(point, out body);
+                    if (rise > worm.Radius)
                     {
                         continue;
                     }
 
-                    Vector3 centre = witness.At(point).Position;
+                    Vector3 centre = worm.At(point).Position;
                     float gap = Mathf.Max(
                         0f,
-                        Vector3.Distance(from, centre) - witness.Radius);
+                        Vector3.Distance(from, centre) - worm.Radius);
                     // Only parts lying within one radius of the surface count as busy, so a deeply
                     // buried body adds nothing however close it is.
-                    if (rise > -witness.Radius && gap < BusyWithin)
+                    if (rise > -worm.Radius && gap < BusyWithin)
                     {
                         busyMetres += SampleStep;
                     }
@@ -217,7 +217,7 @@ namespace BestiaryRedux.Enemies.Leviathan
                         // Maps rise from -2 radii (deep) to -1 radius (just under) onto 0 to 1.
                         // With radius 3, a rise of -4.5 gives 0.5. Parts above the ground were
                         // skipped earlier, so the clamp caps the value at the surface.
-                        surface = Mathf.Clamp01((rise + 2f * witness.Radius) / witness.Radius);
+                        surface = Mathf.Clamp01((rise + 2f * worm.Radius) / worm.Radius);
                     }
                 }
 
@@ -227,7 +227,7 @@ namespace BestiaryRedux.Enemies.Leviathan
                 busy = Mathf.Max(
                     busy,
                     Mathf.Clamp01(busyMetres / BusyMetres)
-                        * (0.4f + 0.6f * Mathf.Clamp01(witness.Speed / BusySpeed)));
+                        * (0.4f + 0.6f * Mathf.Clamp01(worm.Speed / BusySpeed)));
             }
             return best;
         }
@@ -261,11 +261,11 @@ namespace BestiaryRedux.Enemies.Leviathan
 
             // Route through the mixer group of a living worm's creature
             // sounds, falling back to any worm the assets know of.
-            AudioSource worms = LeviathanBrain.All
+            AudioSource creatureSfx = LeviathanBrain.All
                 .Select(w => w.Parts)
                 .FirstOrDefault(x => x.Exists)?.CreatureSFX;
-            if (worms is null) worms = LeviathanRuntime.Assets.AnyWorm()?.CreatureSFX;
-            if (worms != null) made.outputAudioMixerGroup = worms.outputAudioMixerGroup;
+            if (creatureSfx is null) creatureSfx = LeviathanRuntime.Assets.AnyWorm()?.CreatureSFX;
+            if (creatureSfx != null) made.outputAudioMixerGroup = creatureSfx.outputAudioMixerGroup;
 
             filter = owner.AddComponent<AudioLowPassFilter>();
             filter.cutoffFrequency = LeviathanTuning.EarthCutoff.Current;

@@ -131,10 +131,10 @@ internal sealed class LeviathanMeshData
             List<VertexAttributeDescriptor> attributes = new();
             for (int i = 0; i < mesh.vertexAttributeCount; i++)
                 attributes.Add(mesh.GetVertexAttribute(i));
-            int vertexCount = data.vertexBufferCount;
-            byte[][] streams = new byte[vertexCount][];
-            int[] strides = new int[vertexCount];
-            for (int stream = 0; stream < vertexCount; stream++)
+            int streamCount = data.vertexBufferCount;
+            byte[][] streams = new byte[streamCount][];
+            int[] strides = new int[streamCount];
+            for (int stream = 0; stream < streamCount; stream++)
             {
                 streams[stream] = data.GetVertexData<byte>(stream).ToArray();
                 strides[stream] = mesh.GetVertexBufferStride(stream);
@@ -344,7 +344,7 @@ internal sealed class LeviathanMeshData
     internal LeviathanRig Smooth(LeviathanRig rig, Matrix4x4[] binds, Mesh source, float step, string bending)
     {
         string carries = Carries();
-        int report = VertexCount;
+        int countBefore = VertexCount;
         // Splitting at the joint step gives every joint interval vertices to bend. It also changes
         // VertexCount, which is why the count was saved just above.
         Subdivide(rig.Axis, step);
@@ -384,7 +384,7 @@ internal sealed class LeviathanMeshData
         // count + r, after the joints.
         int[] riders = Enumerable.Range(0, rig.Bones).Where(b => !spine.Contains(b)).ToArray();
         List<BoneWeight1> all = new();
-        byte[] per = new byte[VertexCount];
+        byte[] influenceCounts = new byte[VertexCount];
         for (int i = 0; i < VertexCount; i++)
         {
             List<(int bone, float weight)> keep = new();
@@ -417,7 +417,7 @@ internal sealed class LeviathanMeshData
             // A vertex whose weights all fell below 1e-5 is bound fully to its nearer-back joint,
             // so every vertex has at least one influence.
             if (keep.Count == 0) keep.Add((hit, 1f));
-            per[i] = (byte)keep.Count;
+            influenceCounts[i] = (byte)keep.Count;
             // The weights are renormalised, because the limb weights and the joint split can fall
             // short of 1 after the small ones are dropped.
             float total = keep.Sum(x => x.weight);
@@ -446,7 +446,7 @@ internal sealed class LeviathanMeshData
         mesh.subMeshCount = Indices.Length;
         for (int s = 0; s < Indices.Length; s++)
             mesh.SetIndices(Indices[s], Topologies[s], s, false);
-        using (Unity.Collections.NativeArray<byte> counts = new(per, Unity.Collections.Allocator.Temp))
+        using (Unity.Collections.NativeArray<byte> counts = new(influenceCounts, Unity.Collections.Allocator.Temp))
         using (Unity.Collections.NativeArray<BoneWeight1> weights = new(all.ToArray(), Unity.Collections.Allocator.Temp))
             mesh.SetBoneWeights(counts, weights);
         // the joints ride at the body's own, and the limbs keep the bind poses they had
@@ -482,7 +482,7 @@ internal sealed class LeviathanMeshData
         smooth.CutsMatched = matched;
         smooth.RiderOf = riders;
         smooth.Bending = bending;
-        smooth.Carries = $"{carries}; {report} vertices, {VertexCount} after splitting it every {step * rig.Scale:0.#} m";
+        smooth.Carries = $"{carries}; {countBefore} vertices, {VertexCount} after splitting it every {step * rig.Scale:0.#} m";
         return smooth;
     }
 

@@ -42,7 +42,7 @@ namespace BestiaryRedux.Enemies.Leviathan
             }, false);
         }
 
-        // Received on every client (main thread - DataReceivedHandler), from the host only -
+        // Received on every client (main thread - NetChannel.Handler), from the host only -
         // the sender never receives its own warning, so the cue cannot double on the host.
         internal static void OnWarningMessage(ulong sender, FastBufferReader reader)
         {
@@ -57,7 +57,7 @@ namespace BestiaryRedux.Enemies.Leviathan
             LeviathanWarnings.FromHost(id, cue, seconds, at);
         }
 
-        // Received on every client (main thread - DataReceivedHandler), from the host only -
+        // Received on every client (main thread - NetChannel.Handler), from the host only -
         // a client's own copy never comes back to it.
         internal static void OnRoarMessage(ulong sender, FastBufferReader reader)
         {

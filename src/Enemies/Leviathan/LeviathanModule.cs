@@ -82,9 +82,9 @@ namespace BestiaryRedux.Enemies.Leviathan
             vibration.AddComponent<LeviathanEnemyPush>().Init(Report);
             vibration.AddComponent<LeviathanNetTick>().Init(Report);
 
-            NetChannel.On("Leviathan.Roar", (sender, reader) =>
+            NetChannel.On(LeviathanModHooks.RoarMessage, (sender, reader) =>
                 Run(() => LeviathanModHooks.OnRoarMessage(sender, reader)));
-            NetChannel.On("Leviathan.Warning", (sender, reader) =>
+            NetChannel.On(LeviathanModHooks.WarningMessage, (sender, reader) =>
                 Run(() => LeviathanModHooks.OnWarningMessage(sender, reader)));
         }
 

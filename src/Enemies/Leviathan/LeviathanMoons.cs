@@ -16,8 +16,7 @@ namespace BestiaryRedux.Enemies.Leviathan
         internal static string Key(string name)
         {
             var letters = new System.Text.StringBuilder();
-            var s = name.ToLowerInvariant();
-            foreach (var ch in s)
+            foreach (var ch in name.ToLowerInvariant())
             {
                 if (char.IsLetterOrDigit(ch)) letters.Append(ch);
             }

@@ -29,7 +29,7 @@ namespace BestiaryRedux.Enemies.Leviathan
         internal static LeviathanMouth? For(LeviathanRig rig, Matrix4x4[] binds, Transform[] bones,
             GameObject? animated, AnimationClip[]? clips)
         {
-            var riders = rig.Riders().Select(r => r.renderer).ToArray();
+            var riders = rig.Riders().Select(r => r.bone).ToArray();
             // Bones and bind matrices are matched by index, so differing lengths give no mouth at
             // all.
             if (riders.Length == 0 || bones.Length != binds.Length) return null;
@@ -41,7 +41,7 @@ namespace BestiaryRedux.Enemies.Leviathan
             var closed = riders.ToDictionary(i => i, i => binds[i].inverse);
             m.ClosedSpread = m.Spread(rig, closed);
 
-            var beat = "";
+            var how = "";
             Dictionary<int, Matrix4x4>? animatorPose = null;
             if (animated != null && clips is { Length: > 0 })
             {
@@ -72,14 +72,14 @@ namespace BestiaryRedux.Enemies.Leviathan
                             {
                                 widest = spread;
                                 animatorPose = pose;
-                                beat = $"its animator's clip \"{clip.name}\" at {time:0.00} s";
+                                how = $"its animator's clip \"{clip.name}\" at {time:0.00} s";
                             }
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    beat = $"its clips couldn't be sampled ({e.GetType().Name})";
+                    how = $"its clips couldn't be sampled ({e.GetType().Name})";
                     animatorPose = null;
                 }
                 finally
@@ -99,16 +99,15 @@ namespace BestiaryRedux.Enemies.Leviathan
             {
                 // A clip has to open the jaws at least a tenth wider than at rest to count.
                 animatorPose = null;
-                beat = "its clips don't open the jaws wider than at rest";
+                how = "its clips don't open the jaws wider than at rest";
             }
 
-            var pick = animatorPose;
-            m.How = pick == null
-                ? $"a fixed {FixedAngle:0}° hinge ({(beat.Length > 0 ? beat : (animated == null ? "no animator" : "no clips"))})"
-                : beat;
+            m.How = animatorPose == null
+                ? $"a fixed {FixedAngle:0}° hinge ({(how.Length > 0 ? how : (animated == null ? "no animator" : "no clips"))})"
+                : how;
 
             // Without a usable clip pose, each rider's closed pose is rotated by the fixed hinge.
-            var open = pick ?? Hinged(rig, bones, riders, closed);
+            var open = animatorPose ?? Hinged(rig, bones, riders, closed);
             m.OpenSpread = m.Spread(rig, open);
             foreach (var i in riders) m.Pose[i] = (closed[i], open[i]);
             return m;
@@ -159,10 +158,10 @@ namespace BestiaryRedux.Enemies.Leviathan
             var w = 0f;
             foreach (var m in pose.Values)
             {
-                var bind = (Vector3)m.GetColumn(3);
+                var origin = (Vector3)m.GetColumn(3);
                 // Measuring a point one unit along Y as well catches a bone that turns in place
                 // without its origin moving.
-                foreach (var p in new[] { bind, m.MultiplyPoint3x4(Vector3.up) })
+                foreach (var p in new[] { origin, m.MultiplyPoint3x4(Vector3.up) })
                 {
                     var d = p - rig.Centre;
                     // Only the part of the offset perpendicular to the axis counts, so sliding

@@ -133,7 +133,7 @@ namespace BestiaryRedux.Enemies.Leviathan
                 if (outward > 0f && s >= turnAt)
                 {
                     float turnSign = Mathf.Sign(Vector3.SignedAngle(straight, ahead, Vector3.up));
-                    wanted = Mathf.Lerp(wanted, -turnSign / 60f, outward);
+                    wanted = Mathf.Lerp(wanted, -turnSign / MinTurnRadius, outward);
                 }
 
                 // Something ahead - the map's edge, the ship, a safe zone or a
@@ -147,7 +147,7 @@ namespace BestiaryRedux.Enemies.Leviathan
                     // checking.
                     bool turnLeft = !Blocked(at + Rotate(straight, 40f) * 50f, centre.y, radius, zones, out _) &&
                                     !Near(at + Rotate(straight, 40f) * 50f, avoid, avoidRadius);
-                    wanted = (turnLeft ? 1f : -1f) / 60f;
+                    wanted = (turnLeft ? 1f : -1f) / MinTurnRadius;
                     turnAt = s + 40f;
                     turned++;
                 }
@@ -157,7 +157,7 @@ namespace BestiaryRedux.Enemies.Leviathan
                 turning = Mathf.MoveTowards(turning, wanted, TurnChange);
                 // A curvature of 1/60 is a 60 m radius, so the route never turns tighter than
                 // MinTurnRadius.
-                turning = Mathf.Clamp(turning, -1f / 60f, 1f / 60f);
+                turning = Mathf.Clamp(turning, -1f / MinTurnRadius, 1f / MinTurnRadius);
                 angle += turning * Step;
                 at += straight * Step;
             }
@@ -211,7 +211,7 @@ namespace BestiaryRedux.Enemies.Leviathan
 
             // The plan laid along the route after the lead-in, leg by leg.
             float cursor = lead;
-            int coasts = 0;
+            int arcs = 0;
             foreach (Leg leg in plan)
             {
                 // Arc legs ignore their own Length and use ArcLength(arcHeight), as `planned`
@@ -222,20 +222,20 @@ namespace BestiaryRedux.Enemies.Leviathan
                     float length = ArcLength(arcHeight);
                     int to = Mathf.Min(count - 1, Mathf.RoundToInt((cursor + length) / Step));
                     string cut = path.ArcBlocked(route, smooth, from, to, arcHeight, zones);
-                    coasts++;
+                    arcs++;
                     if (cut == null)
                     {
                         for (int i = from; i <= to; i++)
                             offset[i] = path.SkimOffset + (arcHeight - path.SkimOffset) *
                                         Mathf.Sin(Mathf.PI * (i - from) / Mathf.Max(1, to - from));
-                        notes.Add($"arc {coasts} {arcHeight:0} m");
+                        notes.Add($"arc {arcs} {arcHeight:0} m");
                     }
                     else
                     {
                         // A leap that would pass near the ship or over a safe zone is swum as a
                         // skim instead.
                         for (int i = from; i <= to; i++) offset[i] = path.SkimOffset;
-                        notes.Add($"arc {coasts} skipped ({cut})");
+                        notes.Add($"arc {arcs} skipped ({cut})");
                     }
                     cursor += length;
                     continue;
@@ -335,12 +335,12 @@ namespace BestiaryRedux.Enemies.Leviathan
 
             // The ground under each point, a chunk at a time so the caller can
             // spread the rays over several frames.
-            float[] raw2 = new float[n];
+            float[] rawGround = new float[n];
             float last = start.y;
             for (int i = 0; i < n; i++)
             {
                 if (Ground(rounded[i], last, out float measured, out _)) last = measured;
-                raw2[i] = last;
+                rawGround[i] = last;
                 // It yields after every 16 ground rays. The caller may resume on later frames, and
                 // the path is set only after the last step.
                 if (i % ChunkSamples == ChunkSamples - 1) yield return false;
@@ -352,11 +352,11 @@ namespace BestiaryRedux.Enemies.Leviathan
                 int count = 0;
                 for (int j = Mathf.Max(0, i - widen); j <= Mathf.Min(n - 1, i + widen); j++)
                 {
-                    sum += raw2[j];
+                    sum += rawGround[j];
                     count++;
                 }
                 float s = i * Step;
-                float y = height(s, raw2[i], sum / count);
+                float y = height(s, rawGround[i], sum / count);
                 // Over the first `blend` metres the height eases from start.y into the height
                 // function.
                 if (s < blend) y = Mathf.Lerp(start.y, y, Mathf.SmoothStep(0f, 1f, s / blend));
@@ -364,7 +364,7 @@ namespace BestiaryRedux.Enemies.Leviathan
                 // The first point is `start` itself, with its own height.
                 Vector3 point = i == 0 ? start : new(rounded[i].x, y, rounded[i].z);
                 path.points.Add(point);
-                path.ground.Add(raw2[i]);
+                path.ground.Add(rawGround[i]);
                 path.along.Add(i == 0 ? 0f : path.along[i - 1] + Vector3.Distance(path.points[i - 1], point));
             }
             Vector3 up = Vector3.up;
@@ -466,7 +466,7 @@ namespace BestiaryRedux.Enemies.Leviathan
             // The ray starts 300 m above `near` and reaches 400 m below it.
             Vector3 from = new(at.x, near + 300f, at.z);
             natural = false;
-            bool any = false, onDeck = false;
+            bool any = false, foundWide = false;
             y = near;
             for (int i = 0; i < 5; i++)
             {
@@ -481,7 +481,7 @@ namespace BestiaryRedux.Enemies.Leviathan
                     return true;
                 }
                 // A wide collider counts over a small one; otherwise the first hit stands.
-                if (!onDeck && !Small(hit.collider)) { y = hit.point.y; onDeck = true; }
+                if (!foundWide && !Small(hit.collider)) { y = hit.point.y; foundWide = true; }
                 else if (!any) y = hit.point.y;
                 any = true;
                 // Each next ray starts half a metre under the last hit, so it passes through that
@@ -713,11 +713,11 @@ namespace BestiaryRedux.Enemies.Leviathan
             float maxUp = Step / Mathf.Max(1f, up);
             float maxSide = Step / Mathf.Max(1f, side);
             // It looks ahead about 60% of the tighter radius, and at least two points.
-            int others = Mathf.Max(2, Mathf.CeilToInt(Mathf.Min(side, up) * 0.6f / Step));
+            int lookAhead = Mathf.Max(2, Mathf.CeilToInt(Mathf.Min(side, up) * 0.6f / Step));
             List<Vector3> route = new() { from };
             List<float> bed = new() { ground[0] };
-            float[] units = new float[old];
-            units[0] = 0f;
+            float[] newAlong = new float[old];
+            newAlong[0] = 0f;
             int nearest = 0;
             // This caps the steps so a route that never reaches the end of the old one still
             // stops.
@@ -733,12 +733,12 @@ namespace BestiaryRedux.Enemies.Leviathan
                 while (nearest < old - 1 && (held[nearest + 1] - at).sqrMagnitude <= (held[nearest] - at).sqrMagnitude)
                 {
                     nearest++;
-                    units[nearest] = travelled;
+                    newAlong[nearest] = travelled;
                 }
                 if (nearest >= old - 1) break;
 
                 // It aims a little ahead along the old route, so it lands on the line.
-                Vector3 want = held[Mathf.Min(old - 1, nearest + others)] - at;
+                Vector3 want = held[Mathf.Min(old - 1, nearest + lookAhead)] - at;
                 if (want.sqrMagnitude < 0.0001f) want = move;
                 // Steering is halved over the first JoinEase metres, so the body does not swing
                 // the moment it leaves the given heading.
@@ -760,7 +760,7 @@ namespace BestiaryRedux.Enemies.Leviathan
 
             // From where the new route lands, old points keep their old spacing, shifted by where
             // the join ended.
-            for (int i = nearest + 1; i < old; i++) units[i] = units[i - 1] + (oldAlong[i] - oldAlong[i - 1]);
+            for (int i = nearest + 1; i < old; i++) newAlong[i] = newAlong[i - 1] + (oldAlong[i] - oldAlong[i - 1]);
 
             points.Clear();
             points.AddRange(route);
@@ -781,7 +781,7 @@ namespace BestiaryRedux.Enemies.Leviathan
             // These arrays pair each old distance with the new one, so Map can carry positions
             // recorded before the join across it.
             mapFrom = oldAlong;
-            mapTo = units;
+            mapTo = newAlong;
             HeadStart = Map(HeadStart);
             // End stays at least 30 m short of the new length.
             End = Mathf.Min(Map(End), Length - 30f);
@@ -838,18 +838,18 @@ namespace BestiaryRedux.Enemies.Leviathan
             float arc = (inbound.magnitude + outbound.magnitude) / 2f;
             inbound.Normalize();
             outbound.Normalize();
-            // Despite the names, these two hold the pitch of the incoming and outgoing segments,
+            // These two hold the pitch of the incoming and outgoing segments,
             // in radians.
-            float cos = Mathf.Asin(Mathf.Clamp(inbound.y, -1f, 1f));
-            float was = Mathf.Asin(Mathf.Clamp(outbound.y, -1f, 1f));
-            float climbing = Mathf.Abs(was - cos);
-            float ahead = Mathf.Atan2(inbound.z, inbound.x) * Mathf.Rad2Deg;
-            float onTo = Mathf.Atan2(outbound.z, outbound.x) * Mathf.Rad2Deg;
-            float middle = (cos + was) / 2f;
+            float pitchIn = Mathf.Asin(Mathf.Clamp(inbound.y, -1f, 1f));
+            float pitchOut = Mathf.Asin(Mathf.Clamp(outbound.y, -1f, 1f));
+            float climbing = Mathf.Abs(pitchOut - pitchIn);
+            float yawIn = Mathf.Atan2(inbound.z, inbound.x) * Mathf.Rad2Deg;
+            float yawOut = Mathf.Atan2(outbound.z, outbound.x) * Mathf.Rad2Deg;
+            float middle = (pitchIn + pitchOut) / 2f;
             // The level turn is scaled by the cosine of the mean pitch. A near-vertical segment
             // has no meaningful level heading, so it counts as no level turn.
             float level = Mathf.Cos(middle) < 0.05f ? 0f :
-                Mathf.Abs(Mathf.DeltaAngle(ahead, onTo)) * Mathf.Deg2Rad * Mathf.Cos(middle);
+                Mathf.Abs(Mathf.DeltaAngle(yawIn, yawOut)) * Mathf.Deg2Rad * Mathf.Cos(middle);
             // For example, 2 m segments turning 0.033 rad give 2 / 0.033, about 60 m.
             return (level > 1e-5f ? arc / level : float.MaxValue,
                     climbing > 1e-5f ? arc / climbing : float.MaxValue);

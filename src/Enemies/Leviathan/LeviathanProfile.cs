@@ -59,16 +59,16 @@ internal sealed class LeviathanProfile
         }
 
         // A station no triangle reached takes the nearest one that was.
-        var any = -1;
+        var lastHit = -1;
         for (var k = 0; k < count; k++)
-            if (hit[k]) { any = k; break; }
-        if (any < 0) return null;
+            if (hit[k]) { lastHit = k; break; }
+        if (lastHit < 0) return null;
         for (var k = 0; k < count; k++)
         {
-            if (hit[k]) { any = k; continue; }
+            if (hit[k]) { lastHit = k; continue; }
             var next = k + 1;
             while (next < count && !hit[next]) next++;
-            var take = next < count && (any > k || next - k < k - any) ? next : any;
+            var take = next < count && (lastHit > k || next - k < k - lastHit) ? next : lastHit;
             min[k] = min[take];
             max[k] = max[take];
         }

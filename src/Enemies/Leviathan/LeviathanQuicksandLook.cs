@@ -176,8 +176,8 @@ internal static class LeviathanQuicksandLook
         // A strip is squarer than a patch.
         var exponent = patch ? 2f : 4f;
         // Per variant, so a pool looks scattered rather than made of copies.
-        var seedR = (17.3f * variant) + (patch ? 101f : 0f);
-        var seedCorner = (9.1f * variant) + 3.7f;
+        var seedX = (17.3f * variant) + (patch ? 101f : 0f);
+        var seedY = (9.1f * variant) + 3.7f;
         var alphas = new Color32[Size * Size];
         for (var y = 0; y < Size; y++)
         {
@@ -188,10 +188,10 @@ internal static class LeviathanQuicksandLook
                 // Superellipse distance: 1 on the texture's edge, and squarer as the exponent
                 // grows.
                 var d = Mathf.Pow(Mathf.Pow(Mathf.Abs(q), exponent) + Mathf.Pow(Mathf.Abs(v), exponent), 1f / exponent);
-                var edge = Mathf.Atan2(v, q);
-                var rim = (Footprint * Mathf.PerlinNoise(seedR + (Mathf.Cos(edge) * 1.6f), seedCorner + (Mathf.Sin(edge) * 1.6f)))
-                    + (0.30f * Mathf.PerlinNoise(seedR + 40f + (Mathf.Cos(edge) * 4.5f), seedCorner + 40f + (Mathf.Sin(edge) * 4.5f)))
-                    + (0.15f * Mathf.PerlinNoise(seedR + 80f + (Mathf.Cos(edge) * 11f), seedCorner + 80f + (Mathf.Sin(edge) * 11f)));
+                var angle = Mathf.Atan2(v, q);
+                var rim = (Footprint * Mathf.PerlinNoise(seedX + (Mathf.Cos(angle) * 1.6f), seedY + (Mathf.Sin(angle) * 1.6f)))
+                    + (0.30f * Mathf.PerlinNoise(seedX + 40f + (Mathf.Cos(angle) * 4.5f), seedY + 40f + (Mathf.Sin(angle) * 4.5f)))
+                    + (0.15f * Mathf.PerlinNoise(seedX + 80f + (Mathf.Cos(angle) * 11f), seedY + 80f + (Mathf.Sin(angle) * 11f)));
                 // The noise can pull the edge in by up to the wobble, from 1 down to 0.86 when the
                 // rim noise is 1.
                 var drawn = 1f - (Wobble * Mathf.Clamp01(rim));

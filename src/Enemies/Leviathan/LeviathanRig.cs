@@ -40,7 +40,7 @@ internal sealed class LeviathanRig
     internal string Name = "vanilla";
 
     /// <summary>Pairs each piece that is not on the spine with the bone it rides on.</summary>
-    internal IEnumerable<(int piece, int renderer)> Riders()
+    internal IEnumerable<(int piece, int bone)> Riders()
     {
         if (RiderOf != null)
         {
@@ -189,11 +189,11 @@ internal sealed class LeviathanRig
         }
 
         axis.Normalize();
-        var meshed = along.Select(p => Vector3.Dot(p, axis)).ToArray();
-        for (var i = 1; i < meshed.Length; i++)
+        var alongAxis = along.Select(p => Vector3.Dot(p, axis)).ToArray();
+        for (var i = 1; i < alongAxis.Length; i++)
         {
             // Each bone must lie at least 1e-4 further along the axis than the one before.
-            if (meshed[i] <= meshed[i - 1] + 1e-4f)
+            if (alongAxis[i] <= alongAxis[i - 1] + 1e-4f)
             {
                 why = "its spine bones don't run one after another";
                 return null;
@@ -205,37 +205,37 @@ internal sealed class LeviathanRig
         {
             // Only the part of each position off the axis is added, so the centre is the axis'
             // mean offset.
-            centre += along[i] - (axis * meshed[i]);
+            centre += along[i] - (axis * alongAxis[i]);
         }
 
         centre /= along.Length;
 
         // The mesh's own ends, on the axis.
-        var extents = mesh.bounds;
+        var bounds = mesh.bounds;
         var lo = float.MaxValue;
         var hi = float.MinValue;
         for (var i = 0; i < 8; i++)
         {
             // The i bits pick the sign on each axis, covering all eight corners of the bounds.
-            var corner = extents.center + Vector3.Scale(extents.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-            var along3 = Vector3.Dot(corner, axis);
-            lo = Mathf.Min(lo, along3);
-            hi = Mathf.Max(hi, along3);
+            var corner = bounds.center + Vector3.Scale(bounds.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
+            var cornerAlong = Vector3.Dot(corner, axis);
+            lo = Mathf.Min(lo, cornerAlong);
+            hi = Mathf.Max(hi, cornerAlong);
         }
 
         // Where each piece begins and ends: the bones, with the ends stretched out to the mesh's own ends.
-        var last2 = ordered.Length - 1;
+        var lastPiece = ordered.Length - 1;
         var edges = new float[ordered.Length + 1];
         // The end edges stretch to the mesh's ends but never fall inside the first or last bone.
-        edges[0] = Mathf.Min(lo, meshed[0]);
-        edges[last2 + 1] = Mathf.Max(hi, meshed[last2]);
-        for (var i = 1; i <= last2; i++)
+        edges[0] = Mathf.Min(lo, alongAxis[0]);
+        edges[lastPiece + 1] = Mathf.Max(hi, alongAxis[lastPiece]);
+        for (var i = 1; i <= lastPiece; i++)
         {
-            edges[i] = reversed ? meshed[i - 1] : meshed[i];
+            edges[i] = reversed ? alongAxis[i - 1] : alongAxis[i];
         }
 
-        var middles = last2 - 1;
-        var head = edges[last2 + 1] - edges[last2];
+        var middles = lastPiece - 1;
+        var head = edges[lastPiece + 1] - edges[lastPiece];
         var tail = edges[1] - edges[0];
         if (head < 1e-3f || tail < 1e-3f)
         {
@@ -248,12 +248,12 @@ internal sealed class LeviathanRig
         for (var i = 0; i < bones.Length; i++)
         {
             var run = Array.IndexOf(ordered, i);
-            var up = i;
+            var ancestor = i;
             // Climbs the parents until it reaches a spine bone or a root.
-            while (run < 0 && up >= 0)
+            while (run < 0 && ancestor >= 0)
             {
-                run = Array.IndexOf(ordered, up);
-                up = parents[up];
+                run = Array.IndexOf(ordered, ancestor);
+                ancestor = parents[ancestor];
             }
 
             if (run < 0)
@@ -267,21 +267,21 @@ internal sealed class LeviathanRig
         }
 
         var pose = restPose != null && restPose.bones != null && restPose.bones.Length == bones.Length && restPose.bones.All(x => x != null) ? restPose : source;
-        var ordered2 = ordered[^1];
-        var frame = pose.bones[ordered2].localToWorldMatrix * binds[ordered2];
+        var headBone = ordered[^1];
+        var frame = pose.bones[headBone].localToWorldMatrix * binds[headBone];
         // The model's up, taken into mesh space at the head bone and flattened off the axis.
-        var up2 = frame.inverse.MultiplyVector(pose.transform.root.up);
-        up2 -= axis * Vector3.Dot(up2, axis);
-        if (up2.sqrMagnitude < 1e-6f)
+        var meshUp = frame.inverse.MultiplyVector(pose.transform.root.up);
+        meshUp -= axis * Vector3.Dot(meshUp, axis);
+        if (meshUp.sqrMagnitude < 1e-6f)
         {
             // Where up runs along the axis, any direction off it is picked instead.
-            up2 = Vector3.Cross(axis, Mathf.Abs(axis.y) < 0.9f ? Vector3.up : Vector3.right);
-            up2 = Vector3.Cross(up2, axis);
+            meshUp = Vector3.Cross(axis, Mathf.Abs(axis.y) < 0.9f ? Vector3.up : Vector3.right);
+            meshUp = Vector3.Cross(meshUp, axis);
         }
 
-        var orientation = Quaternion.LookRotation(axis, up2.normalized);
+        var orientation = Quaternion.LookRotation(axis, meshUp.normalized);
 
-        var s = (bones[ordered2].localToWorldMatrix * binds[ordered2]).lossyScale.x;
+        var s = (bones[headBone].localToWorldMatrix * binds[headBone]).lossyScale.x;
         if (!(s > 1e-5f) || float.IsInfinity(s))
         {
             why = $"its model's scale can't be read ({s})";
@@ -297,13 +297,13 @@ internal sealed class LeviathanRig
             Spine = ordered,
             FollowsSpine = follows,
             Middle = Enumerable.Range(0, ordered.Length).Select(k => (edges[k] + edges[k + 1]) * 0.5f).ToArray(),
-            HeadFront = edges[last2 + 1],
+            HeadFront = edges[lastPiece + 1],
             TailBack = edges[0],
-            HeadBack = edges[last2 - 1],
+            HeadBack = edges[lastPiece - 1],
             TailFront = edges[2],
             MiddleBack = edges[n],
             MiddleFront = edges[n + 2],
-            Overlap = 0.385f * (edges[last2] - edges[1]) / Mathf.Max(1, middles),
+            Overlap = 0.385f * (edges[lastPiece] - edges[1]) / Mathf.Max(1, middles),
             ExactLength = true,
             Axis = axis, Centre = centre, MeshToBody = Quaternion.Inverse(orientation), Scale = s, Name = name
         };
@@ -412,7 +412,7 @@ internal sealed class LeviathanRig
     /// Moves the cuts between the head, the middle pieces and the tail to where the profiles on either
     /// side of each overlap match best, and returns the mismatch before and after.
     /// </summary>
-    internal (float gap, float worst) MatchCuts()
+    internal (float before, float after) MatchCuts()
     {
         if (Profile == null)
         {
@@ -445,11 +445,11 @@ internal sealed class LeviathanRig
 
         var gap = Mathf.Max(Apart(MiddleBack, MiddleFront), Mathf.Max(Apart(HeadBack, MiddleFront), Apart(MiddleBack, TailFront)));
 
-        var lower = 0.25f * (MiddleFront - MiddleBack);
+        var quarterSpan = 0.25f * (MiddleFront - MiddleBack);
 
         // One step is a sixteenth of a quarter of the middle span, so ±16 steps move a cut by up
         // to a quarter of it.
-        grid = lower / 4f / 4f;
+        grid = quarterSpan / 4f / 4f;
         // The middle pair first, with the ends left where they are.
         var at = (back: MiddleBack, front: MiddleFront);
         var betterPair = float.MaxValue;

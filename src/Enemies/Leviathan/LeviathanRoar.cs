@@ -54,14 +54,14 @@ internal sealed class LeviathanRoar : MonoBehaviour
     }
 
     /// <summary>Called by a machine that isn't the host: plays the roar this worm just let out.</summary>
-    internal static void FromHost(ulong id, int clip, Vector3 at)
+    internal static void FromHost(ulong id, int pick, Vector3 at)
     {
         // A machine that isn't the host checks the roar setting itself, so turning it off silences
         // only that machine.
         if (instance == null || !LeviathanTuning.RoarOn.Enabled) return;
-        var use  = instance.Resolve(clip, LeviathanRuntime.Hooks.WormParts(id));
+        var clip = instance.Resolve(pick, LeviathanRuntime.Hooks.WormParts(id));
         var self = instance;
-        if (use != null) LeviathanAudio.Safe("the roar (from the host)", () => self.Play(id, use, at, $"the worm {id} (from the host)"));
+        if (clip != null) LeviathanAudio.Safe("the roar (from the host)", () => self.Play(id, clip, at, $"the worm {id} (from the host)"));
     }
 
     /// <summary>The roar this side plays: a variant worm's own if it has one; otherwise the vanilla clip out of the vanilla worm's <c>roarSFX</c>, then out of the game's loaded clips (the other of the two if that one is missing).</summary>

@@ -535,7 +535,7 @@ internal static class LeviathanTuning
         "Its centre over the smoothed ground, × the body's radius (1 = its underside on the ground, 0 = half buried)");
 
     /// <summary>How far it rushes on in a straight line after the target's spot.</summary>
-    internal static readonly Value ChargeOn = Add(Charge, "Charge run past target", 100f, 20f, 300f, 5f, "m",
+    internal static readonly Value ChargeRunPast = Add(Charge, "Charge run past target", 100f, 20f, 300f, 5f, "m",
         "How far it rushes on in a straight line after the target's spot");
 
     /// <summary>How steeply it comes up out of the ground into the Charge, at its steepest (it eases in and out of it in smooth bends, as the dive; lower = a longer run-up, so it holds farther back).</summary>

@@ -457,10 +457,10 @@ internal sealed class LeviathanWarnings : MonoBehaviour
         // Levels the filtered sound to the unfiltered clip's RMS, unless that would push a peak
         // past 0.99. For example, RMS 0.2 against 0.05 gives a scale of 4, but a peak of 0.3 would
         // then reach 1.2, so the scale becomes 0.99 / 0.3, or 3.3.
-        float target = Rms(data), held = Rms(d);
+        float sourceRms = Rms(data), filteredRms = Rms(d);
         float peak = d.Length > 0 ? d.Max(Mathf.Abs) : 0;
         // Near-silent output is left unscaled to avoid dividing by almost zero.
-        float scale = held > 1e-6f ? target / held : 1f;
+        float scale = filteredRms > 1e-6f ? sourceRms / filteredRms : 1f;
         if (peak * scale > 0.99f) scale = 0.99f / Mathf.Max(peak, 1e-6f);
         for (int i = 0; i < d.Length; i++) d[i] *= scale;
         return d;
@@ -638,27 +638,27 @@ internal sealed class LeviathanWarnings : MonoBehaviour
 
         const float seconds = 3.2f;
         int n = Mathf.CeilToInt(seconds * rumble.frequency);
-        var altered = LowPass(a, rumble.channels, rumble.frequency, 700f);
-        var lower = LowPass(LowPass(Resample(b, growl.channels, 0.7f),
+        var rumbleLow = LowPass(a, rumble.channels, rumble.frequency, 700f);
+        var growlLow = LowPass(LowPass(Resample(b, growl.channels, 0.7f),
             growl.channels, growl.frequency, 500f),
             growl.channels, growl.frequency, 500f);
-        int aLive = altered.Length / rumble.channels;
-        int bLive = lower.Length / growl.channels;
+        int rumbleFrames = rumbleLow.Length / rumble.channels;
+        int growlFrames = growlLow.Length / growl.channels;
         var data = new float[n * rumble.channels];
 
         for (int i = 0; i < n; i++)
         {
             // The growl's frame for output frame i, converted between the two sample rates. For
-            // example, a 22050 Hz growl under a 44100 Hz rumble gives b2 = i / 2.
-            double b2 = i * (double)growl.frequency / rumble.frequency;
+            // example, a 22050 Hz growl under a 44100 Hz rumble gives growlPos = i / 2.
+            double growlPos = i * (double)growl.frequency / rumble.frequency;
             for (int ch = 0; ch < rumble.channels; ch++)
             {
                 // The rumble repeats by wrapping at its end. Mathf.Min maps an output channel the
                 // source lacks onto its last channel, so a mono source feeds every channel.
-                float under = altered[i % aLive * rumble.channels + Mathf.Min(ch, rumble.channels - 1)];
+                float under = rumbleLow[i % rumbleFrames * rumble.channels + Mathf.Min(ch, rumble.channels - 1)];
                 // The growl plays once from the start and is silent after its last frame; it does
                 // not wrap like the rumble.
-                float above = b2 < bLive - 1 ? Sample(lower, growl.channels, bLive, b2, Mathf.Min(ch, growl.channels - 1)) : 0f;
+                float above = growlPos < growlFrames - 1 ? Sample(growlLow, growl.channels, growlFrames, growlPos, Mathf.Min(ch, growl.channels - 1)) : 0f;
                 data[i * rumble.channels + ch] = 0.6f * under + above;
             }
         }

@@ -138,11 +138,11 @@ namespace BestiaryRedux.Enemies.Leviathan
             readAt = landings;
             LeviathanMoons.VanillaThisLanding = null;
             if (level == null) return;
-            var list = LeviathanMoons.Listed(LeviathanConfig.VanillaMoons.Value,
+            var entry = LeviathanMoons.Listed(LeviathanConfig.VanillaMoons.Value,
                 new[] { level.PlanetName, level.sceneName, level.name });
-            if (list == null) return;
+            if (entry == null) return;
             LeviathanMoons.VanillaThisLanding = level.PlanetName;
-            Log.Debug("Leviathan: " + level.PlanetName + " is on \"Vanilla worm moons\" (\"" + list
+            Log.Debug("Leviathan: " + level.PlanetName + " is on \"Vanilla worm moons\" (\"" + entry
                 + "\"): its Earth Leviathans stay vanilla this landing");
         }
 
