@@ -146,7 +146,7 @@ internal static class ConfigLayout
     {
         ConfigDefinition def = new(section, key);
         bool removed = orphans != null && orphans.Remove(def);
-        if (saved.TryGetValue(section, out Dictionary<string, string> open) && open.ContainsKey(key))
+        if (saved.TryGetValue(section, out Dictionary<string, string> sectionValues) && sectionValues.ContainsKey(key))
         {
             Forget(def);
             removed = true;
@@ -173,13 +173,13 @@ internal static class ConfigLayout
             }
             moved = true;
         }
-        if (saved.TryGetValue(section, out Dictionary<string, string> open) && open.TryGetValue(oldKey, out string asked))
+        if (saved.TryGetValue(section, out Dictionary<string, string> sectionValues) && sectionValues.TryGetValue(oldKey, out string oldValue))
         {
-            open.Remove(oldKey);
+            sectionValues.Remove(oldKey);
             // The same rule holds for remembered values: the new key keeps what it already had.
-            if (!open.ContainsKey(newKey))
+            if (!sectionValues.ContainsKey(newKey))
             {
-                open[newKey] = asked;
+                sectionValues[newKey] = oldValue;
             }
             moved = true;
         }
@@ -205,7 +205,7 @@ internal static class ConfigLayout
             }
             moved = true;
         }
-        if (saved.TryGetValue(oldSection, out Dictionary<string, string> open) && open.TryGetValue(key, out string asked))
+        if (saved.TryGetValue(oldSection, out Dictionary<string, string> sectionValues) && sectionValues.TryGetValue(key, out string oldValue))
         {
             Forget(oldDef);
             if (!saved.TryGetValue(newSection, out Dictionary<string, string> there))
@@ -214,7 +214,7 @@ internal static class ConfigLayout
             }
             if (!there.ContainsKey(key))
             {
-                there[key] = asked;
+                there[key] = oldValue;
             }
             moved = true;
         }
@@ -244,14 +244,14 @@ internal static class ConfigLayout
                 moved++;
             }
         }
-        if (saved.TryGetValue(oldSection, out Dictionary<string, string> open))
+        if (saved.TryGetValue(oldSection, out Dictionary<string, string> sectionValues))
         {
             saved.Remove(oldSection);
             if (!saved.TryGetValue(newSection, out Dictionary<string, string> there))
             {
                 there = saved[newSection] = new Dictionary<string, string>(StringComparer.Ordinal);
             }
-            foreach (KeyValuePair<string, string> kv in open)
+            foreach (KeyValuePair<string, string> kv in sectionValues)
             {
                 if (!there.ContainsKey(kv.Key))
                 {
@@ -276,36 +276,36 @@ internal static class ConfigLayout
     {
         ConfigDefinition oldDef = new(section, oldKey);
         ConfigDefinition newDef = new(section, newKey);
-        string asked = null;
+        string oldValue = null;
         if (orphans != null && orphans.TryGetValue(oldDef, out string unread))
         {
             orphans.Remove(oldDef);
-            asked = unread;
+            oldValue = unread;
         }
-        if (saved.TryGetValue(section, out Dictionary<string, string> open) && open.TryGetValue(oldKey, out string remembered))
+        if (saved.TryGetValue(section, out Dictionary<string, string> sectionValues) && sectionValues.TryGetValue(oldKey, out string remembered))
         {
             Forget(oldDef);
             // The unread file value is preferred over the remembered one when both exist.
-            if (asked == null)
+            if (oldValue == null)
             {
-                asked = remembered;
+                oldValue = remembered;
             }
         }
-        if (asked == null)
+        if (oldValue == null)
         {
             return;
         }
 
         // A null from convert means the old value couldn't be converted; the new key then keeps
         // its default. The old value is dropped either way.
-        string value = convert(asked.Trim());
+        string value = convert(oldValue.Trim());
         // The converted value only goes in as an orphan, so it is picked up when the new key is
         // bound. An orphan already under the new key wins.
         if (value != null && orphans != null && !orphans.ContainsKey(newDef))
         {
             orphans[newDef] = value;
         }
-        Log.Info("Config: \"" + oldKey + "\" (" + asked.Trim() + ") replaced by \"" + newKey + "\" (" + (value != null ? value : "its default") + ")");
+        Log.Info("Config: \"" + oldKey + "\" (" + oldValue.Trim() + ") replaced by \"" + newKey + "\" (" + (value != null ? value : "its default") + ")");
     }
 
     /// A setting still at an old default is reset, so the new default applies.
@@ -343,7 +343,7 @@ internal static class ConfigLayout
             orphans.Remove(def);
             reset = true;
         }
-        if (saved.TryGetValue(section, out Dictionary<string, string> asked) && asked.TryGetValue(key, out string remembered) && IsOld(remembered))
+        if (saved.TryGetValue(section, out Dictionary<string, string> sectionValues) && sectionValues.TryGetValue(key, out string remembered) && IsOld(remembered))
         {
             Forget(def);
             reset = true;
@@ -453,7 +453,7 @@ internal static class ConfigLayout
             // Unless all entries are wanted, values that aren't player settings are cleared.
             if (!PlayerConfig.AllEntries)
             {
-                ClearDebugOnly();
+                ClearNonPlayerValues();
             }
             KeepFileOrder();
             cfg.Save();
@@ -484,7 +484,7 @@ internal static class ConfigLayout
             return false;
         }
         Busy = true;
-        var moved = false;
+        var changed = false;
         try
         {
             foreach (Group g in groups)
@@ -502,11 +502,11 @@ internal static class ConfigLayout
                     {
                         Hide(g);
                     }
-                    moved = true;
+                    changed = true;
                 }
             }
             // The file and the side file are written only when something changed.
-            if (moved)
+            if (changed)
             {
                 KeepFileOrder();
                 cfg.Save();
@@ -521,11 +521,11 @@ internal static class ConfigLayout
         {
             Busy = false;
         }
-        return moved;
+        return changed;
     }
 
     /// Drops orphans and remembered values that aren't player settings.
-    static void ClearDebugOnly()
+    static void ClearNonPlayerValues()
     {
         var dropped = 0;
         if (orphans != null)
@@ -539,9 +539,9 @@ internal static class ConfigLayout
             }
         }
         // Both levels are copied first, since Forget can remove a whole section from saved.
-        foreach ((string section, Dictionary<string, string> open) in saved.Select(kv => (kv.Key, kv.Value)).ToList())
+        foreach ((string section, Dictionary<string, string> sectionValues) in saved.Select(kv => (kv.Key, kv.Value)).ToList())
         {
-            foreach (var key in open.Keys.ToList())
+            foreach (var key in sectionValues.Keys.ToList())
             {
                 ConfigDefinition def = new(section, key);
                 if (!PlayerConfig.IsPlayer(def))
@@ -622,7 +622,7 @@ internal static class ConfigLayout
         // the remembered one, but the remembered one is still forgotten so the two can't disagree
         // later.
         var had = cfg.ContainsKey(def) || (orphans != null && orphans.ContainsKey(def));
-        if (!saved.TryGetValue(def.Section, out Dictionary<string, string> open) || !open.TryGetValue(def.Key, out string value))
+        if (!saved.TryGetValue(def.Section, out Dictionary<string, string> sectionValues) || !sectionValues.TryGetValue(def.Key, out string value))
         {
             return null;
         }
@@ -673,17 +673,17 @@ internal static class ConfigLayout
 
     static void Remember(ConfigDefinition def, string value)
     {
-        if (!saved.TryGetValue(def.Section, out Dictionary<string, string> open))
+        if (!saved.TryGetValue(def.Section, out Dictionary<string, string> sectionValues))
         {
-            open = saved[def.Section] = new Dictionary<string, string>(StringComparer.Ordinal);
+            sectionValues = saved[def.Section] = new Dictionary<string, string>(StringComparer.Ordinal);
         }
-        open[def.Key] = value;
+        sectionValues[def.Key] = value;
     }
 
     static void Forget(ConfigDefinition def)
     {
         // An emptied section is removed so it doesn't stay as an empty object in the JSON.
-        if (saved.TryGetValue(def.Section, out Dictionary<string, string> open) && open.Remove(def.Key) && open.Count == 0)
+        if (saved.TryGetValue(def.Section, out Dictionary<string, string> sectionValues) && sectionValues.Remove(def.Key) && sectionValues.Count == 0)
         {
             saved.Remove(def.Section);
         }

@@ -36,7 +36,7 @@ internal static class LethalConfig
         {
             // Throws KeyNotFoundException when LethalConfig is not loaded, which the catch below
             // turns into a warning.
-            lethalConfigAssembly = Chainloader.PluginInfos["ainavt.lc.lethalconfig"].Instance
+            lethalConfigAssembly = Chainloader.PluginInfos[ConfigLayout.LethalConfigGuid].Instance
                 .GetType().Assembly;
             var itemType = lethalConfigAssembly.GetType(
                 "LethalConfig.ConfigItems.BaseConfigItem", true);
@@ -136,27 +136,27 @@ internal static class LethalConfig
         try
         {
             var mod = OwnerMod();
-            var controllerType = lethalConfigAssembly.GetType("LethalConfig.MonoBehaviours.ConfigList");
-            var buttonType = lethalConfigAssembly.GetType(
+            var configListType = lethalConfigAssembly.GetType("LethalConfig.MonoBehaviours.ConfigList");
+            var itemControllerType = lethalConfigAssembly.GetType(
                 "LethalConfig.MonoBehaviours.Components.ModConfigController");
-            var itemField = buttonType?.GetField("BaseConfigItem", Flags);
-            var loadMethod = controllerType?.GetMethod("LoadConfigsForMod", Flags);
+            var itemField = itemControllerType?.GetField("BaseConfigItem", Flags);
+            var loadMethod = configListType?.GetMethod("LoadConfigsForMod", Flags);
             // A missing type or member means a LethalConfig layout this code doesn't know, and the
             // refresh is then skipped.
-            if (mod == null || controllerType == null || buttonType == null
+            if (mod == null || configListType == null || itemControllerType == null
                 || itemField == null || loadMethod == null) return;
-            foreach (var list in UnityEngine.Object.FindObjectsOfType(controllerType))
+            foreach (var found in UnityEngine.Object.FindObjectsOfType(configListType))
             {
-                if (list is not UnityEngine.Component list2) continue;
+                if (found is not UnityEngine.Component page) continue;
                 // Inactive children count as well, so a page that is partly hidden is still found.
-                var yours = list2.GetComponentsInChildren(buttonType, true)
-                    .Any(par =>
+                var showsOurItems = page.GetComponentsInChildren(itemControllerType, true)
+                    .Any(controller =>
                     {
-                        var item = itemField.GetValue(par);
+                        var item = itemField.GetValue(controller);
                         return item != null && item.GetType().GetProperty("Owner", Flags)?.GetValue(item) == mod;
                     });
                 // The loader is given the mod object itself as its argument.
-                if (yours) loadMethod.Invoke(list2, new[] { mod });
+                if (showsOurItems) loadMethod.Invoke(page, new[] { mod });
             }
         }
         catch (Exception e)

@@ -18,19 +18,19 @@ internal static class PlayerConfig
         (ModConfig.GeneralSection, new[] {
             "Debug Logs", "Auto-blocked items",
         }),
-        ("2. Earth Leviathan", new[] {
+        (ModConfig.EarthLeviathanSection, new[] {
             "Earth Leviathan", "Vanilla worm moons", "Body length", "Speed",
             "Surface time", "Attack cooldown", "Body hit damage", "Quicksand trail",
             "Screen shake",
             "Worm roam surfaces", "Worm attack surfaces",
         }),
-        ("3. Hoarding Bug", new[] {
+        (ModConfig.HoardingBugSection, new[] {
             "Item use", "Use frequency", "Custom min cooldown", "Custom max cooldown",
             "Hold item at nest", "Weapon chance",
             "Weapons hurt players", "Weapons hurt enemies", "Shotgun respects safety",
             "Use modded items", "Use Item Blacklist",
         }),
-        ("4. Hoarding Bug Nest", new[] {
+        (ModConfig.HoardingBugNestSection, new[] {
             "Nest", "Nest growth speed", "Nest health",
             "Pre-formed nest chance", "Pre-formed nest min stage", "Pre-formed nest max stage",
         }),

@@ -120,22 +120,22 @@ internal static class ItemCatalog {
         var playable = StartOfRound.Instance?.allItemsList?.itemsList;
         if (playable == null) return;
 
-        int typed = 0;
+        int listed = 0;
         foreach (var item in playable.Where(x => x != null).OrderBy(x => x.itemName)) {
             // An item without a GrabbableObject on its prefab has no script to classify and is
             // logged as no activation.
-            var item2 = item.spawnPrefab != null ? item.spawnPrefab.GetComponent<GrabbableObject>() : null;
-            if (item2 == null) {
+            var sample = item.spawnPrefab != null ? item.spawnPrefab.GetComponent<GrabbableObject>() : null;
+            if (sample == null) {
                 Log.Debug($"Item catalog: \"{item.itemName}\" - {Display(ItemClass.NoActivation)}: no item script");
                 continue;
             }
-            var o = Get(item, item2);
-            var script = o.Modded ? $"{o.Type.Name}, {o.Type.Assembly.GetName().Name}" : o.Type.Name;
-            var blocked = ItemErrorGuard.IsBlocked(o.Name) ? " [auto-blocked]" : "";
-            Log.Debug($"Item catalog: \"{o.Name}\" ({script}) - {Display(o.Class)}: {o.Reason}{blocked}");
-            typed++;
+            var entry = Get(item, sample);
+            var script = entry.Modded ? $"{entry.Type.Name}, {entry.Type.Assembly.GetName().Name}" : entry.Type.Name;
+            var blocked = ItemErrorGuard.IsBlocked(entry.Name) ? " [auto-blocked]" : "";
+            Log.Debug($"Item catalog: \"{entry.Name}\" ({script}) - {Display(entry.Class)}: {entry.Reason}{blocked}");
+            listed++;
         }
-        Log.Debug($"Item catalog: {typed} items");
+        Log.Debug($"Item catalog: {listed} items");
     }
 
     private static Entry Classify(Item item, Type type, GrabbableObject sample) {

@@ -6,7 +6,6 @@ using BestiaryRedux.Net;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
-using Logger = BestiaryRedux.Core.Log;
 
 namespace BestiaryRedux.Enemies.HoarderBug
 {
@@ -164,8 +163,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
             // everything anyway.
             if (IsWeapon(ItemCatalog.Get(item).Class) && !ItemUse.WeaponDamage.Ready)
             {
-                ItemUse.WeaponDamage.Rules rules = WeaponRules();
-                if (!rules.AllowsAll) { reason = "weapon damage rules unavailable (their hooks failed to install)"; return false; }
+                if (!WeaponRules().AllowsAll) { reason = "weapon damage rules unavailable (their hooks failed to install)"; return false; }
             }
             return true;
         }
@@ -180,16 +178,16 @@ namespace BestiaryRedux.Enemies.HoarderBug
 
             // Returning false keeps the item ready, so the bug tries again on its next turn
             // instead of waiting out a cooldown.
-            if (!ClientsReady()) { Logger.Debug("Hoarding Bug item use: " + what + " - not used: paused this round (" + NetworkModule.ClientPause + "), stays ready"); return false; }
+            if (!ClientsReady()) { Log.Debug("Hoarding Bug item use: " + what + " - not used: paused this round (" + NetworkModule.ClientPause + "), stays ready"); return false; }
 
             if (!ItemUseModule.CanUse(item, out string why) || !Usable(item, out why))
-            { Logger.Debug("Hoarding Bug item use: " + what + " - not used: " + why + ", stays ready"); return false; }
+            { Log.Debug("Hoarding Bug item use: " + what + " - not used: " + why + ", stays ready"); return false; }
 
             // Unlike Usable, this passes the bug's real state and the random source, so it may
             // pick a different action or none.
             UseAction action = HoarderBugItemActions.Decide(KindOf(item), StateOf(bug, item), ActionSettings(), Rng, out why);
             if (action == UseAction.None)
-            { Logger.Debug("Hoarding Bug item use: " + what + " - not used: " + why + ", stays ready"); return false; }
+            { Log.Debug("Hoarding Bug item use: " + what + " - not used: " + why + ", stays ready"); return false; }
 
             // weapons get their own chance on top of the cooldown; a "no" still consumes this turn
             if (IsWeapon(entry.Class))
@@ -198,14 +196,14 @@ namespace BestiaryRedux.Enemies.HoarderBug
                 // Range(0, 100) for ints returns 0 to 99. A chance of 100 always passes and 0
                 // never does; with 30, rolls 0 to 29 pass.
                 if (UnityEngine.Random.Range(0, 100) >= chance)
-                { Logger.Debug($"Hoarding Bug item use: {what} - not used: weapon chance ({chance}%) said no"); return true; }
+                { Log.Debug($"Hoarding Bug item use: {what} - not used: weapon chance ({chance}%) said no"); return true; }
             }
 
             if (action == UseAction.Generic) return UseGeneric(bug, item, what);
 
             if (action == UseAction.Swing)
             {
-                Logger.Debug("Hoarding Bug item use: " + what + " - used: swings it once ahead");
+                Log.Debug("Hoarding Bug item use: " + what + " - used: swings it once ahead");
                 Swing(bug, item);
                 return true;
             }
@@ -214,17 +212,17 @@ namespace BestiaryRedux.Enemies.HoarderBug
             if (item is StunGrenadeItem grenade && (action == UseAction.PullPin || action == UseAction.PullPinAndThrow || action == UseAction.Throw))
             { Throwable(bug, grenade, action, what); return true; }
             if (item is NoisemakerProp)
-            { Logger.Debug("Hoarding Bug item use: " + what + " - used: plays its sound"); ItemUseMessage.Send(bug, item, NoiseAction); return true; }
+            { Log.Debug("Hoarding Bug item use: " + what + " - used: plays its sound"); ItemUseMessage.Send(bug, item, NoiseAction); return true; }
             // An empty shotgun never reloads: it clicks instead (empty, or on safety).
             if (item is ShotgunItem gun)
             {
                 // The empty check comes before the safety check, so an empty gun with its safety
                 // on clicks as empty.
                 if (gun.shellsLoaded <= 0)
-                { Logger.Debug("Hoarding Bug item use: " + what + " - used: empty click (never reloads)"); ItemUseMessage.Send(bug, item, ShotgunClickAction, ClickEmpty); return true; }
+                { Log.Debug("Hoarding Bug item use: " + what + " - used: empty click (never reloads)"); ItemUseMessage.Send(bug, item, ShotgunClickAction, ClickEmpty); return true; }
                 if (gun.safetyOn && HoarderBugConfig.ShotgunRespectsSafety.Value)
-                { Logger.Debug("Hoarding Bug item use: " + what + " - used: safety click (\"Shotgun respects safety\" is on)"); ItemUseMessage.Send(bug, item, ShotgunClickAction, ClickSafety); return true; }
-                if (Fire(bug, gun)) Logger.Debug($"Hoarding Bug item use: {what} - used: fired ({gun.shellsLoaded} shells left)");
+                { Log.Debug("Hoarding Bug item use: " + what + " - used: safety click (\"Shotgun respects safety\" is on)"); ItemUseMessage.Send(bug, item, ShotgunClickAction, ClickSafety); return true; }
+                if (Fire(bug, gun)) Log.Debug($"Hoarding Bug item use: {what} - used: fired ({gun.shellsLoaded} shells left)");
                 return true;
             }
             if (item is FlashlightItem light)
@@ -241,11 +239,11 @@ namespace BestiaryRedux.Enemies.HoarderBug
                         () => ItemUseMessage.Send(bug, item, LightAction, LightOffQuiet, true));
                 else ActiveUseTracker.Forget(item);
 
-                Logger.Debug("Hoarding Bug item use: " + what + " - used: switched " + (light.isBeingUsed ? "on" : "off"));
+                Log.Debug("Hoarding Bug item use: " + what + " - used: switched " + (light.isBeingUsed ? "on" : "off"));
                 return true;
             }
 
-            Logger.Debug("Hoarding Bug item use: " + what + " - would be used (not done yet for this item type)");
+            Log.Debug("Hoarding Bug item use: " + what + " - would be used (not done yet for this item type)");
             ItemUseMessage.Send(bug, item, TestAction);
             return true;
         }
@@ -254,7 +252,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
         {
             if (!(item is NoisemakerProp noisemaker)) return;
             noisemaker.ItemActivate(true);
-            Logger.Debug("Hoarding Bug item use: " + BugName(enemy) + " played \"" + item.itemProperties?.itemName + "\"");
+            Log.Debug("Hoarding Bug item use: " + BugName(enemy) + " played \"" + item.itemProperties?.itemName + "\"");
         }
 
         private static void SwitchLight(EnemyAI enemy, GrabbableObject item, int value)
@@ -268,7 +266,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
             // where this machine is not the light's owner, the bulb follows the item's state directly
             if (!light.IsOwner && HeldByBug(enemy, item))
             { light.flashlightBulb.enabled = light.isBeingUsed; light.flashlightBulbGlow.enabled = light.isBeingUsed; }
-            Logger.Debug("Hoarding Bug item use: " + BugName(enemy) + " switched \"" + item.itemProperties?.itemName + "\" " + (light.isBeingUsed ? "on" : "off"));
+            Log.Debug("Hoarding Bug item use: " + BugName(enemy) + " switched \"" + item.itemProperties?.itemName + "\" " + (light.isBeingUsed ? "on" : "off"));
         }
 
         // --- the shotgun ---------------------------------------------------------------------
@@ -298,7 +296,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
         {
             if (!(item is ShotgunItem gun)) return;
             gun.gunAudio.PlayOneShot(value == ClickSafety ? gun.gunSafetySFX : gun.noAmmoSFX);
-            Logger.Debug("Hoarding Bug item use: " + BugName(enemy) + " clicked \"" + item.itemProperties?.itemName + "\" (" + (value == ClickSafety ? "safety on" : "empty") + ")");
+            Log.Debug("Hoarding Bug item use: " + BugName(enemy) + " clicked \"" + item.itemProperties?.itemName + "\" (" + (value == ClickSafety ? "safety on" : "empty") + ")");
         }
 
         // --- which KIND of item --------------------------------------------------------------
@@ -430,7 +428,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
                         if (player) continue;            // at most one player per swing
                         player = true;                   // a player the rules forbid takes no hit, but still counts as struck
                         struck = true;
-                        if (!rules.HurtPlayers) { Logger.Debug("Weapon damage: swing at " + victim.playerUsername + " skipped (" + rules.Why + ")"); continue; }
+                        if (!rules.HurtPlayers) { Log.Debug("Weapon damage: swing at " + victim.playerUsername + " skipped (" + rules.Why + ")"); continue; }
                         // The game's force is mapped to player damage: force 1 or 2 gives 20, 3 or
                         // 4 gives 30, and 5 or more gives 100.
                         int impact = force <= 2 ? 20 : force <= 4 ? 30 : 100;
@@ -441,24 +439,24 @@ namespace BestiaryRedux.Enemies.HoarderBug
 
                     // Each enemy is hit at most once per swing, even if several of its colliders
                     // lie in the sweep. The bug itself is excluded.
-                    if (hit.transform.GetComponent<EnemyAICollisionDetect>() is EnemyAICollisionDetect main && main.mainScript != null && main.mainScript != bug && !enemies.Contains(main.mainScript))
+                    if (hit.transform.GetComponent<EnemyAICollisionDetect>() is EnemyAICollisionDetect collision && collision.mainScript != null && collision.mainScript != bug && !enemies.Contains(collision.mainScript))
                     {
                         struck = true;
-                        if (!rules.HurtEnemies) { Logger.Debug("Weapon damage: swing at " + main.mainScript.enemyType?.enemyName + " skipped (" + rules.Why + ")"); continue; }
+                        if (!rules.HurtEnemies) { Log.Debug("Weapon damage: swing at " + collision.mainScript.enemyType?.enemyName + " skipped (" + rules.Why + ")"); continue; }
                         // Only hits the enemy accepts count toward "creature" and the enemy count.
                         if (body.Hit(force, forward, null, true, hitId))
-                        { enemies.Add(main.mainScript); creature = true; }
+                        { enemies.Add(collision.mainScript); creature = true; }
                     }
                 }
             });
 
             // one value carries the whole swing to every machine: knife, struck, creature, and the surface + 1 from bit 3 up
-            int v = (knife ? 1 : 0) | (struck ? 2 : 0) | (creature ? 4 : 0) | ((surface + 1) << 3);
-            ItemUseMessage.Send(bug, weapon, MeleeAction, v);
+            int swingBits = (knife ? 1 : 0) | (struck ? 2 : 0) | (creature ? 4 : 0) | ((surface + 1) << 3);
+            ItemUseMessage.Send(bug, weapon, MeleeAction, swingBits);
             // Only a swing that struck something makes noise that enemies can hear.
             if (struck) RoundManager.Instance.PlayAudibleNoise(weapon.transform.position, 17f, 0.8f);
 
-            Logger.Debug("Hoarding Bug item use: " + BugName(bug) + " swung \"" + weapon.itemProperties?.itemName + "\": "
+            Log.Debug("Hoarding Bug item use: " + BugName(bug) + " swung \"" + weapon.itemProperties?.itemName + "\": "
                          + (creature ? "hit " + enemies.Count + " enem" + (enemies.Count == 1 ? "y" : "ies") + (player ? " and a player" : "") : struck ? "struck something" : "missed"));
         }
 
@@ -506,13 +504,13 @@ namespace BestiaryRedux.Enemies.HoarderBug
             // The item's own cooldown is respected. Returning false keeps the item ready instead
             // of spending the bug's turn.
             if (item.useCooldown > 0f && item.currentUseCooldown > 0f)
-            { Logger.Debug($"Hoarding Bug item use: {what} - not used: its own use cooldown ({item.currentUseCooldown:0.0} s left), stays ready"); return false; }
+            { Log.Debug($"Hoarding Bug item use: {what} - not used: its own use cooldown ({item.currentUseCooldown:0.0} s left), stays ready"); return false; }
 
             bool used = GenericItemUse.NextUsed(props.itemIsTrigger, props.automaticallySetUsingPower, props.holdButtonUse, true, item.isBeingUsed);
             // A failed send still returns true, so the turn is spent and the bug does not retry at
             // once.
             if (!ItemUseMessage.Send(bug, item, GenericAction, GenericValue(used, true)))
-            { Logger.Debug("Hoarding Bug item use: " + what + " - its own use failed (auto-blocked), the bug carries on"); return true; }
+            { Log.Debug("Hoarding Bug item use: " + what + " - its own use failed (auto-blocked), the bug carries on"); return true; }
 
             string where = props.syncUseFunction ? "on every machine" : "on its owner";
             if (props.holdButtonUse)
@@ -526,7 +524,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
                     // use already stopped or taken over is left alone.
                     if (ActiveUseTracker.StartedByUs(item)) ActiveUseTracker.Stop(item, "button let go");
                 }));
-                Logger.Debug($"Hoarding Bug item use: {what} - used: its own use, button held {hold:0.0} s ({where})");
+                Log.Debug($"Hoarding Bug item use: {what} - used: its own use, button held {hold:0.0} s ({where})");
                 return true;
             }
 
@@ -538,7 +536,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
             else ActiveUseTracker.Forget(item);
 
             string state = props.automaticallySetUsingPower && !props.itemIsTrigger ? (used ? ", on" : ", off") : "";
-            Logger.Debug("Hoarding Bug item use: " + what + " - used: its own use" + state + " (" + where + ")");
+            Log.Debug("Hoarding Bug item use: " + what + " - used: its own use" + state + " (" + where + ")");
             return true;
         }
 
@@ -568,7 +566,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
                 if (item.insertedBattery.charge <= 0f) item.insertedBattery.empty = true;
             }
             GenericItemUse.Activate(new UsableItem(item), used, down);
-            Logger.Debug("Hoarding Bug item use: " + BugName(enemy) + " " + (down ? "used" : "let go of") + " \"" + props.itemName + "\" (its own use" + (item.IsOwner ? ", its owner" : "") + ")");
+            Log.Debug("Hoarding Bug item use: " + BugName(enemy) + " " + (down ? "used" : "let go of") + " \"" + props.itemName + "\" (its own use" + (item.IsOwner ? ", its owner" : "") + ")");
         }
 
         // --- grenades ------------------------------------------------------------------------
@@ -582,7 +580,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
                 grenade.SetExplodeOnThrowServerRpc();
                 ItemUseMessage.Send(bug, grenade, ThrownAction);
                 Throw(bug, grenade);
-                Logger.Debug("Hoarding Bug item use: " + what + " - used: thrown ahead (it may go off where it lands)");
+                Log.Debug("Hoarding Bug item use: " + what + " - used: thrown ahead (it may go off where it lands)");
                 return;
             }
 
@@ -594,10 +592,10 @@ namespace BestiaryRedux.Enemies.HoarderBug
                 // The throw waits 1.05 s, just past the 1 s pin animation, so the grenade already
                 // counts as pinned when it lands.
                 Runner.After(1.05f, () => Run(() => Throw(bug, grenade)));
-                Logger.Debug($"Hoarding Bug item use: {what} - used: pin pulled, thrown ahead ({grenade.TimeToExplode:0.##} s fuse)");
+                Log.Debug($"Hoarding Bug item use: {what} - used: pin pulled, thrown ahead ({grenade.TimeToExplode:0.##} s fuse)");
                 return;
             }
-            Logger.Debug($"Hoarding Bug item use: {what} - used: pin pulled, it goes off in its mouth ({grenade.TimeToExplode:0.##} s fuse)");
+            Log.Debug($"Hoarding Bug item use: {what} - used: pin pulled, it goes off in its mouth ({grenade.TimeToExplode:0.##} s fuse)");
         }
 
         private static void Throw(HoarderBugAI bug, StunGrenadeItem grenade)
@@ -639,7 +637,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
                 grenade.pinPulled = true;
                 grenade.itemUsedUp = true;
             });
-            Logger.Debug("Hoarding Bug item use: " + BugName(enemy) + " pulled the pin of \"" + item.itemProperties?.itemName + "\"");
+            Log.Debug("Hoarding Bug item use: " + BugName(enemy) + " pulled the pin of \"" + item.itemProperties?.itemName + "\"");
         }
 
         private static void MarkThrown(EnemyAI enemy, GrabbableObject item, int value)
@@ -676,7 +674,7 @@ namespace BestiaryRedux.Enemies.HoarderBug
             {
                 if (HUDManager.Instance != null) HUDManager.Instance.flashFilter = flash;
                 if (SoundManager.Instance != null) SoundManager.Instance.earsRingingTimer = ringing;
-                Logger.Debug("Weapon damage: \"" + self.itemProperties?.itemName + "\" went off without flashing or hurting players (" + rules.Value.Why + ")");
+                Log.Debug("Weapon damage: \"" + self.itemProperties?.itemName + "\" went off without flashing or hurting players (" + rules.Value.Why + ")");
             }
         }
 
