@@ -2355,7 +2355,7 @@ public static class NestGenerator
         public int HighSolidsFrom = int.MaxValue;
         public readonly List<Contact> Contacts = new();
         public readonly List<Vector3> ThinAt = new();
-        public readonly List<(Vector3 mouth, Vector3 out_)> Mouths = new();
+        public readonly List<(Vector3 mouth, Vector3 outward)> Mouths = new();
 
         // The loose piece of a broken stage, meshed on its own with its origin at the middle of
         // its base.

@@ -42,7 +42,7 @@ internal sealed class NestInside : INestBugs<HoarderBugAI>
         }
 
         // Mouths are stored relative to the nest, so each is rotated and offset by the pivot.
-        return result.Mouths.Select(m => (Position: Nest.Pivot + Nest.Rotation * m.mouth, Facing: Nest.Rotation * m.out_)).ToList();
+        return result.Mouths.Select(m => (Position: Nest.Pivot + Nest.Rotation * m.mouth, Facing: Nest.Rotation * m.outward)).ToList();
     }
 
     /// <summary>Which mouth a bug is closest to.</summary>
